@@ -22,9 +22,9 @@ namespace GarteTo.Gameplay
         /// <summary>Окно, в котором стартует событие после EventFirstAt.</summary>
         public const float EventWindow = 30f;
 
-        private static Random Roll(int seed, int day, int salt)
+        private static System.Random Roll(int seed, int day, int salt)
         {
-            return new Random(seed * 486187739 + day * 7919 + salt * 104729);
+            return new System.Random(seed * 486187739 + day * 7919 + salt * 104729);
         }
 
         private static WeatherKind RawWeather(int seed, int day, bool night)
