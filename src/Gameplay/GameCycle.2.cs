@@ -1,9 +1,7 @@
 using System;
 using GarteTo.Audio;
-using GarteTo.Combat;
 using GarteTo.Core;
 using GarteTo.Net;
-using GarteTo.Systems;
 using GarteTo.UI;
 using Unity.Netcode;
 using UnityEngine;

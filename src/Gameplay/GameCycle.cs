@@ -9,7 +9,6 @@
 using System;
 using GarteTo.Audio;
 using GarteTo.Core;
-using GarteTo.Data;
 using GarteTo.Net;
 using Unity.Netcode;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using GarteTo.Core;
-using GarteTo.CoreLoop;
 using Unity.Netcode;
 using UnityEngine;
 

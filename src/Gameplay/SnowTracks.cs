@@ -1,4 +1,3 @@
-using GarteTo.Level;
 using GarteTo.Rendering;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using GarteTo.Core;
-using GarteTo.Progression;
 using GarteTo.Rendering;
 using UnityEngine;
 

@@ -13,6 +13,8 @@ namespace UnityEngine
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
     [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
 
+    [AttributeUsage(AttributeTargets.Class)] internal sealed class CopiedOnInstantiate : Attribute { }
+
     public class Object
     {
         static int s_NextId;
@@ -103,10 +105,15 @@ namespace UnityEngine
         {
             if (s_Fields.TryGetValue(type, out var found)) return found;
             var list = new List<FieldInfo>();
-            for (var t = type; t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+            for (var t = type; t != null; t = t.BaseType)
+            {
+                // Stand-in components marked [CopiedOnInstantiate] keep all their state in a copy.
+                bool stub = t.Assembly == typeof(Object).Assembly, whole = stub && t.IsDefined(typeof(CopiedOnInstantiate), false);
+                if (stub && !whole) continue;
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField))))
+                    if (whole || (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField)))))
                         list.Add(f);
+            }
             return s_Fields[type] = list.ToArray();
         }
 
