@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using GarteTo.Audio;
 using GarteTo.Core;
 using Unity.Netcode;
 using UnityEngine;
@@ -76,6 +77,14 @@ namespace GarteTo.Gameplay
             vehicle.Systems.ServerApplyBooster(Kind.Value);
             PickedRpc(transform.position, Kind.Value);
             NetworkObject.Despawn(true);
+        }
+
+        /// <summary>Подбор у всех: звук и вспышка цвета бустера.</summary>
+        [Rpc(SendTo.ClientsAndHost)]
+        private void PickedRpc(Vector3 at, BoosterKind kind)
+        {
+            GameAudio.Play(Sfx.Upgrade, at);
+            Fx.Flash(at + Vector3.up * 0.5f, kind == BoosterKind.Speed ? Palette.Fire7 : Palette.Danger3, 1.2f, 0.15f, 1.5f);
         }
 
         /// <summary>Конец партии: убрать все оставшиеся на поле бустеры.</summary>

@@ -29,6 +29,14 @@ namespace GarteTo.Gameplay
         Vector2 _move;
         byte _buttons;
 
+        // The bot's button names, as CrewPlayer.Buttons carries them.
+        static class StationInput
+        {
+            public const byte Action = (byte)CrewPlayer.Buttons.Action1, TileDown = (byte)CrewPlayer.Buttons.Secondary,
+                PrimaryFire = (byte)CrewPlayer.Buttons.Primary, HeatVent = (byte)CrewPlayer.Buttons.Work,
+                GrappleActivate = (byte)CrewPlayer.Buttons.Secondary;
+        }
+
         Vector3 _wanderTarget;
         float _nextWander;
         float _stuckFor;
@@ -283,7 +291,7 @@ namespace GarteTo.Gameplay
         void Gun(VehicleController vehicle)
         {
             var position = vehicle.transform.position;
-            var target = Enemies.Nearest(position, CannonMinDistance, CannonMaxDistance, requireAlive: true);
+            var target = Enemies.Nearest(position, CannonMinDistance, CannonMaxDistance);
 
             if (target == null)
             {
@@ -309,7 +317,7 @@ namespace GarteTo.Gameplay
         void Shoot(VehicleController vehicle)
         {
             var position = vehicle.transform.position;
-            var target = Enemies.Nearest(position, 0f, MachineGunDistance, requireAlive: true);
+            var target = Enemies.Nearest(position, 0f, MachineGunDistance);
 
             if (target == null)
             {
@@ -405,7 +413,7 @@ namespace GarteTo.Gameplay
             if (lamp == null) return;
             var position = lamp.transform.position;
 
-            var target = Enemies.Nearest(position, 11.5f, lamp.BeamRange, requireAlive: true);
+            var target = Enemies.Nearest(position, 11.5f, lamp.BeamRange);
             if (target == null)
             {
                 // Nothing to light: keep the aim out along the beam.
@@ -426,7 +434,7 @@ namespace GarteTo.Gameplay
 
             if (tower.Ice.Value > 0.3f) _buttons |= StationInput.HeatVent;
 
-            var target = Enemies.Nearest(position, tower.MinRange + 1f, tower.Range - 1f, requireAlive: true);
+            var target = Enemies.Nearest(position, tower.MinRange + 1f, tower.Range - 1f);
             if (target == null)
             {
                 _aim = position + Flat(BaseLayout.GateOuter - position).normalized * 8f;

@@ -167,7 +167,7 @@ namespace GarteTo.Gameplay
             return force;
         }
 
-        protected Vector3 Avoidance(Vector3 position, Vector3 desired, float speed, IEnemyTarget target)
+        protected Vector3 Avoidance(Vector3 position, Vector3 desired, float speed, IEnemyTarget target = null)
         {
             if (desired.sqrMagnitude < 0.01f) return Vector3.zero;
             var dir = desired.normalized;

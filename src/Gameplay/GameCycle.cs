@@ -659,5 +659,36 @@ namespace GarteTo.Gameplay
             Fx.Burst(at + Vector3.up * 1.5f, Palette.Rust4, 8);
             Fx.Burst(at + Vector3.up * 1.5f, Palette.Fire6, 4);
         }
+
+        /// <summary>
+        /// Tells every peer what happened: the text and colour go to Announced and NewsAnnounced,
+        /// and an upgrade also reaches Purchased with its buyer.
+        /// </summary>
+        [Rpc(SendTo.ClientsAndHost)]
+        void NewsRpc(News news, int a, int b, int c)
+        {
+            string text;
+            Color color = Palette.Ice8;
+            switch (news)
+            {
+                case News.DayStarted: text = $"День {a} · {DayPlan.WeatherTitle((WeatherKind)b)}"; break;
+                case News.Dusk: text = a == 1 ? "Сумерки: скоро ночь" : "Сумерки: пора домой"; color = Palette.Fire6; break;
+                case News.NightHome: text = $"Ночь {a}: держите оборону"; color = Palette.Ice6; break;
+                case News.NightAway: text = $"Ночь {a} застала в пути!"; color = Palette.Danger3; break;
+                case News.Home: text = b > 0 ? $"Дома · выгружено лома: {b}" : "Дома"; break;
+                case News.Unloaded: text = $"Выгружено лома: {a}"; color = Palette.Rust4; break;
+                case News.Morning: text = $"Утро · убито: {a} · лом: {b}"; color = Palette.Fire7; break;
+                case News.Upgraded: text = $"{UpgradeCatalog.Title((UpgradeId)a)} · УР {b}"; color = Palette.Olive4; break;
+                case News.CargoFull: text = $"Трюм полон ({a}): везите лом домой"; color = Palette.Danger3; break;
+                case News.Booster: text = $"{BoosterPickup.Title((BoosterKind)a)} · {b} с"; color = Palette.Fire6; break;
+                case News.Prep: text = $"Подготовка к ночи {b}: {a} с"; break;
+                case News.Event: text = DayPlan.EventTitle((DayEventKind)a); color = Palette.Fire7; break;
+                case News.EventOver: text = $"{DayPlan.EventTitle((DayEventKind)a)}: {(b == 1 ? "успех" : "упущено")}"; break;
+                default: text = $"Уровень экипажа {a} · выбор улучшений: {b}"; color = Palette.Olive4; break;
+            }
+            Announced?.Invoke(text, color);
+            NewsAnnounced?.Invoke(news, text, color);
+            if (news == News.Upgraded) Purchased?.Invoke(c, (UpgradeId)a, b);
+        }
     }
 }

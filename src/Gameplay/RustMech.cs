@@ -335,7 +335,7 @@ namespace GarteTo.Gameplay
         private void KickRpc(Vector3 at)
         {
             Fx.Burst(at, Palette.Rust4, 4);
-            Fx.ShakeNear(at, radius: 1f, amount: 0.06f);
+            Fx.ShakeNear(at, 1f, 0.06f);
         }
 
         [Rpc(SendTo.ClientsAndHost)]

@@ -178,7 +178,7 @@ namespace GarteTo.Gameplay
             }
 
             transform.position = _latchedStructure.LatchPoint(_latchOffset);
-            _latchedStructure.ServerTakeHit(StructureDamagePerSecond * DamageMultiplier * dt, transform.position, killGroup: true);
+            _latchedStructure.ServerTakeHit(StructureDamagePerSecond * DamageMultiplier * dt, transform.position, quiet: true);
             if (_latchedStructure.TryGetComponent(out BaseTower tower)) tower.ServerAddIce(TowerIcePerSecond * dt);
         }
 

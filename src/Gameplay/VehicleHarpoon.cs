@@ -383,6 +383,14 @@ namespace GarteTo.Gameplay
             State.Value = HookState.Retracting;
         }
 
+        // Loot taken into the hold: the sound and a burst at the crane tip for everyone.
+        [Rpc(SendTo.ClientsAndHost)]
+        private void CollectedRpc(LootKind kind, int amount)
+        {
+            GameAudio.Play(Sfx.Loot, craneTip.position);
+            Fx.Burst(craneTip.position, kind == LootKind.Fuel ? Palette.Fire6 : Palette.Rust4, 3 + Mathf.Min(amount, 5));
+        }
+
         [Rpc(SendTo.ClientsAndHost)]
         private void SnappedRpc(Vector3 at)
         {

@@ -127,6 +127,13 @@ namespace GarteTo.Gameplay
             ServerSyncDriverOwnership();
         }
 
+        /// <summary>A human's request to hop to a station, served by <see cref="ServerHop"/>.</summary>
+        [Rpc(SendTo.Server)]
+        public void RequestHopRpc(StationId target, RpcParams rpcParams = default)
+        {
+            if (CrewPlayer.TryGetHuman(rpcParams.Receive.SenderClientId, out var mover)) ServerHop(mover.CrewId, target);
+        }
+
         /// <summary>Seats a player at a specific station if it is free. True on success.</summary>
         public bool ServerSeat(ulong crewId, StationId station)
         {
@@ -222,7 +229,7 @@ namespace GarteTo.Gameplay
                 }
                 else
                 {
-                    float rate = (zone == HeatZone.Cold ? ColdIcingPerSecond : 0f)
+                    float rate = (zone == HeatZone.Freezing ? ColdIcingPerSecond : 0f)
                                + ((cycle != null && cycle.IsNight) ? NightIcingPerSecond : 0f);
                     if (rate > 0f) ice.Value = Mathf.Clamp01(ice.Value + rate * dt);
                 }

@@ -64,6 +64,7 @@ namespace GarteTo.Net
         public static bool BrowserPlayer => Application.platform == RuntimePlatform.WebGLPlayer;
         public float DaySecondsOverride { get; set; }
         public string StartPhase { get; set; }
+        public bool LegacyUpgrades { get; set; }
 
         private UnityTransport Transport => _networkTransport;
 
@@ -450,8 +451,8 @@ namespace GarteTo.Net
                 {
                     case "driver": BotStations[(int)StationId.Driver] = true; break;
                     case "gunner": BotStations[(int)StationId.Gunner] = true; break;
-                    case "shooter": BotStations[(int)StationId.Turret] = true; break;
-                    case "collector": BotStations[(int)StationId.Gunner2] = true; break;
+                    case "shooter": BotStations[(int)StationId.Shooter] = true; break;
+                    case "collector": BotStations[(int)StationId.Collector] = true; break;
                 }
             }
         }

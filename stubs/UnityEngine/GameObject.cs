@@ -66,6 +66,23 @@ namespace UnityEngine
                 if (c is Behaviour b) b.Deactivate();
         }
 
+        /// <summary>A unit primitive: mesh, renderer (no material) and the matching collider.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            var mesh = new Mesh { name = type.ToString() };
+            if (type == PrimitiveType.Cylinder || type == PrimitiveType.Capsule) mesh.bounds = new Bounds(Vector3.zero, new Vector3(1f, 2f, 1f));
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                default: go.AddComponent<BoxCollider>(); break;
+            }
+            return go;
+        }
+
         public static GameObject Find(string name) => s_All.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
