@@ -157,8 +157,9 @@ namespace UnityEngine
             if (m_Destroyed) return;
             foreach (Transform child in m_Transform) child.gameObject.DestroyNow();
             bool wasActive = activeInHierarchy;
-            foreach (var c in m_Components.ToArray()) c.DestroyNow(wasActive);
+            foreach (var c in m_Components.ToArray()) if (c is not Transform) c.DestroyNow(wasActive);
             m_Transform.SetParent(null, true);
+            m_Transform.m_Destroyed = true;
             m_Destroyed = true;
             s_All.Remove(this);
         }
