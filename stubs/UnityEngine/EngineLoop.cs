@@ -177,8 +177,8 @@ namespace UnityEngine
         public static bool isQuitting => m_Quit;
         public static int ExitCode => m_ExitCode;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        /// <summary>Empty: the project is not linked to a cloud project here.</summary>
-        public static string cloudProjectId => "";
+        /// <summary>Empty unless set: the project is not linked to a cloud project here.</summary>
+        public static string cloudProjectId { get; set; } = "";
         public static string version => "0.1";
         public static string productName => "GarteTo";
         public static int targetFrameRate { get; set; } = -1;

@@ -1,0 +1,42 @@
+using System;
+using GarteTo.Net;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GarteTo.Tests
+{
+    /// <summary>The player's scene, started as the Connect screen or the command line starts it.</summary>
+    static class Match
+    {
+        public static NetBootstrap Scene()
+        {
+            GarteTo.Player.Scene.Build();
+            EngineLoop.Frame();
+            return NetBootstrap.Instance;
+        }
+
+        public static NetBootstrap Solo(string phase = null, float daySeconds = 0f)
+        {
+            var boot = Scene();
+            boot.StartPhase = phase;
+            boot.DaySecondsOverride = daySeconds;
+            Assert.True(boot.HostSolo());
+            EngineLoop.Frame();
+            return boot;
+        }
+
+        public static void Run(float seconds)
+        {
+            for (float end = Time.time + seconds; Time.time < end;) EngineLoop.Frame();
+        }
+
+        public static bool RunUntil(Func<bool> done, float seconds)
+        {
+            for (float end = Time.time + seconds; Time.time < end; EngineLoop.Frame())
+                if (done()) return true;
+            return done();
+        }
+    }
+}
