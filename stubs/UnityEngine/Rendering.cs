@@ -315,9 +315,15 @@ namespace UnityEngine
         public void Stop() => m_Playing = false;
     }
 
-    /// <summary>No assets ship with the game's code: every load finds nothing, which callers treat as missing art or audio.</summary>
+    /// <summary>No assets ship with the game's code: a clip or a texture comes back as a blank placeholder
+    /// named by its path (one second of silence, a white 4×4 texture); anything else is not found.</summary>
     public static class Resources
     {
-        public static T Load<T>(string path) where T : Object => null;
+        public static T Load<T>(string path) where T : Object
+        {
+            if (typeof(T) == typeof(AudioClip)) return (T)(Object)AudioClip.Create(path, 44100, 1, 44100, false);
+            if (typeof(T) == typeof(Texture2D)) return (T)(Object)new Texture2D(4, 4) { name = path };
+            return null;
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using GarteTo.Net;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,6 +14,8 @@ namespace GarteTo.Tests
         public static NetBootstrap Scene()
         {
             GarteTo.Player.Scene.Build();
+            Keyboard.current = new Keyboard();
+            Mouse.current = new Mouse();
             EngineLoop.Frame();
             return NetBootstrap.Instance;
         }
@@ -26,6 +29,9 @@ namespace GarteTo.Tests
             EngineLoop.Frame();
             return boot;
         }
+
+        /// <summary>Presses (or releases) a key between frames, as the device reports it.</summary>
+        public static void Key(Key key, bool down) => Keyboard.current[key].SetPressed(down);
 
         public static void Run(float seconds)
         {

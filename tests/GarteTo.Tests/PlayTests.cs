@@ -1,0 +1,154 @@
+using System.Linq;
+using GarteTo.Audio;
+using GarteTo.Gameplay;
+using GarteTo.Net;
+using GarteTo.Rendering;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace GarteTo.Tests
+{
+    /// <summary>The gameplay jobs, run in the player's scene with bots or with keys on the input stand-in.</summary>
+    public class PlayTests
+    {
+        [Fact]
+        public void DriverShiftsWithTheClutchDrivesOffAndStallsInATallGear()
+        {
+            Match.Solo();
+            var vehicle = VehicleController.Active;
+            Vector3 start = vehicle.transform.position;
+            Match.Key(Key.Period, true); Match.Run(0.1f); Match.Key(Key.Period, false);
+            Assert.Equal(0, vehicle.Gear.Value);                   // no clutch: the gears grind
+            Match.Key(Key.C, true); Match.Run(0.3f);
+            Match.Key(Key.Period, true); Match.Run(0.1f); Match.Key(Key.Period, false);
+            Assert.Equal(1, vehicle.Gear.Value);
+            Match.Key(Key.C, false); Match.Key(Key.W, true);
+            Match.Run(4f);
+            Assert.True(Vector3.Distance(start, vehicle.transform.position) > 4f);
+            Assert.True(vehicle.NetRpm.Value > 0f);
+            Assert.True(SnowTracks.Instance.Grid.StampedCells > 0);
+            Match.Key(Key.W, false); Match.Key(Key.S, true);
+            Assert.True(Match.RunUntil(() => vehicle.ReplicatedSpeed < 0.3f, 10f));
+            Match.Key(Key.S, false);
+            Match.Key(Key.C, true); Match.Run(0.3f);
+            for (int i = 0; i < 3; i++) { Match.Key(Key.Period, true); Match.Run(0.05f); Match.Key(Key.Period, false); Match.Run(0.05f); }
+            Assert.Equal(4, vehicle.Gear.Value);
+            Match.Key(Key.C, false);
+            Assert.True(Match.RunUntil(() => !vehicle.EngineRunning.Value, 2f));   // lugging stalls the engine
+            Match.Key(Key.E, true); Match.Run(0.1f); Match.Key(Key.E, false);
+            Assert.False(vehicle.EngineRunning.Value);                             // a restart in gear needs the clutch
+            Match.Key(Key.C, true); Match.Run(0.1f);
+            Match.Key(Key.E, true); Match.Run(0.1f); Match.Key(Key.E, false);
+            Assert.True(vehicle.EngineRunning.Value);
+        }
+
+        [Fact]
+        public void NightAwayFromBaseColdEatsTheHull()
+        {
+            Match.Solo("night-away");
+            var systems = VehicleController.Active.Systems;
+            Assert.False(GameCycle.Instance.VehicleHome.Value);
+            float hull = systems.Hull.Value;
+            Match.Run(5f);
+            Assert.True(systems.Hull.Value < hull);
+        }
+
+        [Fact]
+        public void GunnerAndShooterBotsKillARustMechThatDropsLoot()
+        {
+            Match.Solo();
+            var vehicle = VehicleController.Active;
+            vehicle.TeleportRpc(BaseLayout.Polar(45f, 60f) + Vector3.up * 0.2f, BaseLayout.PadRotation);
+            EnemyDirector.Instance.Enabled = false;
+            Match.Run(0.5f);
+            var mech = EnemyDirector.Instance.Spawn(EnemyKind.Walker, vehicle.transform.position + vehicle.transform.forward * 15f);
+            Assert.True(Match.RunUntil(() => !mech, 30f));
+            Assert.True(vehicle.Systems.Kills.Value > 0);
+            Assert.NotEmpty(LootCrate.All);                                       // the wreck drops its scrap
+        }
+
+        [Fact]
+        public void DrivingOverABoosterGivesItsBuff()
+        {
+            var boot = Match.Solo();
+            var vehicle = VehicleController.Active;
+            var booster = boot.ServerSpawnBooster(BoosterKind.Speed, vehicle.transform.position);
+            Match.Run(0.2f);
+            Assert.False(booster);
+            Assert.True(vehicle.Systems.SpeedBuffRemaining > 0f);
+            Assert.Equal(1.35f, vehicle.Systems.SpeedBuffMultiplier);
+        }
+
+        [Fact]
+        public void CollectorBotRepairsTheHullAndChipsIceOffItsSeat()
+        {
+            Match.Solo();
+            var vehicle = VehicleController.Active;
+            vehicle.Systems.ServerDamage(200f);
+            float hull = vehicle.Systems.Hull.Value;
+            Assert.True(Match.RunUntil(() => vehicle.Systems.Hull.Value > hull, 30f));
+            vehicle.Stations.ServerAddIce(StationId.Collector, 1f);
+            Assert.True(vehicle.Stations.IsFrozen(StationId.Collector));
+            Assert.True(Match.RunUntil(() => vehicle.Stations.IceOf(StationId.Collector) < 0.3f, 30f));
+        }
+
+        [Fact]
+        public void NightWaveDiesAgainstTheBase()
+        {
+            Match.Solo("night");
+            var cycle = GameCycle.Instance;
+            Assert.True(Match.RunUntil(() => cycle.NightKills.Value >= 3, 60f));
+            Assert.True(DayNightLighting.Current > 0.3f);
+            Assert.True(BasePorter.Instance.Active.Value);
+        }
+
+        [Fact]
+        public void PorterCarriesShellsToAnEmptyTower()
+        {
+            Match.Solo("night");
+            var tower = BaseTower.Get(BaseTower.Weapon.Cannon);
+            tower.ServerSetAmmo(0);
+            Assert.True(Match.RunUntil(() => tower.Ammo.Value > 0, 30f));
+        }
+
+        [Fact]
+        public void BrokenWallsAreResetOnRestart()
+        {
+            var boot = Match.Solo();
+            var wall = BaseStructure.All.First(s => s.Kind == StructureKind.Wall);
+            wall.ServerTakeHit(10000f, wall.transform.position);
+            Assert.False(wall.IsAlive);
+            VehicleController.Active.Systems.ServerDamage(1000f);
+            Assert.Equal(CyclePhase.GameOver, GameCycle.Instance.Phase.Value);
+            boot.ServerRestart();
+            Match.Run(0.2f);
+            Assert.True(wall.IsAlive);
+            Assert.Equal(CyclePhase.Day, GameCycle.Instance.Phase.Value);
+            Assert.Equal(VehicleController.Active.Systems.MaxHull, VehicleController.Active.Systems.Hull.Value);
+        }
+
+        [Fact]
+        public void NightBringsItsCueAndMusic()
+        {
+            Match.Solo("night");
+            Match.Run(0.5f);
+            var audio = GameAudio.Instance;
+            Assert.True(audio.NightMusicVolume > 0f);
+            Assert.Equal(0f, audio.DayMusicVolume);
+            Assert.Contains(audio.GetComponentsInChildren<AudioSource>(), s => s.isPlaying && s.clip.name == "Audio/Sfx/" + "night");
+        }
+
+        [Fact]
+        public void CameraFollowsTheVehicle()
+        {
+            Match.Solo();
+            var vehicle = VehicleController.Active;
+            vehicle.TeleportRpc(BaseLayout.Polar(45f, 60f) + Vector3.up * 0.2f, BaseLayout.PadRotation);
+            Match.Run(3f);
+            var rig = PixelPerfectRig.Instance;
+            Assert.True(Vector3.Distance(rig.FocusPoint, vehicle.transform.position) < 3f);
+            Assert.True(rig.WorldToGui(vehicle.transform.position, out _));
+        }
+    }
+}
