@@ -577,6 +577,17 @@ namespace GarteTo.Gameplay
             if (IsServer) NewsRpc(News.Booster, (int)kind, Mathf.RoundToInt(BoosterPickup.Duration(kind)), 0);
         }
 
+        /// <summary>
+        /// A crew player's workshop purchase, paid and applied by ServerTryUpgrade with the
+        /// buyer's number for the news.
+        /// </summary>
+        [Rpc(SendTo.Server)]
+        public void RequestUpgradeRpc(UpgradeId id, RpcParams rpcParams = default)
+        {
+            if (CrewPlayer.TryGetHuman(rpcParams.Receive.SenderClientId, out var buyer))
+                ServerTryUpgrade(id, buyer.Number.Value);
+        }
+
         public bool ServerTryUpgrade(UpgradeId id, int buyer = 0)
         {
             // The legacy shop path, usable only while ShopOpen; ids of 12 and above are refused.

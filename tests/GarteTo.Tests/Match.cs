@@ -20,9 +20,10 @@ namespace GarteTo.Tests
             return NetBootstrap.Instance;
         }
 
-        public static NetBootstrap Solo(string phase = null, float daySeconds = 0f)
+        public static NetBootstrap Solo(string phase = null, float daySeconds = 0f, bool legacyUpgrades = false)
         {
             var boot = Scene();
+            boot.LegacyUpgrades = legacyUpgrades;
             boot.StartPhase = phase;
             boot.DaySecondsOverride = daySeconds;
             Assert.True(boot.HostSolo());
@@ -35,12 +36,12 @@ namespace GarteTo.Tests
 
         public static void Run(float seconds)
         {
-            for (float end = Time.time + seconds; Time.time < end;) EngineLoop.Frame();
+            for (float end = Time.unscaledTime + seconds; Time.unscaledTime < end;) EngineLoop.Frame();
         }
 
         public static bool RunUntil(Func<bool> done, float seconds)
         {
-            for (float end = Time.time + seconds; Time.time < end; EngineLoop.Frame())
+            for (float end = Time.unscaledTime + seconds; Time.unscaledTime < end; EngineLoop.Frame())
                 if (done()) return true;
             return done();
         }

@@ -70,9 +70,12 @@ namespace GarteTo.Tests
             Assert.True(Match.RunUntil(() => cycle.Phase.Value != CyclePhase.Day, 21f));
             Assert.Equal(CyclePhase.Night, cycle.Phase.Value);
             Assert.Equal(1, cycle.Day.Value);
+            VehicleController.Active.Systems.ServerDamage(30f);
             cycle.ServerSkipPhase();
             Assert.Equal(CyclePhase.Morning, cycle.Phase.Value);
             Assert.Equal(2, cycle.Day.Value);
+            Assert.Equal(1, cycle.Summary.Value.Day);
+            Assert.Equal(VehicleController.Active.Systems.MaxHull, VehicleController.Active.Systems.Hull.Value);   // morning service at home
             cycle.ServerSkipPhase();
             Assert.Equal(CyclePhase.Day, cycle.Phase.Value);
             Assert.Equal(20f, cycle.PhaseDuration.Value);

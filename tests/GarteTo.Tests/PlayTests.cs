@@ -129,6 +129,43 @@ namespace GarteTo.Tests
         }
 
         [Fact]
+        public void LevelsOpenADraftThatPausesTheMatchUntilTheCrewChooses()
+        {
+            Match.Solo();
+            var cycle = GameCycle.Instance;
+            int buyer = -1;
+            GameCycle.Purchased += (who, id, level) => buyer = who;
+            cycle.ServerAddResources(60);
+            Assert.True(cycle.PendingChoices > 0);
+            Assert.True(GameCycle.GameplayPaused);
+            Assert.Equal(0f, Time.timeScale);
+            double clock = cycle.SimulationTime;
+            Match.Run(1f);
+            Assert.Equal(clock, cycle.SimulationTime);
+            while (cycle.PendingChoices > 0) { cycle.RequestChooseUpgradeRpc(0, cycle.Draft.Value.Revision); EngineLoop.Frame(); }
+            Assert.False(GameCycle.GameplayPaused);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.True(cycle.UpgradeCount > 0);
+            Assert.Equal(CrewPlayer.Local.Number.Value, buyer);
+        }
+
+        [Fact]
+        public void WorkshopSellsUpgradesForBankedScrapInLegacyMode()
+        {
+            Match.Solo(legacyUpgrades: true);
+            var cycle = GameCycle.Instance;
+            var systems = VehicleController.Active.Systems;
+            cycle.ServerAddResources(100);
+            Assert.True(cycle.ShopOpen);
+            float maxHull = systems.MaxHull;
+            cycle.RequestUpgradeRpc(UpgradeId.Armor);
+            Assert.Equal(1, cycle.Level(UpgradeId.Armor));
+            Assert.Equal(100 - UpgradeCatalog.Cost(UpgradeId.Armor, 1).Scrap, cycle.Scrap.Value);
+            Assert.True(systems.MaxHull > maxHull);
+            Assert.Equal(systems.MaxHull, systems.Hull.Value);
+        }
+
+        [Fact]
         public void NightBringsItsCueAndMusic()
         {
             Match.Solo("night");
