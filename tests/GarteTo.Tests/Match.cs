@@ -14,6 +14,7 @@ namespace GarteTo.Tests
         public static NetBootstrap Scene()
         {
             GarteTo.Player.Scene.Build();
+            UnityEngine.Random.InitState(1);
             Keyboard.current = new Keyboard();
             Mouse.current = new Mouse();
             EngineLoop.Frame();

@@ -44,6 +44,36 @@ namespace GarteTo.Tests
         }
 
         [Fact]
+        public void DriverBotGoesOutAndIsHomeByNightfall()
+        {
+            var boot = Match.Scene();
+            for (int s = 0; s < 4; s++) boot.BotStations[s] = true;
+            boot.DaySecondsOverride = 90f;
+            Assert.True(boot.HostSolo());
+            var cycle = GameCycle.Instance;
+            Assert.True(Match.RunUntil(() => !cycle.VehicleHome.Value, 30f));
+            Assert.True(Match.RunUntil(() => cycle.IsNight, 90f));
+            Assert.True(cycle.VehicleHome.Value);
+            Assert.True(VehicleController.Active.IsParkedForNight);
+        }
+
+        [Fact]
+        public void BlizzardDrivesTheSnowAndASupplyDropStartsItsEvent()
+        {
+            Match.Solo();
+            var cycle = GameCycle.Instance;
+            var vehicle = VehicleController.Active;
+            cycle.Weather.Value = WeatherKind.Blizzard;
+            Match.Run(2f);
+            var snow = Object.FindAnyObjectByType<WeatherFx>().GetComponent<ParticleSystem>();
+            Assert.True(snow.isPlaying && snow.emission.rateOverTime.constant > 0.5f);
+            EnemyDirector.Instance.ServerStartEvent(DayEventKind.SupplyDrop, vehicle);
+            Assert.Equal(DayEventKind.SupplyDrop, cycle.ActiveEvent.Value);
+            Assert.NotNull(EnemyDirector.Instance.EventLoot);
+            Assert.Equal(3, EnemyDirector.Instance.EventTargets.Count);
+        }
+
+        [Fact]
         public void NightAwayFromBaseColdEatsTheHull()
         {
             Match.Solo("night-away");
