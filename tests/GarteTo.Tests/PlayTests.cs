@@ -143,13 +143,14 @@ namespace GarteTo.Tests
         }
 
         [Fact]
-        public void BrokenWallsAreResetOnRestart()
+        public void LampOutEndsTheRunAndRestartResetsTheBase()
         {
             var boot = Match.Solo();
             var wall = BaseStructure.All.First(s => s.Kind == StructureKind.Wall);
             wall.ServerTakeHit(10000f, wall.transform.position);
             Assert.False(wall.IsAlive);
-            VehicleController.Active.Systems.ServerDamage(1000f);
+            BaseLamp.Instance.GetComponent<BaseStructure>().ServerTakeHit(10000f, Vector3.zero);
+            Assert.Equal(RunEndReason.LampOut, GameCycle.Instance.EndReason.Value);
             Assert.Equal(CyclePhase.GameOver, GameCycle.Instance.Phase.Value);
             boot.ServerRestart();
             Match.Run(0.2f);
