@@ -208,7 +208,7 @@ namespace GarteTo.Tests
         }
 
         [Fact]
-        public void CameraFollowsTheVehicle()
+        public void CameraFollowsTheVehicleAndFadesWhatHidesIt()
         {
             Match.Solo();
             var vehicle = VehicleController.Active;
@@ -217,6 +217,35 @@ namespace GarteTo.Tests
             var rig = PixelPerfectRig.Instance;
             Assert.True(Vector3.Distance(rig.FocusPoint, vehicle.transform.position) < 3f);
             Assert.True(rig.WorldToGui(vehicle.transform.position, out _));
+
+            // A house between the camera and the vehicle fades while it hides it, and comes back after.
+            var house = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            house.transform.localScale = Vector3.one * 3f;
+            house.transform.position = Vector3.Lerp(rig.WorldCamera.transform.position, vehicle.transform.position, 0.6f);
+            var block = new MaterialPropertyBlock();
+            int fadeId = Shader.PropertyToID("_Fade");
+            Match.Run(0.1f);
+            house.GetComponent<Renderer>().GetPropertyBlock(block);
+            Assert.True(block.GetFloat(fadeId) > 0f);
+            house.transform.position += Vector3.right * 50f;
+            Match.Run(0.1f);
+            house.GetComponent<Renderer>().GetPropertyBlock(block);
+            Assert.Equal(0f, block.GetFloat(fadeId));
+        }
+
+        [Fact]
+        public void DriverFocusesTheLampBeamAtNight()
+        {
+            Match.Solo("night");
+            var lamp = BaseLamp.Instance;
+            Match.Run(0.2f);
+            Assert.True(lamp.BeamOn);
+            Assert.False(lamp.Focused);
+            Mouse.current.leftButton.SetPressed(true);
+            Match.Run(0.2f);
+            Assert.True(lamp.Focused);
+            Assert.Equal(BaseLamp.FocusDamageMultiplier, lamp.DamageMultiplierAt(lamp.transform.position + lamp.BeamDirection * 10f));
+            Assert.Equal(1f, lamp.DamageMultiplierAt(lamp.transform.position - lamp.BeamDirection * 10f));
         }
     }
 }
