@@ -11,7 +11,11 @@ namespace UnityEngine
             => new AudioClip { name = name, length = frequency > 0 ? (float)lengthSamples / frequency : 0f };
     }
 
-    public sealed class AudioListener : Behaviour { }
+    public sealed class AudioListener : Behaviour
+    {
+        /// <summary>The mixed output: silence, as no sound is made.</summary>
+        public static void GetOutputData(float[] samples, int channel) => System.Array.Clear(samples);
+    }
 
     [CopiedOnInstantiate]
     public sealed class AudioSource : Behaviour
