@@ -527,9 +527,9 @@ namespace GarteTo.Net
 
             // Рой рядом с машиной; хост уходит с руля.
             EnemyDirector.Instance.SpawnGroup(vehicle, 6, EnemyKind.Walker);
-            // Leaving the driver seat for Gunner1 is expected to put a bot at the wheel, which the
+            // Leaving the driver seat for Gunner is expected to put a bot at the wheel, which the
             // next step checks.
-            vehicle.Stations.RequestHopRpc(StationId.Gunner1);
+            vehicle.Stations.RequestHopRpc(StationId.Gunner);
             yield return new WaitForSecondsRealtime(0.5f);
 
             // 2) За руль садится бот и ведёт машину.
