@@ -704,9 +704,9 @@ namespace GarteTo.UI
                 foreach (var structure in BaseStructure.All)
                 {
                     if (!NightVisibility.IsVisible(structure.transform.position)) continue;
-                    if (structure.Kind == BaseStructure.StructureKind.Lamp && structure.Health01 > 0.99f) continue;
+                    if (structure.Kind == StructureKind.Lamp && structure.Health01 > 0.99f) continue;
                     if (!ToGui(rig, structure.transform.position + Vector3.up * (structure.TargetHeight + .6f), out var at)) continue;
-                    float width = structure.Kind == BaseStructure.StructureKind.Lamp ? 34f : 46f;
+                    float width = structure.Kind == StructureKind.Lamp ? 34f : 46f;
                     Rect bar = new(at.x - width * .5f, at.y, width, 5f);
                     Fill(new Rect(bar.x - 1f, bar.y - 1f, bar.width + 2f, bar.height + 2f), Palette.Ice0);
                     Fill(new Rect(bar.x, bar.y, bar.width * structure.Health01, bar.height), !structure.IsAlive ? Palette.Ice2 : structure.Health01 < .35f ? Palette.Danger2 : Palette.Olive4);

@@ -37,6 +37,14 @@ namespace UnityEngine.InputSystem
         }
 
         public KeyControl this[Key key] => m_Keys[(int)key] ?? throw new ArgumentOutOfRangeException(nameof(key));
+
+        /// <summary>The first key pressed this frame that the IMGUI event names, or null.</summary>
+        internal UnityEngine.KeyCode? PressedThisFrame()
+        {
+            foreach (Key key in Enum.GetValues(typeof(Key)))
+                if (key != Key.None && m_Keys[(int)key].wasPressedThisFrame && Enum.TryParse(key.ToString(), out UnityEngine.KeyCode code)) return code;
+            return null;
+        }
         public KeyControl escapeKey => this[Key.Escape];
         public KeyControl tabKey => this[Key.Tab];
         public KeyControl mKey => this[Key.M];

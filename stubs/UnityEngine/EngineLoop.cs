@@ -87,7 +87,7 @@ namespace UnityEngine
         }
 
         /// <summary>Runs OnGUI of one behaviour (the IMGUI stand-in hooks here).</summary>
-        public static Action<Behaviour> GUIPass = b => b.Send("OnGUI");
+        public static Action<Behaviour> GUIPass = GUI.Pass;
 
         /// <summary>Runs frames until Application.Quit or the frame limit; returns the exit code.</summary>
         public static int Run(int maxFrames = int.MaxValue)

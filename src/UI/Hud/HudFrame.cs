@@ -267,7 +267,7 @@ namespace GarteTo.UI.Hud
             if (_terrainKey != terrainKey)
             {
                 _terrainKey = terrainKey;
-                _surface.Set(terrainKey == 100 ? "КОЛЕЯ" : v.NetSurface.Value == SurfaceType.Soil ? "ЦЕЛИНА" : v.NetSurface.Value == SurfaceType.Deep ? "ГЛУБ. СНЕГ" : SurfaceModel.Title(v.NetSurface.Value).ToUpperInvariant());
+                _surface.Set(terrainKey == 100 ? "КОЛЕЯ" : v.NetSurface.Value == SurfaceType.Snow ? "ЦЕЛИНА" : v.NetSurface.Value == SurfaceType.Deep ? "ГЛУБ. СНЕГ" : SurfaceModel.Title(v.NetSurface.Value).ToUpperInvariant());
             }
         }
 

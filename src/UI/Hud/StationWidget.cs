@@ -148,10 +148,10 @@ namespace GarteTo.UI.Hud
             _repair = _f.Rect(_root, "Repair challenge", 6, 27, 204, 24);
             var repairBar = _f.Fill(_repair, "Catch green zone", 0, 0, 198, 12, Palette.Ice0, true);
             _repairZone = _f.Fill(repairBar.transform, "Target", 0, 1,
-                Mathf.RoundToInt(RepairChallenge.Window * 198), 10, Palette.Olive3);
+                Mathf.RoundToInt(RepairChallenge.WindowWidth * 198), 10, Palette.Olive3);
             _f.Fill(_repairZone.transform, "Left edge", 0, 0, 1, 10, Palette.Olive4);
             _f.Fill(_repairZone.transform, "Right edge",
-                Mathf.RoundToInt(RepairChallenge.Window * 198) - 1, 0, 1, 10, Palette.Olive4);
+                Mathf.RoundToInt(RepairChallenge.WindowWidth * 198) - 1, 0, 1, 10, Palette.Olive4);
 
             _repairCursor = _f.Fill(repairBar.transform, "Cursor", 0, -3, 2, 18, Palette.Fire6);
 
@@ -328,7 +328,7 @@ namespace GarteTo.UI.Hud
                 {
                     var repair = v.Repair;
                     _repairZone.rectTransform.anchoredPosition = new Vector2(
-                        Mathf.Round(198 * (repair.Target - RepairChallenge.Window / 2)), -1);
+                        Mathf.Round(198 * (repair.Target - RepairChallenge.WindowWidth / 2)), -1);
                     _repairCursor.rectTransform.anchoredPosition = new Vector2(
                         Mathf.Round(196 * repair.Cursor), 3);
 

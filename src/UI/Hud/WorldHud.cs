@@ -163,7 +163,7 @@ namespace GarteTo.UI.Hud
                 {
                     if (count >= _bars.Length) break;
                     if (!NightVisibility.IsVisible(structure.transform.position)) continue;
-                    if (structure.Kind == StructureKind.Floodlight && structure.Health01 > .99f) continue;
+                    if (structure.Kind == StructureKind.Lamp && structure.Health01 > .99f) continue;
                     if (!Project(rig, structure.transform.position +
                         Vector3.up * (structure.TargetHeight + .6f), out Vector2 point)) continue;
                     Marker marker = _bars[count++];
