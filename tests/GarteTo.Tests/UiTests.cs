@@ -1,0 +1,130 @@
+using System.Linq;
+using GarteTo.Gameplay;
+using GarteTo.Net;
+using GarteTo.UI.Hud;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace GarteTo.Tests
+{
+    /// <summary>The screens of the HUD, used through the player's scene with clicks and keys on the input stand-ins.</summary>
+    public class UiTests
+    {
+        static RectTransform Find(string name)
+            => Object.FindObjectsByType<RectTransform>().First(r => r.name == name && r.gameObject.activeInHierarchy);
+
+        static void Click(string name)
+        {
+            var rect = Find(name).ScreenRect;
+            Mouse.current.position.SetValue(rect.center);
+            Match.Run(0.05f);
+            Mouse.current.leftButton.SetPressed(true);
+            Match.Run(0.05f);
+            Mouse.current.leftButton.SetPressed(false);
+            Match.Run(0.05f);
+        }
+
+        static void Press(Key key) { Match.Key(key, true); Match.Run(0.05f); Match.Key(key, false); Match.Run(0.05f); }
+
+        [Fact]
+        public void ConnectScreenStartsSoloWithTheChosenBots()
+        {
+            var boot = Match.Scene();
+            Match.Run(0.2f);
+            Assert.True(HudRoot.Instance.ConnectVisible);
+            Click("Bot driver");
+            Assert.True(boot.BotStations[0]);
+            Click("Solo");
+            Assert.True(boot.IsSolo && boot.IsRunning);
+            Match.Run(0.2f);
+            Assert.False(HudRoot.Instance.ConnectVisible);
+            Assert.True(VehicleController.Active.Stations.IsBotAt(StationId.Driver));
+        }
+
+        [Fact]
+        public void ConnectScreenJoinsByCodeAndAddressWithTheirMessages()
+        {
+            var boot = Match.Scene();
+            Match.Run(0.2f);
+            Application.cloudProjectId = "garteto-test";
+            try
+            {
+                var code = Find("Room code").GetComponent<TMPro.TMP_InputField>();
+                code.text = "ab1";
+                Click("Join room");                                  // a short code leaves the button shut
+                Assert.Equal("", boot.LastMessage);
+                code.text = "ab1cd2";
+                Assert.Equal("AB1CD2", code.text);
+                Click("Join room");
+                Assert.StartsWith("Relay недоступен", boot.LastMessage);
+            }
+            finally { Application.cloudProjectId = ""; }
+            Click("LAN tab");
+            Find("IP address").GetComponent<TMPro.TMP_InputField>().text = "localhost";
+            Click("Join LAN");
+            Match.Run(0.2f);
+            Assert.StartsWith("Отключено: Failed to connect to localhost:7777", boot.LastMessage);
+        }
+
+        [Fact]
+        public void PauseOpensAndLeavesOnlyAfterConfirmation()
+        {
+            var boot = Match.Solo();
+            Match.Run(0.2f);
+            Press(Key.Escape);
+            Assert.True(HudRoot.Instance.Paused);
+            Click("Leave session");
+            Assert.True(HudRoot.Instance.ConfirmingLeave);
+            Click("Stay");
+            Assert.True(boot.IsRunning);
+            Click("Leave session");
+            Click("Confirm leave button");
+            Assert.False(boot.IsRunning);
+        }
+
+        [Fact]
+        public void GameOverShowsAndRestartsTheRun()
+        {
+            Match.Solo();
+            Match.Run(0.2f);
+            BaseLamp.Instance.Structure.ServerTakeHit(10000f, Vector3.zero);
+            Match.Run(0.3f);
+            Assert.True(HudRoot.Instance.GameOverVisible);
+            Click("Restart run");
+            Match.Run(0.3f);
+            Assert.Equal(CyclePhase.Day, GameCycle.Instance.Phase.Value);
+            Assert.False(HudRoot.Instance.GameOverVisible);
+        }
+
+        [Fact]
+        public void UpgradeChoiceIsPickedOnItsCard()
+        {
+            Match.Solo();
+            Match.Run(0.2f);
+            var cycle = GameCycle.Instance;
+            cycle.ServerAddResources(20);
+            Match.Run(0.3f);
+            Assert.True(HudRoot.Instance.ChoicesVisible);
+            int before = cycle.UpgradeCount;
+            Click("Choose upgrade 1");
+            Assert.Equal(before + 1, cycle.UpgradeCount);
+        }
+    }
+
+    public class HudFormatTests
+    {
+        [Fact]
+        public void HeatBarSplitsAtTheZoneBoundsAndCrewSlotsNameTheirHolder()
+        {
+            HudFormat.HeatWidths(100, out int cold, out int normal, out int hot);
+            Assert.Equal((15, 55, 30), (cold, normal, hot));
+            Assert.Equal("P2 ВЫ", HudFormat.Crew(2, true, true));
+            Assert.Equal("P3 БОТ", HudFormat.Crew(3, true, false));
+            Assert.Equal("СВОБОДНО", HudFormat.Crew(0, false, false));
+            Assert.Equal(0, HudFormat.ArrowOctant(Vector2.right));
+            Assert.Equal(7, HudFormat.ArrowOctant(new Vector2(1f, -1f)));
+            Assert.Equal(10, HudFormat.RpmSegments(1.4f));
+        }
+    }
+}
