@@ -127,7 +127,15 @@ namespace UnityEngine
             behaviour.Send("OnGUI");
         }
 
-        static bool Hit(Rect rect) => enabled && rect.Contains(Event.current.mousePosition);
+        /// <summary>Where each control of the last pass stood on screen (top-left origin), by its text.</summary>
+        internal static readonly Dictionary<string, Rect> s_Controls = new();
+
+        static bool Hit(Rect rect, string text)
+        {
+            Vector3 min = matrix.MultiplyPoint(rect.min), max = matrix.MultiplyPoint(rect.max);
+            s_Controls[text ?? ""] = new Rect(min.x, min.y, max.x - min.x, max.y - min.y);
+            return enabled && rect.Contains(Event.current.mousePosition);
+        }
         public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
         public static void Box(Rect position, string text) { }
@@ -136,7 +144,7 @@ namespace UnityEngine
         /// <summary>True on the mouse-up of a click inside the rect.</summary>
         public static bool Button(Rect position, string text)
         {
-            if (Event.current.type != EventType.MouseUp || !Hit(position)) return false;
+            if (!Hit(position, text) || Event.current.type != EventType.MouseUp) return false;
             Event.current.Use();
             return true;
         }
@@ -145,7 +153,7 @@ namespace UnityEngine
         public static bool RepeatButton(Rect position, string text)
         {
             var type = Event.current.type;
-            return (type == EventType.MouseDown || type == EventType.MouseDrag) && Hit(position);
+            return Hit(position, text) && (type == EventType.MouseDown || type == EventType.MouseDrag);
         }
         public static bool Toggle(Rect position, bool value, string text) => Button(position, text) ? !value : value;
         public static string TextField(Rect position, string text) => text;

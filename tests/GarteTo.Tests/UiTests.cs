@@ -25,6 +25,18 @@ namespace GarteTo.Tests
             Match.Run(0.05f);
         }
 
+        /// <summary>Clicks a control of the legacy IMGUI HUD where its last pass placed it.</summary>
+        internal static void ClickLegacy(string text)
+        {
+            var rect = GUI.s_Controls[text];
+            Mouse.current.position.SetValue(new Vector2(rect.center.x, Screen.height - rect.center.y));
+            Match.Run(0.05f);
+            Mouse.current.leftButton.SetPressed(true);
+            Match.Run(0.05f);
+            Mouse.current.leftButton.SetPressed(false);
+            Match.Run(0.05f);
+        }
+
         static void Press(Key key) { Match.Key(key, true); Match.Run(0.05f); Match.Key(key, false); Match.Run(0.05f); }
 
         [Fact]
@@ -109,6 +121,83 @@ namespace GarteTo.Tests
             int before = cycle.UpgradeCount;
             Click("Choose upgrade 1");
             Assert.Equal(before + 1, cycle.UpgradeCount);
+        }
+    }
+
+    public class MoreUiTests
+    {
+        static void Hold(string name, bool down)
+        {
+            var rect = Object.FindObjectsByType<RectTransform>().First(r => r.name == name && r.gameObject.activeInHierarchy).ScreenRect;
+            Mouse.current.position.SetValue(rect.center);
+            Match.Run(0.05f);
+            Mouse.current.leftButton.SetPressed(down);
+            Match.Run(0.05f);
+        }
+
+        [Fact]
+        public void WorkshopOpensWithTabSellsOnClickAndTheFeedTellsIt()
+        {
+            Match.Solo(legacyUpgrades: true);
+            var cycle = GameCycle.Instance;
+            cycle.ServerAddResources(100);
+            Match.Run(0.2f);
+            Match.Key(Key.Tab, true); Match.Run(0.05f); Match.Key(Key.Tab, false); Match.Run(0.05f);
+            Assert.True(HudRoot.Instance.WorkshopVisible);
+            Hold("Upgrade Armor", true); Hold("Upgrade Armor", false);
+            Assert.Equal(1, cycle.Level(UpgradeId.Armor));
+            Match.Run(0.1f);
+            Assert.Equal(1, HudRoot.Instance.Feed.Visible);
+            Assert.StartsWith("P1", HudRoot.Instance.Feed.TopText);
+        }
+
+        [Fact]
+        public void MorningShowsTheDaySummary()
+        {
+            Match.Solo("night");
+            Match.Run(0.2f);
+            GameCycle.Instance.ServerSkipPhase();
+            Assert.True(Match.RunUntil(() => HudRoot.Instance.SummaryVisible, 3f));
+        }
+
+        [Fact]
+        public void DriverPressesThePedalsAndShiftsOnTheGearGate()
+        {
+            Match.Solo();
+            Match.Run(0.2f);
+            var vehicle = VehicleController.Active;
+            Match.Key(Key.C, true);
+            Hold("Gear 1", true); Hold("Gear 1", false);
+            Assert.Equal(1, vehicle.Gear.Value);
+            Match.Key(Key.C, false);
+            Hold("Gas pedal", true);
+            Assert.Equal(1f, vehicle.UiThrottle);
+            Vector3 start = vehicle.transform.position;
+            Match.Run(3f);
+            Hold("Gas pedal", false);
+            Assert.Equal(0f, vehicle.UiThrottle);
+            Assert.True(Vector3.Distance(start, vehicle.transform.position) > 2f);
+        }
+
+        [Fact]
+        public void LegacyHudConnectsAndGivesTheCodeMessage()
+        {
+            var boot = Match.Scene();
+            var hud = Object.FindAnyObjectByType<HudRoot>();
+            hud.enabled = false;                                  // as -garteto-legacy-hud leaves them
+            hud.GetComponent<GarteTo.UI.PrototypeHud>().enabled = true;
+            Application.cloudProjectId = "garteto-test";
+            try
+            {
+                Match.Run(0.2f);
+                UiTests.ClickLegacy("Войти по коду");
+                Assert.Equal("Введите код комнаты (6–12 символов).", boot.LastMessage);
+            }
+            finally { Application.cloudProjectId = ""; }
+            UiTests.ClickLegacy("LAN · IP");
+            UiTests.ClickLegacy("Создать игру (хост)");
+            Assert.True(boot.IsRunning);
+            Assert.False(boot.IsSolo);
         }
     }
 
