@@ -201,6 +201,38 @@ namespace GarteTo.Tests
         }
     }
 
+    public class HudFrameTests
+    {
+        static string Text(string name) => Object.FindObjectsByType<TMPro.TMP_Text>().First(t => t.name == name && t.gameObject.activeInHierarchy).text;
+        static bool Shown(string name) => Object.FindObjectsByType<RectTransform>().Any(r => r.name == name && r.gameObject.activeInHierarchy);
+
+        [Fact]
+        public void FrameShowsDayClockAndHullAndTheStationWidgetFollowsAHop()
+        {
+            Match.Solo(daySeconds: 60f);
+            Match.Run(1.5f);
+            Assert.Equal("ДЕНЬ 1", Text("Phase"));
+            Assert.Equal(HudFormat.Time(GameCycle.Instance.PhaseRemaining), Text("Timer"));
+            Assert.Contains("300", Text("Hull value"));
+            Assert.True(Shown("Driver controls"));
+            Assert.True(Shown("Heat marker"));
+            Match.Key(Key.Digit2, true); Match.Run(0.1f); Match.Key(Key.Digit2, false); Match.Run(0.2f);
+            Assert.Equal(StationId.Gunner, VehicleController.Active.Stations.LocalStation);
+            Assert.False(Shown("Driver controls"));
+        }
+
+        [Fact]
+        public void WorldBarsStandOverTheBaseAtNight()
+        {
+            Match.Solo();
+            Match.Run(0.3f);
+            Assert.False(Shown("Structure bars 0"));
+            GameCycle.Instance.ServerBeginNight();
+            Match.Run(0.5f);
+            Assert.True(Shown("Structure bars 0"));
+        }
+    }
+
     public class HudFormatTests
     {
         [Fact]
@@ -214,6 +246,16 @@ namespace GarteTo.Tests
             Assert.Equal(0, HudFormat.ArrowOctant(Vector2.right));
             Assert.Equal(7, HudFormat.ArrowOctant(new Vector2(1f, -1f)));
             Assert.Equal(10, HudFormat.RpmSegments(1.4f));
+        }
+
+        [Fact]
+        public void TextVerticesSnapToWholePixels()
+        {
+            var info = new TMPro.TMP_TextInfo();
+            info.meshInfo = new[] { new TMPro.TMP_MeshInfo { vertices = new[] { new Vector3(1.49f, -2.5f, 3.3f), new Vector3(9f, 9f, 0f) }, vertexCount = 1 } };
+            PixelSnapLayout.SnapText(info);
+            Assert.Equal(new Vector3(1f, -2f, 3.3f), info.meshInfo[0].vertices[0]);
+            Assert.Equal(new Vector3(9f, 9f, 0f), info.meshInfo[0].vertices[1]);
         }
     }
 }
