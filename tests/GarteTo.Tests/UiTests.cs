@@ -86,6 +86,10 @@ namespace GarteTo.Tests
             Match.Run(0.2f);
             Press(Key.Escape);
             Assert.True(HudRoot.Instance.Paused);
+            Click("Controls");
+            Assert.True(HudRoot.Instance.ControlsOpen);
+            Click("Controls");
+            Assert.False(HudRoot.Instance.ControlsOpen);
             Click("Leave session");
             Assert.True(HudRoot.Instance.ConfirmingLeave);
             Click("Stay");
