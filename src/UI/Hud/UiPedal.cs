@@ -258,9 +258,9 @@ namespace GarteTo.UI.Hud
         {
             if (_knob == null)
                 return;
-            // The slot array is indexed gear + 1, so it holds six entries, with reverse at 0 and
-            // fourth at 5. The current gear is lit, and neutral's marker gets its own tint.
-            for (int gear = -1; gear <= 4; gear++)
+            // The slot array is indexed gear + 1, so it needs seven entries, with reverse at 0 and
+            // fifth at 6. The current gear is lit, and neutral's marker gets its own tint.
+            for (int gear = -1; gear <= 5; gear++)
                 _slots[gear + 1].color =
                     v.Gear.Value == gear
                         ? GarteTo.Core.Palette.Fire3
