@@ -11,8 +11,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> m_Calls = new();
         public void AddListener(UnityAction call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
-        public void RemoveAllListeners() => m_Calls.Clear();
         public void Invoke() { foreach (var call in m_Calls.ToArray()) call(); }
     }
 
@@ -20,8 +18,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> m_Calls = new();
         public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_Calls.Remove(call);
-        public void RemoveAllListeners() => m_Calls.Clear();
         public void Invoke(T0 arg0) { foreach (var call in m_Calls.ToArray()) call(arg0); }
     }
 }

@@ -9,12 +9,11 @@ using UnityEngine.InputSystem;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, Repaint = 7, Layout = 8 }
     public enum KeyCode { None = 0, Tab = 9, Return = 13, Escape = 27, Space = 32, C = 99, E = 101, F = 102, M = 109, N = 110, R = 114, F1 = 282, F5 = 286, F6 = 287 }
     public enum FocusType { Keyboard = 1, Passive = 2 }
     public enum FontStyle { Normal = 0, Bold = 1, Italic = 2 }
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
-    public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
 
     public struct Matrix4x4
     {
@@ -45,8 +44,8 @@ namespace UnityEngine
         public void Use() => type = EventType.Layout;
     }
 
-    public class GUIStyleState { public Color textColor { get; set; } = Color.white; public Texture2D background { get; set; } }
-    public class RectOffset { public int left, right, top, bottom; }
+
+    public class GUIStyleState { public Color textColor { get; set; } = Color.white; }
 
     public class GUIStyle
     {
@@ -54,7 +53,7 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
-            richText = other.richText; normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
+            richText = other.richText; normal = new GUIStyleState { textColor = other.normal.textColor };
         }
         public int fontSize { get; set; } = 12;
         public FontStyle fontStyle { get; set; }
@@ -62,24 +61,14 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public RectOffset padding { get; set; } = new RectOffset();
         /// <summary>A line's height for the font size.</summary>
         internal float LineHeight => fontSize + 8f;
-    }
-
-    public class GUIContent
-    {
-        public string text;
-        public GUIContent(string text) { this.text = text; }
     }
 
     public sealed class GUISkin
     {
         public GUIStyle label { get; } = new GUIStyle();
         public GUIStyle button { get; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
-        public GUIStyle box { get; } = new GUIStyle();
-        public GUIStyle textField { get; } = new GUIStyle();
-        public GUIStyle toggle { get; } = new GUIStyle();
     }
 
     public static class GUIUtility
@@ -95,7 +84,6 @@ namespace UnityEngine
     public static class GUI
     {
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get; } = new GUISkin();
@@ -119,7 +107,7 @@ namespace UnityEngine
                 e.keyCode = key;
             }
             Event.current = e;
-            color = backgroundColor = Color.white;
+            color = Color.white;
             enabled = true;
             matrix = Matrix4x4.identity;
             GUIUtility.BeginPass();
@@ -136,11 +124,8 @@ namespace UnityEngine
             s_Controls[text ?? ""] = new Rect(min.x, min.y, max.x - min.x, max.y - min.y);
             return enabled && rect.Contains(Event.current.mousePosition);
         }
-        public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         /// <summary>True on the mouse-up of a click inside the rect.</summary>
         public static bool Button(Rect position, string text)
         {
@@ -148,7 +133,6 @@ namespace UnityEngine
             Event.current.Use();
             return true;
         }
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, text);
         /// <summary>True while the mouse is held down inside the rect.</summary>
         public static bool RepeatButton(Rect position, string text)
         {
@@ -156,8 +140,6 @@ namespace UnityEngine
             return Hit(position, text) && (type == EventType.MouseDown || type == EventType.MouseDrag);
         }
         public static bool Toggle(Rect position, bool value, string text) => Button(position, text) ? !value : value;
-        public static string TextField(Rect position, string text) => text;
-        public static string TextField(Rect position, string text, int maxLength) => text;
     }
 
     public sealed class GUILayoutOption
@@ -203,17 +185,13 @@ namespace UnityEngine
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption(width, null);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(null, height);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(null, null);
 
         public static void Label(string text, params GUILayoutOption[] options) => Next(0f, Height(null), options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Next(0f, Height(style), options);
-        public static void Label(Texture image, params GUILayoutOption[] options) => Next(0f, Height(null), options);
         public static void Space(float pixels) => Next(Top.horizontal ? pixels : 0f, Top.horizontal ? 0f : pixels, null);
         public static void FlexibleSpace() { }
-        public static void Box(string text, params GUILayoutOption[] options) => Next(0f, Height(null), options);
 
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(Next(0f, Height(GUI.skin.button), options), text);
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(Next(0f, Height(style), options), text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggle(Next(0f, Height(null), options), value, text);
         public static string TextField(string text, params GUILayoutOption[] options) { Next(0f, Height(null), options); return text; }
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) { Next(0f, Height(null), options); return text; }
@@ -249,13 +227,10 @@ namespace UnityEngine
         }
 
         public static void BeginHorizontal(params GUILayoutOption[] options) => Begin(true, null, options);
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Begin(true, null, options);
         public static void EndHorizontal() => End(false);
         public static void BeginVertical(params GUILayoutOption[] options) => Begin(false, null, options);
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Begin(false, null, options);
         public static void EndVertical() => End(false);
         public static void BeginArea(Rect screenRect) => Begin(false, screenRect, null);
-        public static void BeginArea(Rect screenRect, GUIStyle style) => Begin(false, screenRect, null);
         public static void EndArea() => End(true);
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { Begin(false, null, options); return scrollPosition; }
         public static void EndScrollView() => End(false);

@@ -20,13 +20,8 @@ namespace UnityEngine
             get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
             set { var min = offsetMin; sizeDelta = value - min; anchoredPosition = min + Vector2.Scale(sizeDelta, pivot); }
         }
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-            => sizeDelta = axis == Axis.Horizontal ? new Vector2(size - ParentSize.x * (anchorMax.x - anchorMin.x), sizeDelta.y)
-                                                   : new Vector2(sizeDelta.x, size - ParentSize.y * (anchorMax.y - anchorMin.y));
-        public enum Axis { Horizontal = 0, Vertical = 1 }
 
         Canvas OwnCanvas => GetComponent<Canvas>();
-        Vector2 ParentSize => parent is RectTransform p && OwnCanvas == null ? p.rect.size : CanvasSize;
         Vector2 CanvasSize
         {
             get { float s = Mathf.Max(0.0001f, OwnCanvas != null ? OwnCanvas.scaleFactor : 1f); return new Vector2(Screen.width / s, Screen.height / s); }
@@ -37,8 +32,8 @@ namespace UnityEngine
         {
             get
             {
-                if (OwnCanvas != null || !(parent is RectTransform)) return new Rect(Vector2.zero, CanvasSize);
-                Vector2 size = ParentSize;
+                if (OwnCanvas != null || !(parent is RectTransform p)) return new Rect(Vector2.zero, CanvasSize);
+                Vector2 size = p.rect.size;
                 Vector2 min = Vector2.Scale(anchorMin, size), max = Vector2.Scale(anchorMax, size);
                 Vector2 s = max - min + sizeDelta;
                 Vector2 origin = min + Vector2.Scale(max - min, pivot) + anchoredPosition - Vector2.Scale(s, pivot);

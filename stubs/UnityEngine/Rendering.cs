@@ -53,13 +53,6 @@ namespace UnityEngine
         ShaderProperties m_Properties = new();
         public Shader shader { get; set; }
         public Material(Shader shader) { this.shader = shader; color = Color.white; }
-        public Material(Material source)
-        {
-            shader = source.shader;
-            foreach (var pair in source.m_Properties.m_Values) m_Properties.m_Values[pair.Key] = pair.Value;
-            name = source.name;
-        }
-        internal Material() { }
 
         public Color color { get => GetColor(Shader.PropertyToID("_BaseColor")); set => SetColor(Shader.PropertyToID("_BaseColor"), value); }
         public bool HasProperty(int id) => m_Properties.HasProperty(id);
@@ -72,7 +65,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock : ShaderProperties
     {
         public void Clear() => m_Values.Clear();
-        public bool isEmpty => m_Values.Count == 0;
     }
 
     public sealed class Mesh : Object
@@ -83,33 +75,17 @@ namespace UnityEngine
     [CopiedOnInstantiate] public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     [CopiedOnInstantiate]
     public class Renderer : Component
     {
-        Material m_Material;
-        bool m_Instanced;
         readonly Dictionary<int, object> m_Block = new();
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public Material sharedMaterial { get => m_Material; set { m_Material = value; m_Instanced = false; } }
-        /// <summary>This renderer's own copy of its material, made on first use.</summary>
-        public Material material
-        {
-            get
-            {
-                if (!m_Instanced && m_Material != null) { m_Material = new Material(m_Material); m_Instanced = true; }
-                return m_Material;
-            }
-            set => sharedMaterial = value;
-        }
-        public Material[] sharedMaterials { get => m_Material == null ? new Material[0] : new[] { m_Material }; set => sharedMaterial = value.Length > 0 ? value[0] : null; }
+        public Material sharedMaterial { get; set; }
 
         public void GetPropertyBlock(MaterialPropertyBlock block)
         {
@@ -121,7 +97,6 @@ namespace UnityEngine
             m_Block.Clear();
             if (block != null) foreach (var pair in block.m_Values) m_Block[pair.Key] = pair.Value;
         }
-        public bool HasPropertyBlock() => m_Block.Count > 0;
 
         /// <summary>World bounds: the mesh's bounds through this object's transform (a unit box without a mesh).</summary>
         public Bounds bounds
@@ -143,11 +118,8 @@ namespace UnityEngine
         Vector3[] m_Positions = new Vector3[2];
         public int positionCount { get => m_Positions.Length; set => System.Array.Resize(ref m_Positions, Mathf.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
-        public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
     }
@@ -175,11 +147,10 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         byte[] m_Data;
-        public TextureFormat format { get; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
         {
-            this.width = width; this.height = height; this.format = format;
+            this.width = width; this.height = height;
             m_Data = new byte[width * height * (format == TextureFormat.R8 || format == TextureFormat.Alpha8 ? 1 : 4)];
         }
 
@@ -188,7 +159,6 @@ namespace UnityEngine
 
         public void SetPixelData(byte[] data, int mipLevel) => System.Array.Copy(data, m_Data, Mathf.Min(data.Length, m_Data.Length));
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public void Apply() { }
     }
 
     public sealed class RenderTexture : Texture
@@ -199,39 +169,22 @@ namespace UnityEngine
         }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
-        public bool IsCreated() { return m_Created; }
-        bool m_Created;
-        public bool Create() => m_Created = true;
-        public void Release() => m_Created = false;
+        public bool Create() => true;
+        public void Release() { }
     }
-
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     /// <summary>A camera that projects: orthographic or perspective, looking down its forward axis.</summary>
     [CopiedOnInstantiate]
     public sealed class Camera : Behaviour
     {
-        public static Camera main
-        {
-            get
-            {
-                foreach (var go in GameObject.s_All)
-                    if (go.activeInHierarchy && go.CompareTag("MainCamera") && go.GetComponent<Camera>() is Camera c && c.enabled) return c;
-                return null;
-            }
-        }
-
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public float aspect => (float)pixelWidth / Mathf.Max(1, pixelHeight);
+        float aspect => targetTexture != null ? (float)targetTexture.width / Mathf.Max(1, targetTexture.height) : (float)Screen.width / Mathf.Max(1, Screen.height);
 
         float HalfHeight(float depth) => orthographic ? orthographicSize : depth * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
@@ -242,11 +195,6 @@ namespace UnityEngine
             float half = HalfHeight(local.z);
             if (Mathf.Abs(half) < 1e-6f) return new Vector3(0.5f, 0.5f, local.z);
             return new Vector3(0.5f + local.x / (2f * half * aspect), 0.5f + local.y / (2f * half), local.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
         public Ray ViewportPointToRay(Vector3 position)
         {
@@ -260,8 +208,6 @@ namespace UnityEngine
             float half = HalfHeight(1f);
             return new Ray(transform.position, rotation * new Vector3(x * 2f * half * aspect, y * 2f * half, 1f));
         }
-        public Ray ScreenPointToRay(Vector3 position)
-            => ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
     }
 
     [CopiedOnInstantiate]
@@ -276,9 +222,8 @@ namespace UnityEngine
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
-        MinMaxCurve m_Rate, m_StartSize = 1f, m_StartSpeed = 5f, m_StartLifetime = 5f, m_VelX, m_VelY, m_VelZ;
+        MinMaxCurve m_Rate, m_StartSize = 1f, m_StartLifetime = 5f, m_VelX, m_VelY, m_VelZ;
         bool m_Emission = true, m_Velocity, m_Playing = true;
-        Color m_StartColor = Color.white;
 
         public struct EmissionModule
         {
@@ -286,16 +231,13 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem system) { m_System = system; }
             public bool enabled { get => m_System.m_Emission; set => m_System.m_Emission = value; }
             public MinMaxCurve rateOverTime { get => m_System.m_Rate; set => m_System.m_Rate = value; }
-            public float rateOverTimeMultiplier { get => m_System.m_Rate.constantMax; set => m_System.m_Rate.constant = value; }
         }
         public struct MainModule
         {
             readonly ParticleSystem m_System;
             internal MainModule(ParticleSystem system) { m_System = system; }
             public MinMaxCurve startSize { get => m_System.m_StartSize; set => m_System.m_StartSize = value; }
-            public MinMaxCurve startSpeed { get => m_System.m_StartSpeed; set => m_System.m_StartSpeed = value; }
             public MinMaxCurve startLifetime { get => m_System.m_StartLifetime; set => m_System.m_StartLifetime = value; }
-            public Color startColor { get => m_System.m_StartColor; set => m_System.m_StartColor = value; }
         }
         public struct VelocityOverLifetimeModule
         {

@@ -22,16 +22,11 @@ namespace UnityEngine.EventSystems
     public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 
     public class BaseEventData
     {
-        protected readonly EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public GameObject selectedObject => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
-        public bool used { get; private set; }
-        public void Use() => used = true;
-        public virtual void Reset() => used = false;
+        public BaseEventData(EventSystem eventSystem) { }
+        public virtual void Reset() { }
     }
 
     public class PointerEventData : BaseEventData
@@ -39,24 +34,17 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
-        public int pointerId { get; set; } = -1;
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
-        public bool dragging { get; set; }
         public bool useDragThreshold { get; set; } = true;
         public Camera pressEventCamera => null;
-        public RaycastResult pointerCurrentRaycast { get; set; }
     }
 
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }
-        public Vector2 screenPosition { get; set; }
-        public int sortingOrder { get; set; }
     }
 
     public class EventSystem : MonoBehaviour
@@ -95,7 +83,7 @@ namespace UnityEngine.EventSystems
                 hits.Add((graphic, canvas.sortingOrder, graphic.rectTransform.HierarchyPath));
             }
             foreach (var hit in hits.OrderByDescending(h => h.order).ThenByDescending(h => h.path, System.StringComparer.Ordinal))
-                raycastResults.Add(new RaycastResult { gameObject = hit.g.gameObject, screenPosition = eventData.position, sortingOrder = hit.order });
+                raycastResults.Add(new RaycastResult { gameObject = hit.g.gameObject });
         }
 
         void Update()
@@ -105,12 +93,10 @@ namespace UnityEngine.EventSystems
             m_Pointer ??= new PointerEventData(this) { button = PointerEventData.InputButton.Left };
             var p = m_Pointer;
             Vector2 position = mouse.position.ReadValue();
-            p.delta = position - p.position;
             p.position = position;
             var hits = new List<RaycastResult>();
             RaycastAll(p, hits);
             var over = hits.Count > 0 ? hits[0].gameObject : null;
-            p.pointerCurrentRaycast = hits.Count > 0 ? hits[0] : default;
 
             var enter = Handler<IPointerEnterHandler>(over);
             if (p.pointerEnter != enter)
@@ -123,15 +109,14 @@ namespace UnityEngine.EventSystems
             bool down = mouse.leftButton.isPressed;
             if (down && !m_Down)
             {
-                p.pressPosition = position;
                 p.pointerPress = Handler<IPointerDownHandler>(over) ?? Handler<IPointerClickHandler>(over);
                 if (p.pointerPress != null) Send<IPointerDownHandler>(p.pointerPress, h => h.OnPointerDown(p));
                 p.pointerDrag = Handler<IDragHandler>(over);
-                if (p.pointerDrag != null) { p.dragging = true; Send<IBeginDragHandler>(p.pointerDrag, h => h.OnBeginDrag(p)); }
+                if (p.pointerDrag != null) Send<IBeginDragHandler>(p.pointerDrag, h => h.OnBeginDrag(p));
                 var select = Handler<ISelectHandler>(over);
                 if (select != null) SetSelectedGameObject(select);
             }
-            else if (down && p.dragging && p.pointerDrag != null) Send<IDragHandler>(p.pointerDrag, h => h.OnDrag(p));
+            else if (down && p.pointerDrag != null) Send<IDragHandler>(p.pointerDrag, h => h.OnDrag(p));
             else if (!down && m_Down)
             {
                 if (p.pointerPress != null)
@@ -141,7 +126,6 @@ namespace UnityEngine.EventSystems
                 }
                 if (p.pointerDrag != null) Send<IEndDragHandler>(p.pointerDrag, h => h.OnEndDrag(p));
                 p.pointerPress = p.pointerDrag = null;
-                p.dragging = false;
             }
             m_Down = down;
         }

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.UI graphics and controls, written for this project: nothing is drawn;
 // a graphic holds its colour and what it shows on a RectTransform, and the controls take the
-// pointer events the EventSystem stand-in sends (a button clicks, a toggle flips).
+// pointer events the EventSystem stand-in sends (a button clicks).
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -53,7 +53,6 @@ namespace UnityEngine.UI
         public Navigation navigation { get; set; }
         public Graphic targetGraphic { get; set; }
         public bool interactable { get => m_Interactable; set { m_Interactable = value; Evaluate(); } }
-        public bool IsInteractable() => m_Interactable;
 
         protected SelectionState currentSelectionState
             => !m_Interactable ? SelectionState.Disabled : m_Down ? SelectionState.Pressed
@@ -73,27 +72,13 @@ namespace UnityEngine.UI
         public virtual void OnDeselect(BaseEventData eventData) { m_Selected = false; Evaluate(); }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-        void Press() { if (isActiveAndEnabled && IsInteractable()) onClick.Invoke(); }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
-    }
-
-    public class Toggle : Selectable, IPointerClickHandler
-    {
-        public class ToggleEvent : UnityEvent<bool> { }
-        bool m_IsOn;
-        public Graphic graphic { get; set; }
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public bool isOn
+        public virtual void OnPointerClick(PointerEventData eventData)
         {
-            get => m_IsOn;
-            set { if (m_IsOn == value) return; m_IsOn = value; if (graphic != null) graphic.enabled = value; onValueChanged.Invoke(value); }
+            if (eventData.button == PointerEventData.InputButton.Left && isActiveAndEnabled && interactable) onClick.Invoke();
         }
-        public void SetIsOnWithoutNotify(bool value) { m_IsOn = value; if (graphic != null) graphic.enabled = value; }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (isActiveAndEnabled && IsInteractable()) isOn = !isOn; }
     }
 }
