@@ -14,16 +14,16 @@ namespace GarteTo.Tests
         static RectTransform Find(string name)
             => Object.FindObjectsByType<RectTransform>().First(r => r.name == name && r.gameObject.activeInHierarchy);
 
-        static void Click(string name)
+        /// <summary>Moves the mouse over a control and presses or releases the left button there.</summary>
+        internal static void Hold(string name, bool down)
         {
-            var rect = Find(name).ScreenRect;
-            Mouse.current.position.SetValue(rect.center);
+            Mouse.current.position.SetValue(Find(name).ScreenRect.center);
             Match.Run(0.05f);
-            Mouse.current.leftButton.SetPressed(true);
-            Match.Run(0.05f);
-            Mouse.current.leftButton.SetPressed(false);
+            Mouse.current.leftButton.SetPressed(down);
             Match.Run(0.05f);
         }
+
+        static void Click(string name) { Hold(name, true); Hold(name, false); }
 
         /// <summary>Clicks a control of the legacy IMGUI HUD where its last pass placed it.</summary>
         internal static void ClickLegacy(string text)
@@ -130,15 +130,6 @@ namespace GarteTo.Tests
 
     public class MoreUiTests
     {
-        static void Hold(string name, bool down)
-        {
-            var rect = Object.FindObjectsByType<RectTransform>().First(r => r.name == name && r.gameObject.activeInHierarchy).ScreenRect;
-            Mouse.current.position.SetValue(rect.center);
-            Match.Run(0.05f);
-            Mouse.current.leftButton.SetPressed(down);
-            Match.Run(0.05f);
-        }
-
         [Fact]
         public void WorkshopOpensWithTabSellsOnClickAndTheFeedTellsIt()
         {
@@ -148,7 +139,7 @@ namespace GarteTo.Tests
             Match.Run(0.2f);
             Match.Key(Key.Tab, true); Match.Run(0.05f); Match.Key(Key.Tab, false); Match.Run(0.05f);
             Assert.True(HudRoot.Instance.WorkshopVisible);
-            Hold("Upgrade Armor", true); Hold("Upgrade Armor", false);
+            UiTests.Hold("Upgrade Armor", true); UiTests.Hold("Upgrade Armor", false);
             Assert.Equal(1, cycle.Level(UpgradeId.Armor));
             Match.Run(0.1f);
             Assert.Equal(1, HudRoot.Instance.Feed.Visible);
@@ -171,14 +162,14 @@ namespace GarteTo.Tests
             Match.Run(0.2f);
             var vehicle = VehicleController.Active;
             Match.Key(Key.C, true);
-            Hold("Gear 1", true); Hold("Gear 1", false);
+            UiTests.Hold("Gear 1", true); UiTests.Hold("Gear 1", false);
             Assert.Equal(1, vehicle.Gear.Value);
             Match.Key(Key.C, false);
-            Hold("Gas pedal", true);
+            UiTests.Hold("Gas pedal", true);
             Assert.Equal(1f, vehicle.UiThrottle);
             Vector3 start = vehicle.transform.position;
             Match.Run(3f);
-            Hold("Gas pedal", false);
+            UiTests.Hold("Gas pedal", false);
             Assert.Equal(0f, vehicle.UiThrottle);
             Assert.True(Vector3.Distance(start, vehicle.transform.position) > 2f);
         }
