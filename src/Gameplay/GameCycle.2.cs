@@ -1,7 +1,9 @@
 using System;
 using GarteTo.Audio;
+using GarteTo.Combat;
 using GarteTo.Core;
 using GarteTo.Net;
+using GarteTo.Systems;
 using GarteTo.UI;
 using Unity.Netcode;
 using UnityEngine;

@@ -32,7 +32,6 @@ namespace Unity.Netcode
         public NetworkConfig NetworkConfig = new NetworkConfig();
         public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
         public event Action OnServerStarted;
-        public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
 
         public bool IsServer { get; private set; }
@@ -86,9 +85,8 @@ namespace Unity.Netcode
             if (!Begin(true, true)) return false;
             var response = Approve(ServerClientId, null);
             if (!response.Approved) Debug.LogWarning("You cannot decline the host connection. The connection was automatically approved.");
-            Connect(ServerClientId, response, false);
+            Connect(ServerClientId, response);
             OnServerStarted?.Invoke();
-            OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
         }
 
@@ -132,12 +130,11 @@ namespace Unity.Netcode
             return response;
         }
 
-        void Connect(ulong clientId, ConnectionApprovalResponse response, bool announce)
+        void Connect(ulong clientId, ConnectionApprovalResponse response)
         {
             m_Clients.Add(clientId);
             if (response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)
                 Instantiate(NetworkConfig.PlayerPrefab).GetComponent<NetworkObject>().SpawnAsPlayerObject(clientId);
-            if (announce) OnClientConnectedCallback?.Invoke(clientId);
         }
 
         /// <summary>Test hook: a further client of this process asks to join; it runs the approval and connects or is refused.</summary>
@@ -147,21 +144,10 @@ namespace Unity.Netcode
             reason = "";
             if (!IsServer) return false;
             var response = Approve(clientId, payload);
-            if (response.Approved) { Connect(clientId, response, true); return true; }
+            if (response.Approved) { Connect(clientId, response); return true; }
             reason = response.Reason ?? "";
             OnClientDisconnectCallback?.Invoke(clientId);
             return false;
-        }
-
-        // Its player object goes; other objects it owns return to the server.
-        public void DisconnectClient(ulong clientId)
-        {
-            if (!IsServer || clientId == ServerClientId || !m_Clients.Remove(clientId)) return;
-            foreach (var o in m_Spawned.Values.ToArray())
-                if (o.OwnerClientId != clientId) continue;
-                else if (o.IsPlayerObject) o.Despawn(true);
-                else o.ChangeOwnership(ServerClientId);
-            OnClientDisconnectCallback?.Invoke(clientId);
         }
     }
 }

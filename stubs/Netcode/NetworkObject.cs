@@ -15,14 +15,10 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; private set; }
         public ulong OwnerClientId { get; private set; }
         public bool IsSpawned { get; private set; }
-        public bool IsPlayerObject { get; private set; }
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
-        public bool IsLocalPlayer => IsPlayerObject && IsOwner;
 
-        public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId, false);
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, false);
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, true);
+        public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId);
+        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId);
 
         // The behaviours of its tree as at spawn, so a destroyed one still hears the despawn.
         void Each(Action<NetworkBehaviour> call)
@@ -31,7 +27,7 @@ namespace Unity.Netcode
                 try { call(b); } catch (Exception e) { Debug.LogException(e); }
         }
 
-        void SpawnInternal(ulong owner, bool player)
+        void SpawnInternal(ulong owner)
         {
             var manager = NetworkManager;
             if (manager == null || !manager.IsListening) throw new InvalidOperationException("NetworkManager is not listening, start a server or host before spawning objects");
@@ -40,7 +36,6 @@ namespace Unity.Netcode
             m_Manager = manager;
             NetworkObjectId = manager.m_NextObjectId++;
             OwnerClientId = owner;
-            IsPlayerObject = player;
             IsSpawned = true;
             manager.m_Spawned[NetworkObjectId] = this;
             m_Behaviours = GetComponentsInChildren<NetworkBehaviour>(true).Where(b => b.NetworkObject == this).ToArray();
@@ -64,8 +59,6 @@ namespace Unity.Netcode
             OwnerClientId = newOwnerClientId;
             if (IsOwner) Each(b => b.OnGainedOwnership());
         }
-
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
     }
 
     public abstract class NetworkBehaviour : MonoBehaviour
@@ -75,12 +68,9 @@ namespace Unity.Netcode
         public NetworkObject NetworkObject => m_NetworkObject != null ? m_NetworkObject : m_NetworkObject = GetComponentInParent<NetworkObject>(true);
         public NetworkManager NetworkManager => NetworkObject != null ? NetworkObject.NetworkManager : NetworkManager.Singleton;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsOwnedByServer => NetworkObject != null && NetworkObject.IsOwnedByServer;
-        public bool IsLocalPlayer => NetworkObject != null && NetworkObject.IsLocalPlayer;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
 

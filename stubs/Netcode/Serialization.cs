@@ -8,8 +8,6 @@ namespace Unity.Netcode
 {
     public interface IReaderWriter
     {
-        bool IsReader { get; }
-        bool IsWriter { get; }
         void Bytes(Span<byte> value);
     }
 
@@ -22,8 +20,6 @@ namespace Unity.Netcode
     {
         readonly TReaderWriter m_Impl;
         public BufferSerializer(TReaderWriter impl) { m_Impl = impl; }
-        public bool IsReader => m_Impl.IsReader;
-        public bool IsWriter => m_Impl.IsWriter;
 
         public void SerializeValue<T>(ref T value) where T : unmanaged
             => m_Impl.Bytes(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1)));
@@ -37,8 +33,6 @@ namespace Unity.Netcode
         bool m_Reading;
 
         public BufferWriterReader(List<byte> bytes, bool reading) { m_Bytes = bytes; m_Read = 0; m_Reading = reading; }
-        public bool IsReader => m_Reading;
-        public bool IsWriter => !m_Reading;
 
         public void Bytes(Span<byte> value)
         {

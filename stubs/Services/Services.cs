@@ -13,9 +13,7 @@ namespace Unity.Services.Core
 
     public class RequestFailedException : Exception
     {
-        public const int TransportError = 1; // CommonErrorCodes.TransportError
-        public RequestFailedException(int errorCode, string message) : base(message) { ErrorCode = errorCode; }
-        public int ErrorCode { get; }
+        public RequestFailedException(string message) : base(message) { }
         internal static string Unreachable(string service) => $"{service}: service unreachable (no connection to Unity Gaming Services).";
     }
 
@@ -34,7 +32,7 @@ namespace Unity.Services.Authentication
 {
     public class AuthenticationException : RequestFailedException
     {
-        public AuthenticationException(int errorCode, string message) : base(errorCode, message) { }
+        public AuthenticationException(string message) : base(message) { }
     }
 
     public static class AuthenticationExtensions
@@ -47,7 +45,7 @@ namespace Unity.Services.Authentication
         public static AuthenticationService Instance { get; } = new AuthenticationService();
         public bool IsSignedIn => false;
         public Task SignInAnonymouslyAsync() => Task.FromException(
-            new AuthenticationException(RequestFailedException.TransportError, RequestFailedException.Unreachable("Authentication")));
+            new AuthenticationException(RequestFailedException.Unreachable("Authentication")));
     }
 }
 
@@ -57,14 +55,14 @@ namespace Unity.Services.Relay
 
     public class RelayServiceException : RequestFailedException
     {
-        public RelayServiceException(int errorCode, string message) : base(errorCode, message) { }
+        public RelayServiceException(string message) : base(message) { }
     }
 
     public class RelayService
     {
         public static RelayService Instance { get; } = new RelayService();
         static Task<T> Fail<T>() => Task.FromException<T>(
-            new RelayServiceException(RequestFailedException.TransportError, RequestFailedException.Unreachable("Relay")));
+            new RelayServiceException(RequestFailedException.Unreachable("Relay")));
         public Task<Allocation> CreateAllocationAsync(int maxConnections, string region = null) => Fail<Allocation>();
         public Task<string> GetJoinCodeAsync(Guid allocationId) => Fail<string>();
         public Task<JoinAllocation> JoinAllocationAsync(string joinCode) => Fail<JoinAllocation>();

@@ -18,7 +18,6 @@ namespace UnityEngine
         }
 
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
         public abstract Bounds bounds { get; }
         /// <summary>Signed distance from a world point to the shape (negative inside).</summary>

@@ -1,6 +1,6 @@
 // Stand-in for the Unity player's frame loop, written for this project: EngineLoop.Boot runs the
 // [RuntimeInitializeOnLoadMethod] hooks, and each EngineLoop.Frame() call runs one frame (fixed
-// steps, Start, Update, coroutines and Invoke, LateUpdate, OnGUI, then pending Destroy calls).
+// steps, Start, Update, coroutines, LateUpdate, OnGUI, then pending Destroy calls).
 // Time advances by a simulated frame length, so a run does not wait for the wall clock.
 using System;
 using System.Collections.Generic;
@@ -17,7 +17,7 @@ namespace UnityEngine
         static float s_FixedAccumulator;
 
         /// <summary>Unscaled seconds one frame takes.</summary>
-        public static float FrameSeconds = 1f / 60f;
+        const float FrameSeconds = 1f / 60f;
         /// <summary>Run after the FixedUpdate messages of each fixed step (the physics stand-in integrates here).</summary>
         public static event Action FixedStep;
         /// <summary>Run once per frame after LateUpdate, before OnGUI (UI event stand-ins hook here).</summary>
@@ -67,16 +67,14 @@ namespace UnityEngine
             while (s_FixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
             {
                 s_FixedAccumulator -= Time.fixedDeltaTime;
-                Time.inFixedTimeStep = true;
                 SendAll("FixedUpdate");
                 FixedStep?.Invoke();
-                Time.inFixedTimeStep = false;
             }
             foreach (var b in Live())
                 if (!b.m_Started && b.isActiveAndEnabled) { b.m_Started = true; b.Send("Start"); }
             SendAll("Update");
             foreach (var b in Live())
-                if (b is MonoBehaviour mb && b.gameObject.activeInHierarchy && !b.m_Destroyed) mb.RunCoroutinesAndInvokes();
+                if (b is MonoBehaviour mb && b.gameObject.activeInHierarchy && !b.m_Destroyed) mb.RunCoroutines();
             SendAll("LateUpdate");
             EndOfFrame?.Invoke();
             foreach (var b in Live())
@@ -112,18 +110,13 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static double realtimeSinceStartupAsDouble => unscaledTime;
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
-        public static float smoothDeltaTime => deltaTime;
         public static int frameCount { get; private set; }
-        public static bool inFixedTimeStep { get; internal set; }
 
         internal static void Advance(float seconds)
         {
@@ -148,15 +141,12 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
 
         static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
             Console.Out.WriteLine(type == LogType.Log ? text : $"{type}: {text}");
-            Application.Raise(text, message is Exception e ? e.StackTrace : "", type);
         }
     }
 
@@ -167,24 +157,10 @@ namespace UnityEngine
         internal static bool m_Quit;
         internal static int m_ExitCode;
 
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void Raise(string text, string stack, LogType type) => logMessageReceived?.Invoke(text, stack, type);
-
         public static bool isPlaying => true;
-        public static bool isBatchMode { get; set; } = true;
-        public static bool isEditor => false;
-        public static bool isQuitting => m_Quit;
-        public static int ExitCode => m_ExitCode;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         /// <summary>Empty unless set: the project is not linked to a cloud project here.</summary>
         public static string cloudProjectId { get; set; } = "";
-        public static string version => "0.1";
-        public static string productName => "GarteTo";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
-        public static string persistentDataPath => System.IO.Path.GetTempPath();
-        public static string dataPath => AppContext.BaseDirectory;
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode) { m_Quit = true; m_ExitCode = exitCode; }
     }
@@ -193,7 +169,6 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
     }
 
     public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4 }
@@ -202,7 +177,6 @@ namespace UnityEngine
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeLoadType loadType { get; }
-        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
     }
 
@@ -214,13 +188,5 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class MinAttribute : Attribute { public MinAttribute(float min) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
 }

@@ -35,10 +35,8 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string value) => tag == value;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => !m_Destroyed && m_ActiveSelf && (m_Transform.parent == null || m_Transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -54,13 +52,13 @@ namespace UnityEngine
             if (!activeInHierarchy) return;
             foreach (var c in m_Components.ToArray())
                 if (c is Behaviour b) b.Activate();
-            foreach (Transform child in m_Transform)
+            foreach (var child in m_Transform.Children)
                 child.gameObject.ActivateTree();
         }
 
         void DeactivateTree()
         {
-            foreach (Transform child in m_Transform)
+            foreach (var child in m_Transform.Children)
                 if (child.gameObject.m_ActiveSelf) child.gameObject.DeactivateTree();
             foreach (var c in m_Components.ToArray())
                 if (c is Behaviour b) b.Deactivate();
@@ -119,23 +117,19 @@ namespace UnityEngine
         public Component GetComponent(Type type) => m_Components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => m_Components.Where(c => c && c is T).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var result = new List<T>();
             Collect(this, includeInactive, result);
             return result.ToArray();
         }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
         static void Collect<T>(GameObject go, bool includeInactive, List<T> result)
         {
             if (!includeInactive && !go.activeInHierarchy) return;
             result.AddRange(go.GetComponents<T>());
-            foreach (Transform child in go.transform) Collect(child.gameObject, includeInactive, result);
+            foreach (var child in go.transform.Children) Collect(child.gameObject, includeInactive, result);
         }
 
         public T GetComponentInParent<T>(bool includeInactive = false)
@@ -144,18 +138,11 @@ namespace UnityEngine
                 if ((includeInactive || t.gameObject.activeInHierarchy) && t.gameObject.GetComponent<T>() is T found && found is Object o && o) return found;
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var result = new List<T>();
-            for (var t = m_Transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) result.AddRange(t.gameObject.GetComponents<T>());
-            return result.ToArray();
-        }
 
         internal override void DestroyNow()
         {
             if (m_Destroyed) return;
-            foreach (Transform child in m_Transform) child.gameObject.DestroyNow();
+            foreach (var child in m_Transform.Children) child.gameObject.DestroyNow();
             bool wasActive = activeInHierarchy;
             foreach (var c in m_Components.ToArray()) if (c is not Transform) c.DestroyNow(wasActive);
             m_Transform.SetParent(null, true);
@@ -176,19 +163,12 @@ namespace UnityEngine
         public Transform transform => m_GameObject?.transform;
         public override string name { get => m_GameObject?.name ?? base.name; set { if (m_GameObject != null) m_GameObject.name = value; } }
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-        public bool CompareTag(string value) => m_GameObject.CompareTag(value);
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(results);
         public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
         internal override void DestroyNow() => DestroyNow(m_GameObject != null && m_GameObject.activeInHierarchy);
         internal virtual void DestroyNow(bool wasActive)

@@ -8,7 +8,6 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Epsilon = float.Epsilon;
         public const float Infinity = float.PositiveInfinity;
 
         public static float Abs(float v) => MathF.Abs(v);
@@ -28,7 +27,6 @@ namespace UnityEngine
         public static float Sin(float v) => MathF.Sin(v);
         public static float Cos(float v) => MathF.Cos(v);
         public static float Tan(float v) => MathF.Tan(v);
-        public static float Atan(float v) => MathF.Atan(v);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sign(float v) => v >= 0f ? 1f : -1f;
         public static float Round(float v) => MathF.Round(v, MidpointRounding.ToEven);
@@ -124,6 +122,5 @@ namespace UnityEngine
                 return p;
             }
         }
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized;
     }
 }

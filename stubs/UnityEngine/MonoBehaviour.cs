@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Behaviour and MonoBehaviour, written for this project: enabled state,
 // the messages (Awake and OnEnable when added or activated, Start before the first Update,
-// OnDisable, OnDestroy) found by name as Unity finds them, coroutines and Invoke.
+// OnDisable, OnDestroy) found by name as Unity finds them, and coroutines.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -87,9 +87,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<Coroutine> m_Coroutines = new();
-        internal readonly List<(string method, float at, float repeat)> m_Invokes = new();
-
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -98,37 +95,14 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = FindMessage(GetType(), methodName);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.m_Done = true; m_Coroutines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine) { m_Coroutines.RemoveAll(c => c.m_Root == routine && (c.m_Done = true)); }
-        public void StopAllCoroutines() { foreach (var c in m_Coroutines) c.m_Done = true; m_Coroutines.Clear(); }
 
-        public void Invoke(string methodName, float time) => m_Invokes.Add((methodName, Time.time + time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_Invokes.Add((methodName, Time.time + time, repeatRate));
-        public void CancelInvoke() => m_Invokes.Clear();
-        public void CancelInvoke(string methodName) => m_Invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking(string methodName) => m_Invokes.Exists(i => i.method == methodName);
+        internal void StopAllCoroutines() { foreach (var c in m_Coroutines) c.m_Done = true; m_Coroutines.Clear(); }
 
-        public static void print(object message) => Debug.Log(message);
-
-        internal void RunCoroutinesAndInvokes()
+        internal void RunCoroutines()
         {
             foreach (var c in m_Coroutines.ToArray())
                 if (!c.m_Done) c.Step();
             m_Coroutines.RemoveAll(c => c.m_Done);
-            for (int i = 0; i < m_Invokes.Count; i++)
-            {
-                var (method, at, repeat) = m_Invokes[i];
-                if (at > Time.time) continue;
-                if (repeat >= 0f) m_Invokes[i] = (method, at + Mathf.Max(repeat, 0.0001f), repeat);
-                else m_Invokes.RemoveAt(i--);
-                Send(method);
-                if (!isActiveAndEnabled) return;
-            }
         }
     }
 
@@ -195,9 +169,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -222,19 +193,5 @@ namespace UnityEngine
             }
         }
         public override void Reset() => m_Until = -1f;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 }

@@ -9,9 +9,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Class)] internal sealed class CopiedOnInstantiate : Attribute { }
 
@@ -23,8 +20,6 @@ namespace UnityEngine
         string m_Name = "";
 
         public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_Id;
         public override int GetHashCode() => m_Id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !IsAlive(this);
         public override string ToString() => $"{name} ({GetType().Name})";
@@ -47,7 +42,6 @@ namespace UnityEngine
         }
         public static void DestroyImmediate(Object obj) { if (IsAlive(obj)) obj.DestroyNow(); }
         internal virtual void DestroyNow() => m_Destroyed = true;
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent);
@@ -55,7 +49,6 @@ namespace UnityEngine
             => Instantiate(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)Copy(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Copy(original, null);
 
         static Object Copy(Object original, Transform parent, bool place = false, Vector3 position = default, Quaternion rotation = default)
         {
@@ -94,7 +87,7 @@ namespace UnityEngine
                 if (clone is Behaviour b && comp is Behaviour sb) b.m_Enabled = sb.enabled;
                 map[comp] = clone;
             }
-            foreach (Transform child in source.transform)
+            foreach (var child in source.transform.Children)
                 CloneTree(child.gameObject, t, map);
             return go;
         }
@@ -140,20 +133,12 @@ namespace UnityEngine
             }
         }
 
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectsByType<T>(inactive, FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindFirstObjectByType<T>(inactive);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sort);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object
+        public static T[] FindObjectsByType<T>() where T : Object
         {
             var result = new List<T>();
             foreach (var go in GameObject.s_All.ToArray())
             {
-                if (!go || (inactive == FindObjectsInactive.Exclude && !go.activeInHierarchy)) continue;
+                if (!go || !go.activeInHierarchy) continue;
                 if (go is T g) result.Add(g);
                 foreach (var c in go.Components)
                     if (c is T t) result.Add(t);

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Physics and its query types, written for this project: ray, sphere and
-// box casts and overlaps against the active, enabled colliders present, by plain geometry.
+// box casts against the active, enabled colliders present, by plain geometry.
 using System;
 using System.Collections.Generic;
 
@@ -9,19 +9,10 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        static readonly string[] s_Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
         int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int mask) => new LayerMask { m_Mask = mask };
-        /// <summary>Only Unity's built-in layer names are known; other names give -1.</summary>
-        public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_Names, layerName);
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) mask |= 1 << l; }
-            return mask;
-        }
     }
 
     public struct Ray
@@ -82,25 +73,23 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = ~0;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Nearest(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+            => Nearest(Cast(origin, direction, 0f, maxDistance, layerMask), out hitInfo);
 
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Cast(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction), results);
+            => Fill(Cast(ray.origin, ray.direction, 0f, maxDistance, layerMask), results);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Nearest(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+            => Nearest(Cast(origin, direction, radius, maxDistance, layerMask), out hitInfo);
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), results);
+            => Fill(Cast(origin, direction, radius, maxDistance, layerMask), results);
 
         /// <summary>Approximation: the box is filled with spheres of its smallest half-extent, spaced at most that
         /// radius apart (so its edges are rounded off), and the nearest of their sphere casts is the box's hit.</summary>
@@ -117,22 +106,11 @@ namespace UnityEngine
                 for (int j = 0; j < ny; j++)
                     for (int k = 0; k < nz; k++)
                         hits.AddRange(Cast(center + orientation * new Vector3(At(h.x, i, nx), At(h.y, j, ny), At(h.z, k, nz)),
-                            direction, r, maxDistance, layerMask, queryTriggerInteraction));
+                            direction, r, maxDistance, layerMask));
             return Nearest(hits, out hitInfo);
         }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var found = new List<Collider>();
-            foreach (var c in Collider.Live())
-                if (Accepts(c, layerMask, queryTriggerInteraction) && c.Distance(position) <= radius) found.Add(c);
-            return found.ToArray();
-        }
-
-        static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction q)
-            => (layerMask & (1 << c.gameObject.layer)) != 0
-               && (!c.isTrigger || q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers));
+        static bool Accepts(Collider c, int layerMask) => (layerMask & (1 << c.gameObject.layer)) != 0;
 
         static bool Nearest(List<RaycastHit> hits, out RaycastHit hitInfo)
         {
@@ -155,13 +133,13 @@ namespace UnityEngine
         /// <summary>Every collider a sphere of the radius (0 for a ray) meets along the path. As in Unity, colliders
         /// that the start already overlaps are not reported.</summary>
         internal static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask,
-            QueryTriggerInteraction q, Rigidbody ignore = null)
+            Rigidbody ignore = null)
         {
             var hits = new List<RaycastHit>();
             Vector3 dir = direction.normalized;
             if (dir == Vector3.zero) return hits;
             foreach (var c in Collider.Live())
-                if (Accepts(c, layerMask, q) && (ignore == null || c.attachedRigidbody != ignore)
+                if (Accepts(c, layerMask) && (ignore == null || c.attachedRigidbody != ignore)
                     && March(c, origin, dir, radius, maxDistance, out float t))
                 {
                     Vector3 at = origin + dir * t, contact = c.ClosestPoint(at);

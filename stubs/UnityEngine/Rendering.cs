@@ -59,7 +59,6 @@ namespace UnityEngine
         public void SetColor(int id, Color value) => m_Properties.SetColor(id, value);
         public void SetFloat(int id, float value) => m_Properties.SetFloat(id, value);
         public Color GetColor(int id) => m_Properties.GetColor(id);
-        public float GetFloat(int id) => m_Properties.GetFloat(id);
     }
 
     public sealed class MaterialPropertyBlock : ShaderProperties
@@ -179,14 +178,13 @@ namespace UnityEngine
     {
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
+        const float FieldOfView = 60f, NearClipPlane = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public Color backgroundColor { get; set; }
         public RenderTexture targetTexture { get; set; }
         float aspect => targetTexture != null ? (float)targetTexture.width / Mathf.Max(1, targetTexture.height) : (float)Screen.width / Mathf.Max(1, Screen.height);
 
-        float HalfHeight(float depth) => orthographic ? orthographicSize : depth * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+        float HalfHeight(float depth) => orthographic ? orthographicSize : depth * Mathf.Tan(FieldOfView * 0.5f * Mathf.Deg2Rad);
 
         /// <summary>x, y from 0 to 1 across the view; z is the depth along the camera's forward axis.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -202,7 +200,7 @@ namespace UnityEngine
             float x = position.x - 0.5f, y = position.y - 0.5f;
             if (orthographic)
             {
-                Vector3 offset = new Vector3(x * 2f * orthographicSize * aspect, y * 2f * orthographicSize, nearClipPlane);
+                Vector3 offset = new Vector3(x * 2f * orthographicSize * aspect, y * 2f * orthographicSize, NearClipPlane);
                 return new Ray(transform.position + rotation * offset, rotation * Vector3.forward);
             }
             float half = HalfHeight(1f);

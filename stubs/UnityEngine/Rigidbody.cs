@@ -17,15 +17,12 @@ namespace UnityEngine
         Vector3 m_Acceleration, m_VelocityChange;
 
         public float mass { get; set; } = 1f;
-        public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public float linearDamping { get; set; }
-        public float angularDamping { get; set; } = 0.05f;
+        const float AngularDamping = 0.05f;
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         /// <summary>Local; the transform's origin unless set.</summary>
         public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
@@ -42,12 +39,12 @@ namespace UnityEngine
         }
         /// <summary>Plain: the force acts at the centre of mass; it turns no torque (the body does not tip).</summary>
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - transform.TransformPoint(centerOfMass));
 
-        /// <summary>One fixed step for every live body: v += (gravity + forces/m) dt + impulses, damping, then
-        /// x += v dt and the rotation turns by angularVelocity dt. Ground rule for falling bodies with gravity:
+        /// <summary>One fixed step for every live body: v += (gravity + forces/m) dt + impulses, angular damping, then
+        /// x += v dt and the rotation turns by angularVelocity dt. Ground rule for falling bodies:
         /// they do not sink below the top of the first collider under their previous position (a downward ray
-        /// that ignores triggers and the body's own colliders), or below y = 0 where no collider lies under them.</summary>
+        /// that ignores the body's own colliders), or below y = 0 where no collider lies under them.</summary>
         static void Step()
         {
             float dt = Time.fixedDeltaTime;
@@ -58,14 +55,13 @@ namespace UnityEngine
                 Vector3 acc = b.m_Acceleration, dv = b.m_VelocityChange;
                 b.m_Acceleration = b.m_VelocityChange = Vector3.zero;
                 if (b.isKinematic) continue;
-                if (b.useGravity) acc += Physics.gravity;
-                b.linearVelocity = (b.linearVelocity + acc * dt + dv) * Mathf.Clamp01(1f - b.linearDamping * dt);
-                b.angularVelocity *= Mathf.Clamp01(1f - b.angularDamping * dt);
+                b.linearVelocity += (acc + Physics.gravity) * dt + dv;
+                b.angularVelocity *= Mathf.Clamp01(1f - AngularDamping * dt);
                 var t = b.transform;
                 Vector3 from = t.position, to = from + b.linearVelocity * dt;
-                if (b.useGravity && to.y < from.y)
+                if (to.y < from.y)
                 {
-                    var below = Physics.Cast(from, Vector3.down, 0f, Mathf.Infinity, Physics.AllLayers, QueryTriggerInteraction.Ignore, b);
+                    var below = Physics.Cast(from, Vector3.down, 0f, Mathf.Infinity, ~0, b);
                     float floor = 0f;
                     if (below.Count > 0) { below.Sort((x, y) => x.distance.CompareTo(y.distance)); floor = below[0].point.y; }
                     if (to.y < floor)

@@ -133,31 +133,6 @@ namespace UnityEngine
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                Vector3 f = this * Vector3.forward, u = this * Vector3.up;
-                float pitch = MathF.Asin(Mathf.Clamp(-f.y, -1f, 1f)) * Mathf.Rad2Deg;
-                float yaw, roll;
-                if (MathF.Abs(f.y) < 0.9999f)
-                {
-                    yaw = MathF.Atan2(f.x, f.z) * Mathf.Rad2Deg;
-                    Quaternion noRoll = Euler(pitch, yaw, 0f);
-                    Vector3 u0 = noRoll * Vector3.up, r0 = noRoll * Vector3.right;
-                    roll = MathF.Atan2(-Vector3.Dot(u, r0), Vector3.Dot(u, u0)) * Mathf.Rad2Deg;
-                }
-                else
-                {
-                    Vector3 r = this * Vector3.right;
-                    yaw = MathF.Atan2(-r.z, r.x) * Mathf.Rad2Deg;
-                    roll = 0f;
-                }
-                return new Vector3(Mathf.Repeat(pitch, 360f), Mathf.Repeat(yaw, 360f), Mathf.Repeat(roll, 360f));
-            }
-            set => this = Euler(value);
-        }
-
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
@@ -197,42 +172,8 @@ namespace UnityEngine
             return q.Normalized();
         }
 
-        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-        {
-            Vector3 a = from.normalized, b = to.normalized;
-            float d = Vector3.Dot(a, b);
-            if (d < -0.999999f)
-            {
-                Vector3 axis = Vector3.Cross(Vector3.right, a);
-                if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross(Vector3.up, a);
-                return AngleAxis(180f, axis);
-            }
-            Vector3 c = Vector3.Cross(a, b);
-            return new Quaternion(c.x, c.y, c.z, 1f + d).Normalized();
-        }
-
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-        public static float Angle(Quaternion a, Quaternion b) =>
-            MathF.Acos(MathF.Min(MathF.Abs(Dot(a, b)), 1f)) * 2f * Mathf.Rad2Deg;
-
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float d = Dot(a, b);
-            if (d < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
-            if (d > 0.9995f)
-                return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).Normalized();
-            float th = MathF.Acos(d), s = MathF.Sin(th);
-            float wa = MathF.Sin((1f - t) * th) / s, wb = MathF.Sin(t * th) / s;
-            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
-
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
-        {
-            float angle = Angle(from, to);
-            return angle == 0f ? to : Slerp(from, to, MathF.Min(1f, maxDegrees / angle));
-        }
 
         private Quaternion Normalized()
         {
@@ -267,11 +208,7 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1f, 1f, 1f);
         public static Color black => new(0f, 0f, 0f);
-        public static Color clear => new(0f, 0f, 0f, 0f);
-        public static Color red => new(1f, 0f, 0f);
         public static Color green => new(0f, 1f, 0f);
-        public static Color yellow => new(1f, 0.92156863f, 0.015686275f);
-        public static Color gray => new(0.5f, 0.5f, 0.5f);
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);

@@ -65,7 +65,7 @@ namespace GarteTo.Tests
             var vehicle = VehicleController.Active;
             cycle.Weather.Value = WeatherKind.Blizzard;
             Match.Run(2f);
-            var snow = Object.FindAnyObjectByType<WeatherFx>().GetComponent<ParticleSystem>();
+            var snow = Object.FindObjectsByType<WeatherFx>()[0].GetComponent<ParticleSystem>();
             Assert.True(snow.isPlaying && snow.emission.rateOverTime.constant > 0.5f);
             EnemyDirector.Instance.ServerStartEvent(DayEventKind.SupplyDrop, vehicle);
             Assert.Equal(DayEventKind.SupplyDrop, cycle.ActiveEvent.Value);

@@ -24,6 +24,9 @@ namespace GarteTo.Tests
             var (code, log) = Player("-garteto-host", "-garteto-day-seconds", "20", "-garteto-autotest", "lethal");
             Assert.Equal(0, code);
             Assert.Contains("[AutoTest] ИТОГ: ночь в пустоши", log);
+            // Nothing is drawn: the player logs the Connect screen's status and the game-over title.
+            Assert.Contains("Хост на порту 7777", log);
+            Assert.EndsWith("МАШИНУ СЪЕЛИ", log.TrimEnd());
         }
 
         [Fact]

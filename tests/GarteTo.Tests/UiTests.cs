@@ -178,7 +178,7 @@ namespace GarteTo.Tests
         public void LegacyHudConnectsAndGivesTheCodeMessage()
         {
             var boot = Match.Scene();
-            var hud = Object.FindAnyObjectByType<HudRoot>();
+            var hud = HudRoot.Instance;
             hud.enabled = false;                                  // as -garteto-legacy-hud leaves them
             hud.GetComponent<GarteTo.UI.PrototypeHud>().enabled = true;
             Application.cloudProjectId = "garteto-test";

@@ -134,7 +134,7 @@ namespace UnityEngine.EventSystems
         static GameObject Handler<T>(GameObject start) where T : class
         {
             for (var t = start != null ? start.transform : null; t != null; t = t.parent)
-                foreach (var c in t.GetComponents<T>())
+                foreach (var c in t.gameObject.GetComponents<T>())
                     if (c is Behaviour b && b.isActiveAndEnabled) return t.gameObject;
             return null;
         }

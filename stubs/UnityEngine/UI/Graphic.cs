@@ -11,7 +11,6 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public RectTransform rectTransform => (RectTransform)transform;
     }
 
