@@ -31,13 +31,15 @@ namespace GarteTo.Tests
         {
             var boot = Match.Solo();
             var vehicle = VehicleController.Active;
-            var crate = boot.ServerSpawnLoot(LootKind.Scrap, 5, vehicle.Harpoon.CraneTipPosition + vehicle.transform.forward * -6f);
+            // One crate on either side: the bot settles on one (the nearest to the crane's tip) and throws.
+            var left = boot.ServerSpawnLoot(LootKind.Scrap, 5, vehicle.transform.position - vehicle.transform.right * 7f);
+            var right = boot.ServerSpawnLoot(LootKind.Scrap, 5, vehicle.transform.position + vehicle.transform.right * 7f);
             var seen = new List<VehicleHarpoon.HookState>();
             Assert.True(Match.RunUntil(() =>
             {
                 var state = vehicle.Harpoon.State.Value;
                 if (seen.Count == 0 || seen[^1] != state) seen.Add(state);
-                return !crate && state == VehicleHarpoon.HookState.Idle;
+                return (!left || !right) && state == VehicleHarpoon.HookState.Idle;
             }, 30f));
             Assert.Equal(new[] { VehicleHarpoon.HookState.Idle, VehicleHarpoon.HookState.Flying, VehicleHarpoon.HookState.Attached,
                                  VehicleHarpoon.HookState.Retracting, VehicleHarpoon.HookState.Idle }, seen);

@@ -99,6 +99,20 @@ namespace GarteTo.Tests
         }
 
         [Fact]
+        public void ShooterBotFiresPastItsOwnHullAndKillsAWalkerAhead()
+        {
+            var boot = Match.Scene();
+            boot.BotStations[(int)StationId.Gunner] = boot.BotStations[(int)StationId.Collector] = false;
+            Assert.True(boot.HostSolo());
+            var vehicle = VehicleController.Active;
+            vehicle.TeleportRpc(BaseLayout.Polar(45f, 60f) + Vector3.up * 0.2f, BaseLayout.PadRotation);
+            EnemyDirector.Instance.Enabled = false;
+            Match.Run(0.5f);
+            var mech = EnemyDirector.Instance.Spawn(EnemyKind.Walker, vehicle.transform.position + vehicle.transform.forward * 14f);
+            Assert.True(Match.RunUntil(() => !mech, 30f));
+        }
+
+        [Fact]
         public void DrivingOverABoosterGivesItsBuff()
         {
             var boot = Match.Solo();

@@ -226,6 +226,18 @@ namespace GarteTo.Tests
             Match.Run(0.5f);
             Assert.True(Shown("Structure bars 0"));
         }
+
+        [Fact]
+        public void DrivingOutOverDeepSnowAndIceShowsEachOnTheHud()
+        {
+            Match.Solo();
+            VehicleController.Active.TeleportRpc(BaseLayout.Polar(BaseLayout.GateAngle, 22f) + Vector3.up * 0.2f, BaseLayout.PadRotation);
+            Match.Key(Key.C, true); Match.Run(0.3f);
+            Match.Key(Key.Period, true); Match.Run(0.1f); Match.Key(Key.Period, false);
+            Match.Key(Key.C, false); Match.Key(Key.W, true);
+            Assert.True(Match.RunUntil(() => Text("Surface") == "ГЛУБ. СНЕГ", 20f));
+            Assert.True(Match.RunUntil(() => Text("Surface") == "ЛЁД", 30f));
+        }
     }
 
     public class HudFormatTests
