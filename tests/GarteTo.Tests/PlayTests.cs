@@ -84,17 +84,23 @@ namespace GarteTo.Tests
             Assert.True(systems.Hull.Value < hull);
         }
 
-        [Fact]
-        public void GunnerAndShooterBotsKillARustMechThatDropsLoot()
+        /// <summary>Out in the open with the director's spawns off, a walker straight ahead: does the crew kill it?</summary>
+        static bool WalkerAheadDies(float distance)
         {
-            Match.Solo();
             var vehicle = VehicleController.Active;
             vehicle.TeleportRpc(BaseLayout.Polar(45f, 60f) + Vector3.up * 0.2f, BaseLayout.PadRotation);
             EnemyDirector.Instance.Enabled = false;
             Match.Run(0.5f);
-            var mech = EnemyDirector.Instance.Spawn(EnemyKind.Walker, vehicle.transform.position + vehicle.transform.forward * 15f);
-            Assert.True(Match.RunUntil(() => !mech, 30f));
-            Assert.True(vehicle.Systems.Kills.Value > 0);
+            var mech = EnemyDirector.Instance.Spawn(EnemyKind.Walker, vehicle.transform.position + vehicle.transform.forward * distance);
+            return Match.RunUntil(() => !mech, 30f);
+        }
+
+        [Fact]
+        public void GunnerAndShooterBotsKillARustMechThatDropsLoot()
+        {
+            Match.Solo();
+            Assert.True(WalkerAheadDies(15f));
+            Assert.True(VehicleController.Active.Systems.Kills.Value > 0);
             Assert.NotEmpty(LootCrate.All);                                       // the wreck drops its scrap
         }
 
@@ -104,12 +110,7 @@ namespace GarteTo.Tests
             var boot = Match.Scene();
             boot.BotStations[(int)StationId.Gunner] = boot.BotStations[(int)StationId.Collector] = false;
             Assert.True(boot.HostSolo());
-            var vehicle = VehicleController.Active;
-            vehicle.TeleportRpc(BaseLayout.Polar(45f, 60f) + Vector3.up * 0.2f, BaseLayout.PadRotation);
-            EnemyDirector.Instance.Enabled = false;
-            Match.Run(0.5f);
-            var mech = EnemyDirector.Instance.Spawn(EnemyKind.Walker, vehicle.transform.position + vehicle.transform.forward * 14f);
-            Assert.True(Match.RunUntil(() => !mech, 30f));
+            Assert.True(WalkerAheadDies(14f));
         }
 
         [Fact]
