@@ -673,7 +673,7 @@ namespace GarteTo.Gameplay
 
         /// <summary>
         /// Tells every peer what happened: the text and colour go to Announced and NewsAnnounced,
-        /// and an upgrade also reaches Purchased with its buyer.
+        /// an upgrade also reaches Purchased with its buyer, and the morning begins the sunrise.
         /// </summary>
         [Rpc(SendTo.ClientsAndHost)]
         void NewsRpc(News news, int a, int b, int c)
@@ -700,6 +700,7 @@ namespace GarteTo.Gameplay
             Announced?.Invoke(text, color);
             NewsAnnounced?.Invoke(news, text, color);
             if (news == News.Upgraded) Purchased?.Invoke(c, (UpgradeId)a, b);
+            if (news == News.Morning) DawnBurnFx.BeginSunrise();
         }
     }
 }

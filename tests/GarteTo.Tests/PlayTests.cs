@@ -149,6 +149,19 @@ namespace GarteTo.Tests
         }
 
         [Fact]
+        public void MorningBeginsASunriseThatFadesOverItsDuration()
+        {
+            Match.Solo("night");
+            Match.Run(1f);
+            Assert.Equal(0f, DawnBurnFx.Sunrise01);
+            GameCycle.Instance.ServerBeginMorning();
+            Match.Run(0.1f);
+            Assert.True(DawnBurnFx.Sunrise01 > 0.9f);
+            Match.Run(2.2f);
+            Assert.Equal(0f, DawnBurnFx.Sunrise01);
+        }
+
+        [Fact]
         public void PorterCarriesShellsToAnEmptyTower()
         {
             Match.Solo("night");
