@@ -21,7 +21,7 @@ namespace GarteTo.Player
             {
                 string message = NetBootstrap.Instance.LastMessage;
                 if (message != status && (status = message) != "") Debug.Log(message);
-                if (over != HudRoot.Instance.GameOverVisible && (over = !over))
+                if (HudRoot.Instance != null && over != HudRoot.Instance.GameOverVisible && (over = !over))
                     Debug.Log(GameObject.Find("Result title").GetComponent<TMP_Text>().text);
             };
             return EngineLoop.Run();

@@ -30,6 +30,14 @@ namespace GarteTo.Tests
         }
 
         [Fact]
+        public void LegacyHudRunsTheLethalNightToItsEnd()
+        {
+            var (code, log) = Player("-garteto-legacy-hud", "-garteto-host", "-garteto-autotest", "lethal");
+            Assert.Equal(0, code);
+            Assert.Contains("[AutoTest] ИТОГ", log);
+        }
+
+        [Fact]
         public void ScreenshotWritesAPngOfTheScreenAndExits()
         {
             string path = Path.Combine(Path.GetTempPath(), "garteto-shot-test.png");
