@@ -41,7 +41,7 @@ namespace GarteTo.Gameplay
                     return NightDarkness;
 
                 case CyclePhase.Morning:
-                    return Mathf.Lerp(NightDarkness, 0f, Mathf.Clamp01(elapsed / 0.85f));
+                    return Mathf.Lerp(NightDarkness, 0f, Mathf.Clamp01(elapsed / (Mathf.Max(1f, duration) * 0.85f)));
 
                 default:
                     return DuskDarkness;

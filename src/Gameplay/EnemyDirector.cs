@@ -115,6 +115,8 @@ namespace GarteTo.Gameplay
                 // raid pool even if Day has not changed.
                 default:                _raidNight = -1; break;
             }
+            // A daily event that outlasts the day is still tracked, and times out, in the other phases.
+            if (cycle.Phase.Value != CyclePhase.Day && _eventKind != DayEventKind.None) TrackEvent(cycle);
         }
 
         // --- day-keyed state ------------------------------------------------

@@ -45,7 +45,7 @@ namespace GarteTo.Gameplay
         /// <summary>0..1 — готовность пушки; уйдёт в составном замке, не в полоске=готово.</summary>
         public float ReloadProgress01 => cannonReload <= 0f
             ? 1f
-            : 1f - Mathf.Clamp01((_reloadReadyAt - Time.time) / cannonReload);
+            : 1f - Mathf.Clamp01((_reloadReadyAt - Time.time) / _reloadLength);
 
         /// <summary>Сколько перезарядки осталось для HUD, без чтения внутренних полей контроллера.</summary>
         public float ReloadSecondsRemaining => Mathf.Max(0f, _reloadReadyAt - Time.time);
@@ -58,6 +58,8 @@ namespace GarteTo.Gameplay
 
         private VehicleController _vehicle;
         private float _reloadReadyAt;
+        private float _reloadLength = 1f;
+        private float _serverReloadReadyAt;
         private float _localTurretYaw;
         private float _localMountYaw;
         private float _shownTurretYaw;
@@ -139,7 +141,8 @@ namespace GarteTo.Gameplay
             if (_vehicle.Stations.IsFrozen(StationId.Gunner)) return;
             if (!player.Input.PrimaryDown || Time.time < _reloadReadyAt) return;
 
-            _reloadReadyAt = Time.time + CurrentReload();
+            _reloadLength = CurrentReload();
+            _reloadReadyAt = Time.time + _reloadLength;
             var origin = turretMuzzle.position;
             var target = CannonTarget(player.AimPoint.Value);
 
@@ -201,7 +204,9 @@ namespace GarteTo.Gameplay
             if (!CrewPlayer.TryGetHuman(senderId, out var player)) return;
             if (_vehicle.Stations.StationOf(player.CrewId) != StationId.Gunner || _vehicle.Systems.IsGameOver)
                 return;
-            if (!IsFinite(target)) return;
+            if (!IsFinite(target) || _vehicle.Stations.IsFrozen(StationId.Gunner) || Time.time < _serverReloadReadyAt) return;
+            // Запас на разброс задержки сети: честный выстрел по готовности не теряется.
+            _serverReloadReadyAt = Time.time + CurrentReload() * 0.9f;
             ServerFireCannon(turretMuzzle.position, ClampCannonTarget(target), senderId);
         }
 
@@ -320,7 +325,7 @@ namespace GarteTo.Gameplay
             if (!IsServer) return;
             BarrelTemperature.Value = 20f;
             Overheated.Value = false;
-            _botNextShot = _botReloadReadyAt = _reloadReadyAt = 0f;
+            _botNextShot = _botReloadReadyAt = _reloadReadyAt = _serverReloadReadyAt = 0f;
         }
 
         private float LocalYawTo(Transform pivot, Vector3 worldPoint)

@@ -159,6 +159,7 @@ namespace GarteTo.Tests
             Assert.True(DawnBurnFx.Sunrise01 > 0.9f);
             Match.Run(2.2f);
             Assert.Equal(0f, DawnBurnFx.Sunrise01);
+            Assert.True(GameCycle.Instance.Darkness > 0.5f);                     // the dark eases out over the morning
         }
 
         [Fact]
