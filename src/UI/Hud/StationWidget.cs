@@ -344,6 +344,7 @@ namespace GarteTo.UI.Hud
                 _main.Set("ТРОС");
                 _bar.Set(v.Harpoon.Tension01, Palette.Fire4, Palette.Fire5);
                 _value.Number("{0}%", Mathf.Round(v.Harpoon.Tension01 * 100f));
+                _value.Color(Palette.Ice8);
                 UiFactory.Show(_hatch, false);
                 _repairResult.Set("");
                 var hook = v.Harpoon.State.Value;

@@ -100,7 +100,7 @@ namespace GarteTo.UI.Hud
             {
                 return;
             }
-            // Snap to the nearest slot; a lever left on the rail stays neutral.
+            // Snap to the nearest gear; a lever left on the rail stays neutral.
             int gear = 0;
             if (Mathf.Abs(_lever.y - 0.5f) >= 0.14f)
             {
@@ -108,7 +108,7 @@ namespace GarteTo.UI.Hud
                 for (int g = -1; g <= 4; g++)
                 {
                     float d = (Slot(g) - _lever).sqrMagnitude;
-                    if (d < best) { best = d; gear = g; }
+                    if (g != 0 && d < best) { best = d; gear = g; }
                 }
             }
             if (!v.TrySelectGear(gear))

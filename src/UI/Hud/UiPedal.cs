@@ -231,14 +231,14 @@ namespace GarteTo.UI.Hud
                 return;
             int best = 0;
             float bestDistance = float.MaxValue;
-            // In the corridor best stays 0. Outside it every slot from -1 to 5 is tried by squared
-            // distance, including neutral's centre, so (0.5, 0.36) still picks 0 over gear 2. On a
+            // In the corridor best stays 0. Outside it every gear from -1 to 5 is tried by squared
+            // distance, leaving out neutral's centre, so (0.5, 0.36) picks gear 2. On a
             // tie the lower gear wins, because only a strictly closer slot replaces it.
             if (Mathf.Abs(_lever.y - 0.5f) >= 0.14f)
                 for (int gear = -1; gear <= 5; gear++)
                 {
                     float distance = (Slot(gear) - _lever).sqrMagnitude;
-                    if (distance < bestDistance)
+                    if (gear != 0 && distance < bestDistance)
                     {
                         best = gear;
                         bestDistance = distance;
@@ -770,6 +770,7 @@ namespace GarteTo.UI.Hud
         /// Forces the disabled sprite and label colour while the button stays interactable.
         /// </summary>
         private bool _disabledLook;
+        private float _labelY;
         public UiLabel Label { get; private set; }
 
         public void Configure(UiSkin skin, UnityEngine.UI.Image image, UiLabel label, UnityEngine.UI.Image focus, bool primary)
@@ -777,6 +778,7 @@ namespace GarteTo.UI.Hud
             _skin = skin;
             _image = image;
             Label = label;
+            _labelY = label.Text.rectTransform.anchoredPosition.y;
             _focus = focus;
             _primary = primary;
             base.targetGraphic = image;
@@ -816,8 +818,8 @@ namespace GarteTo.UI.Hud
             Label.Color(disabled
                 ? GarteTo.Core.Palette.Dusk3
                 : _primary ? UiTheme.Outline : UiTheme.Text);
-            // A press drops the label one pixel, and x stays at the factory's 5.
-            Label.Text.rectTransform.anchoredPosition = new Vector2(5, pressed ? -1 : 0);
+            // A press drops the label one pixel from where the factory centred it, and x stays at the factory's 5.
+            Label.Text.rectTransform.anchoredPosition = new Vector2(5, _labelY - (pressed ? 1 : 0));
         }
 
         public override void OnSelect(UnityEngine.EventSystems.BaseEventData data)

@@ -301,6 +301,7 @@ namespace GarteTo.UI.Hud
         private Image _focus;
         private bool _primary;
         private bool _disabledLook;
+        private float _labelY;
 
         public UiLabel Label => _label;
 
@@ -309,6 +310,7 @@ namespace GarteTo.UI.Hud
             _skin = skin;
             _image = image;
             _label = label;
+            _labelY = label.Text.rectTransform.anchoredPosition.y;
             _focus = focus;
             _primary = primary;
             targetGraphic = image;
@@ -342,8 +344,8 @@ namespace GarteTo.UI.Hud
                 : pressed ? "ui_btn_pressed_9s" : "ui_btn_9s";
             _image.sprite = _skin.Get(sprite);
             _label.Color(disabled ? Palette.Dusk3 : _primary ? UiTheme.Outline : UiTheme.Text);
-            // The label drops one pixel while pressed.
-            _label.Text.rectTransform.anchoredPosition = new Vector2(5f, pressed ? -1f : 0f);
+            // The label drops one pixel while pressed, from where the factory centred it.
+            _label.Text.rectTransform.anchoredPosition = new Vector2(5f, _labelY - (pressed ? 1f : 0f));
         }
 
         public override void OnSelect(BaseEventData data)
