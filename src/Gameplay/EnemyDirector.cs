@@ -284,9 +284,10 @@ namespace GarteTo.Gameplay
                     liveCount++;
                     continue;
                 }
-                // A target gone without Killed set, or already destroyed, counts as lost. Both
-                // flags stay set until the event ends.
-                if (enemy != null && enemy.Killed) killed = true; else lost = true;
+                // A target gone without Killed set counts as lost. A killed one is usually destroyed
+                // by now, so Killed is read past the destroyed check. Both flags stay set until the
+                // event ends.
+                if (!ReferenceEquals(enemy, null) && enemy.Killed) killed = true; else lost = true;
                 _eventTargets.RemoveAt(i);
             }
             _eventKilled |= killed;

@@ -71,6 +71,13 @@ namespace GarteTo.Tests
             Assert.Equal(DayEventKind.SupplyDrop, cycle.ActiveEvent.Value);
             Assert.NotNull(EnemyDirector.Instance.EventLoot);
             Assert.Equal(3, EnemyDirector.Instance.EventTargets.Count);
+            EnemyDirector.Instance.ServerStartEvent(DayEventKind.GoldenDigger, vehicle);
+            Match.Run(0.1f);
+            string news = null;
+            GameCycle.NewsAnnounced += (kind, text, _) => { if (kind == GameCycle.News.EventOver) news = text; };
+            EnemyDirector.Instance.EventTargets[0].ServerDamage(1e6f);
+            Match.Run(1f);
+            Assert.EndsWith("успех", news);                                       // a cleared event is a success
         }
 
         [Fact]
