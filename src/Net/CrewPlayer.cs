@@ -38,6 +38,9 @@ namespace GarteTo.Net
 
         public static bool TryGetHuman(ulong clientId, out CrewPlayer player) => s_HumanByClient.TryGetValue(clientId, out player);
 
+        /// <summary>Human avatars, one per connected client; every peer holds the count.</summary>
+        public static int HumanCount => s_HumanByClient.Count;
+
         public bool SpawnAsBot { get; set; }
 
         public CrewInput Input { get; private set; }

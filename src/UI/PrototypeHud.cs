@@ -383,14 +383,11 @@ namespace GarteTo.UI
             int nearby = 0;
             foreach (var enemy in EnemyBase.All)
                 if (enemy.IsVisible) nearby++;
-            int people = 0;
-            foreach (var crew in CrewPlayer.All)
-                if (!crew.IsBot) people++;
             string horde = NightVisibility.IsDark
                 ? $"видно {nearby}"
                 : $"Изморозь {Enemies.AliveCount}";
             BeginPanel(new Rect(20f, 20f, 410f, 76f));
-            GUILayout.Label($"{role}{ping}  людей {people}/4  {_fps:0} fps  {horde}{killSuffix}", _small);
+            GUILayout.Label($"{role}{ping}  людей {CrewPlayer.HumanCount}/4  {_fps:0} fps  {horde}{killSuffix}", _small);
             if (bootstrap.ViaRelay)
             {
                 GUILayout.BeginHorizontal();

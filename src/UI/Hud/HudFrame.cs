@@ -169,15 +169,13 @@ namespace GarteTo.UI.Hud
                 _nextDebug = Time.unscaledTime + .5f;
                 int visible = 0;
                 foreach (EnemyBase enemy in EnemyBase.All) if (enemy.IsVisible) visible++;
-                int people = 0;
-                foreach (CrewPlayer crew in CrewPlayer.All) if (!crew.IsBot) people++;
                 ulong rtt = 0;
                 if (!bootstrap.Network.IsServer)
                 {
                     UnityTransport transport = bootstrap.Network.NetworkConfig.NetworkTransport as UnityTransport;
                     rtt = transport != null ? transport.GetCurrentRtt(0) : 0;
                 }
-                _debugText.Set($"{(bootstrap.Network.IsHost ? "ХОСТ" : "КЛИЕНТ")} · ПИНГ {rtt} МС · {people}/4 · {_fps:0} FPS\nИЗМОРОЗЬ {Enemies.AliveCount} · ВИДНО {visible} · УБИТО {vehicle.Systems.Kills.Value}\n{(bootstrap.Network.IsHost ? "<color=#F9B347>N НОЧЬ · F5 ФАЗА · F6 +50 ЛОМА</color>" : "F1 — СКРЫТЬ ОТЛАДКУ")}");
+                _debugText.Set($"{(bootstrap.Network.IsHost ? "ХОСТ" : "КЛИЕНТ")} · ПИНГ {rtt} МС · {CrewPlayer.HumanCount}/4 · {_fps:0} FPS\nИЗМОРОЗЬ {Enemies.AliveCount} · ВИДНО {visible} · УБИТО {vehicle.Systems.Kills.Value}\n{(bootstrap.Network.IsHost ? "<color=#F9B347>N НОЧЬ · F5 ФАЗА · F6 +50 ЛОМА</color>" : "F1 — СКРЫТЬ ОТЛАДКУ")}");
             }
         }
 

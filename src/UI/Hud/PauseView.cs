@@ -96,9 +96,7 @@ namespace GarteTo.UI.Hud
                 UiFactory.Show(_room,relay);
                 if(relay)
                 {
-                    int people=0;
-                    foreach(CrewPlayer crew in CrewPlayer.All) if(!crew.IsBot) people++;
-                    _roomLabel.Number("КОМНАТА · {0}/4 ИГРОКОВ",people,0f);
+                    _roomLabel.Number("КОМНАТА · {0}/4 ИГРОКОВ",CrewPlayer.HumanCount,0f);
                     _code.Set(net.JoinCode);
                 }
                 _copy.Label.Set(Time.unscaledTime<_copiedUntil?"СКОПИРОВАНО":"КОПИРОВАТЬ");
