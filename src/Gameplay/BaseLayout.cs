@@ -55,7 +55,7 @@ namespace GarteTo.Gameplay
             return Quaternion.LookRotation(Polar(angleDegrees, 1f), Vector3.up);
         }
 
-        public static float WallSegmentAngle(int index) => GateAngle + RaidSpawnMin * index;
+        public static float WallSegmentAngle(int index) => GateAngle + 360f / WallSegments * index;
 
         public static Vector3 Pad => Polar(GateAngle, 6.5f);
         public static Quaternion PadRotation => Facing(GateAngle);

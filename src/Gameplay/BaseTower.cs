@@ -293,7 +293,7 @@ namespace GarteTo.Gameplay
         {
             target = null;
             var origin = muzzle != null ? muzzle.position : PivotPosition;
-            var aim = new Vector3(aimPoint.x, aimPoint.y > 0.01f ? aimPoint.y : ChipIcePerSecond, aimPoint.z);
+            var aim = new Vector3(aimPoint.x, aimPoint.y > 0.01f ? aimPoint.y : 0.8f, aimPoint.z);
             var dir = aim - origin;
 
             var forward = Quaternion.Euler(0, _shownYaw, 0) * Vector3.forward;

@@ -148,7 +148,7 @@ namespace GarteTo.Gameplay
 
             float throttle;
             if (homeward)
-                throttle = BaseLayout.Distance(position) < MachineGunDistance ? 0.55f : 1f;
+                throttle = BaseLayout.Distance(position) < 22f ? 0.55f : 1f;
             else
             {
                 var wt = Time.time * 0.2f;
@@ -236,7 +236,7 @@ namespace GarteTo.Gameplay
                      + (crossOff > 0.1f ? across / crossOff : Vector3.Cross(Vector3.up, gateward)) * 5f;
 
             float deflection = Mathf.Clamp(
-                Mathf.DeltaAngle(BaseLayout.AngleOf(position), 45f), -35f, HomeMargin);
+                Mathf.DeltaAngle(BaseLayout.AngleOf(position), 45f), -35f, 35f);
             return BaseLayout.Polar(BaseLayout.AngleOf(position) + deflection,
                                     Mathf.Max(GateOrbit, distance - 12f));
         }

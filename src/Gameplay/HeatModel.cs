@@ -38,17 +38,17 @@ namespace GarteTo.Gameplay {
         }
 
         public static float Drain ( float speed01, bool boosting ) =>
-            0.6f + StokeCooldown * Mathf.Clamp01 ( speed01 ) + (boosting ? 0.5f : 0f);
+            0.6f + 0.8f * Mathf.Clamp01 ( speed01 ) + (boosting ? 0.5f : 0f);
 
         public static float EnginePower ( float heat ) {
             switch (Zone ( heat )) {
                 case HeatZone.Freezing: return 0.5f;
-                case HeatZone.Hot: return StokePeriod;
+                case HeatZone.Hot: return 1.2f;
                 default: return 1f;
             }
         }
 
-        public static float FireRateMultiplier ( float heat ) => Zone ( heat ) == HeatZone.Hot ? StokePeriod : 1f;
+        public static float FireRateMultiplier ( float heat ) => Zone ( heat ) == HeatZone.Hot ? 1.2f : 1f;
         public static bool WeaponsJam ( float heat ) => Zone ( heat ) == HeatZone.Freezing;
 
         public static float EnemyCountMultiplier ( int players ) =>

@@ -61,7 +61,7 @@ namespace GarteTo.Gameplay {
         public static float MinimumSpeed ( int gear, SurfaceType surface ) {
             switch (gear) {
                 case 2:
-                    return surface == SurfaceType.Deep ? DirectionChangeSpeed : 0f;
+                    return surface == SurfaceType.Deep ? 1.2f : 0f;
                 case 3:
                     return 2.5f;
                 case 4:

@@ -52,7 +52,7 @@ namespace GarteTo.Gameplay
         protected override bool FrostForm => false;
 
         protected override Vector3 DeathPoint =>
-            transform.position + Vector3.up * (kind == EnemyKind.Digger ? DiggerReach : 0.7f);
+            transform.position + Vector3.up * (kind == EnemyKind.Digger ? 1.4f : 0.7f);
 
         protected override void OnSpawned()
         {
@@ -136,7 +136,7 @@ namespace GarteTo.Gameplay
                 var vehicle = VehicleController.Active;
                 // Being hurt or the car coming close breaks it out of the convoy.
                 var struck = health < _spawnHealth || (vehicle != null && vehicle.IsTargetable &&
-                    Flat(vehicle.transform.position - position).magnitude < WelderMax);
+                    Flat(vehicle.transform.position - position).magnitude < 14f);
                 if (struck && kind != EnemyKind.Cart)
                 {
                     _caravan = Vector3.zero;
@@ -219,7 +219,7 @@ namespace GarteTo.Gameplay
                 default:
                     if (distance <= WalkerReach && Time.time >= _nextAttackAt)
                     {
-                        BeginWindup(WelderFlight);     // the hook swing, shorter
+                        BeginWindup(0.6f);     // the walker's kick, shorter
                         return Vector3.zero;
                     }
                     return distance > WalkerReach * 0.5f ? dir * speed : Vector3.zero;
@@ -240,7 +240,7 @@ namespace GarteTo.Gameplay
             switch (kind)
             {
                 case EnemyKind.Welder:
-                    var from = arm != null ? arm.position : position + Vector3.up * DiggerReach;
+                    var from = arm != null ? arm.position : position + Vector3.up * 1.4f;
                     ThrowRpc(from, _impact, WelderFlight);
                     StartCoroutine(ImpactAfter(_impact, WelderFlight, WelderRadius, WelderDamage));
                     _nextAttackAt = Time.time + Random.Range(3.5f, 4.5f);

@@ -163,7 +163,7 @@ namespace GarteTo.Gameplay
         public static float SpeedMultiplier(int level) => 1f + 0.06f * Mathf.Min(level, 10);
         public static int CargoSlots(int level) => 40 + 15 * level;
         public static int FuelCapacity(int level) => 30 + 5 * level;
-        public static int StartFuel(int level) => Count + 2 * level;
+        public static int StartFuel(int level) => HeatModel.StartFuel + 2 * level;
         public static float CannonDamageMultiplier(int level) => 1f + 0.2f * level;
         /// <summary>
         /// Reload time drops 4% per level and reaches its floor of 0.6 at level 10.

@@ -164,7 +164,7 @@ namespace GarteTo.Gameplay
         /// <summary>Что даёт карта: у склада — прибавка опыта за лом.</summary>
         public static string Effect(UpgradeId id, int level) =>
             id == UpgradeId.Storage
-                ? $"опыт за лом +{level * UnitsPerScrap}%"
+                ? $"опыт за лом +{level * 10}%"
                 : UpgradeCatalog.Effect(id, level);
     }
 }
