@@ -86,7 +86,7 @@ namespace GarteTo.Gameplay
             }
 
             float target = driven ? _localYaw : driver != null ? driver.AimYaw.Value : _shownYaw;
-            _shownYaw = driven ? target : Mathf.MoveTowardsAngle(_shownYaw, target, 240f * Time.deltaTime);
+            _shownYaw = driven ? target : Mathf.MoveTowardsAngle(_shownYaw, target, Traverse * 1.5f * Time.deltaTime);
 
             bool alive = _structure == null || _structure.IsAlive;
             BeamOn  = powered && driver != null && alive;

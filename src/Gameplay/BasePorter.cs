@@ -113,7 +113,7 @@ namespace GarteTo.Gameplay
             // 1) sterta szufladek
             if (!Carrying.Value)
             {
-                if (Flat(position - BaseLayout.AmmoPile).magnitude <= 2.3f && AnyTowerNeedsAmmo())
+                if (Flat(position - BaseLayout.AmmoPile).magnitude <= PickupRadius + BodyRadius && AnyTowerNeedsAmmo())
                 {
                     Carrying.Value = true;
                     PickedRpc(position);
@@ -127,7 +127,7 @@ namespace GarteTo.Gameplay
             bool working = false;
             if (collector != null && !stunned && collector.IsHeld(CrewPlayer.Buttons.Work))
             {
-                BaseStructure broken = BaseStructure.NearestNeedingWork(position, 2f);
+                BaseStructure broken = BaseStructure.NearestNeedingWork(position, WorkRadius + BodyRadius);
                 if (broken != null)
                 {
                     working = true;
@@ -149,7 +149,7 @@ namespace GarteTo.Gameplay
                 BaseTower tower = BaseTower.Get((BaseTower.Weapon)(byte)i);
                 if (tower == null) continue;
                 if (tower.Ammo.Value >= tower.AmmoCapacity) continue;
-                if (TargetMath.Distance(tower.Structure, position) > 1.8f) continue;
+                if (TargetMath.Distance(tower.Structure, position) > DeliverRadius + BodyRadius) continue;
 
                 if (tower.ServerRefill()) { Carrying.Value = false; return; }
             }

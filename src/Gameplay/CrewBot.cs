@@ -22,7 +22,7 @@ namespace GarteTo.Gameplay
         // Where the home route lines up outside the gate, and the closest it circles the base.
         const float GateEntry = 40f;
         const float GateOrbit = 23f;
-        const int ObstacleMask = 513;
+        const int ObstacleMask = (1 << 0) | (1 << 9);
 
         CrewPlayer _crew;
         Vector3 _aim;
@@ -136,7 +136,7 @@ namespace GarteTo.Gameplay
             var heading = to.normalized;
             // Near the base the obstacles are too close for the probes; only steer around
             // them further out.
-            if (BaseLayout.Distance(position) > (homeward ? 26f : 21f))
+            if (BaseLayout.Distance(position) > (homeward ? BaseLayout.ClearRadius : 21f))
                 heading = SteerAround(vehicle, heading);
             _move = IsoMath.WorldToScreenDir(heading);
 
@@ -199,7 +199,7 @@ namespace GarteTo.Gameplay
                     Random.value < 0.5f ? Random.Range(70f, 140f) : Random.Range(-140f, -70f), 0f)
                     * vehicle.transform.forward;
                 var fromPad = Flat(position - BaseLayout.Center);
-                bool atBase = BaseLayout.Distance(position) < 26f && fromPad.sqrMagnitude > 1f;
+                bool atBase = BaseLayout.Distance(position) < BaseLayout.ClearRadius && fromPad.sqrMagnitude > 1f;
                 _escapeTarget = position + (atBase ? fromPad.normalized * 10f : Flat(away).normalized * 18f);
                 _escapeUntil = _reverseUntil + 3f;
             }
@@ -219,7 +219,7 @@ namespace GarteTo.Gameplay
             if (distance < 12f) return BaseLayout.Pad;
 
             // Along the gate axis and across it, on the flat.
-            var gateward = BaseLayout.Polar(45f, 1f) - BaseLayout.Center;
+            var gateward = BaseLayout.Polar(BaseLayout.GateAngle, 1f) - BaseLayout.Center;
             var v = Flat(position - BaseLayout.Center);
             float gateAlong = Vector3.Dot(v, gateward);
             var across = v - gateward * gateAlong;
@@ -236,7 +236,7 @@ namespace GarteTo.Gameplay
                      + (crossOff > 0.1f ? across / crossOff : Vector3.Cross(Vector3.up, gateward)) * 5f;
 
             float deflection = Mathf.Clamp(
-                Mathf.DeltaAngle(BaseLayout.AngleOf(position), 45f), -35f, 35f);
+                Mathf.DeltaAngle(BaseLayout.AngleOf(position), BaseLayout.GateAngle), -35f, 35f);
             return BaseLayout.Polar(BaseLayout.AngleOf(position) + deflection,
                                     Mathf.Max(GateOrbit, distance - 12f));
         }
@@ -281,7 +281,7 @@ namespace GarteTo.Gameplay
             var target = position + new Vector3(roam.x, 0f, roam.y);
             if (target.magnitude > 180f) target = target.normalized * 120f;
             // Keep the target clear of the base.
-            if (BaseLayout.Distance(target) < 26f)
+            if (BaseLayout.Distance(target) < BaseLayout.ClearRadius)
                 target = BaseLayout.Center + Flat(target - BaseLayout.Center).normalized * 36f;
             _wanderTarget = target;
         }
@@ -413,11 +413,11 @@ namespace GarteTo.Gameplay
             if (lamp == null) return;
             var position = lamp.transform.position;
 
-            var target = Enemies.Nearest(position, 11.5f, lamp.BeamRange);
+            var target = Enemies.Nearest(position, NightVisibility.CoreRadius, lamp.BeamRange);
             if (target == null)
             {
                 // Nothing to light: keep the aim out along the beam.
-                _aim = position + Quaternion.Euler(0f, 48f * Time.deltaTime, 0f) * lamp.BeamDirection * 32f;
+                _aim = position + Quaternion.Euler(0f, 48f * Time.deltaTime, 0f) * lamp.BeamDirection * BaseLamp.Range;
                 return;
             }
 

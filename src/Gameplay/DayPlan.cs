@@ -75,7 +75,7 @@ namespace GarteTo.Gameplay
             int current = 0;
             for (int d = 2; d <= day; d++)
             {
-                int roll = Roll(seed, d, night ? 21 : 20).Next(4);
+                int roll = Roll(seed, d, night ? 21 : 20).Next(VariantCount);
                 current = (roll == current) ? (roll + 1) % VariantCount : roll;
             }
             return current;
@@ -88,7 +88,7 @@ namespace GarteTo.Gameplay
                 case 1: return "армейская Ржавь";
                 case 2: return "дорожная Ржавь";
                 case 3: return "коммунальная Ржавь";
-                case 4: return "золотая Ржавь";
+                case GoldPaint: return "золотая Ржавь";
                 default: return "ржавая Ржавь";
             }
         }
@@ -111,7 +111,7 @@ namespace GarteTo.Gameplay
                 case 1: return Palette.Olive3;
                 case 2: return Palette.Fire4;
                 case 3: return Palette.Ice4;
-                case 4: return Palette.Fire6;
+                case GoldPaint: return Palette.Fire6;
                 default: return Palette.Rust3;
             }
         }

@@ -56,9 +56,9 @@ namespace GarteTo.Gameplay
         public static IReadOnlyList<EnemyBase> All => s_All;
 
         protected float DamageMultiplier =>
-            Lethal.Value ? 2.5f : (IsRaider ? 0.9f : 1f);
+            Lethal.Value ? EnemyInfo.LethalDamage : (IsRaider ? EnemyInfo.RaidDamage : 1f);
 
-        protected float SpeedMultiplier => (Lethal.Value ? 1.35f : (IsRaider ? 1.15f : 1f)) *
+        protected float SpeedMultiplier => (Lethal.Value ? EnemyInfo.LethalSpeed : (IsRaider ? EnemyInfo.RaidSpeed : 1f)) *
             (EnemyInfo.IsRust(Kind) ? DayPlan.RustSpeed(Paint.Value)
                 : NightBorn.Value ? DayPlan.FrostSpeed(Paint.Value) : 1f);
 
@@ -88,10 +88,10 @@ namespace GarteTo.Gameplay
                 Lethal.Value = SpawnLethal;
                 Raiding.Value = SpawnRaider;
                 NightBorn.Value = SpawnAtNight || SpawnRaider || SpawnLethal;
-                Paint.Value = (byte)Mathf.Clamp(SpawnPaint, 0, 4);
+                Paint.Value = (byte)Mathf.Clamp(SpawnPaint, 0, DayPlan.GoldPaint);
             }
             health = maxHealth * Mathf.Max(0.1f, SpawnHealthMultiplier)
-                * (SpawnLethal ? 2f : 1f);
+                * (SpawnLethal ? EnemyInfo.LethalHealth : 1f);
             animPhase = (NetworkObjectId % 17) * 0.37f;
             ApplyForm();
             _renderers = GetComponentsInChildren<Renderer>(true);

@@ -80,7 +80,7 @@ namespace GarteTo.Gameplay
 
         public bool Enabled { get; set; } = true;
 
-        private readonly int[] _raidPending = new int[8];
+        private readonly int[] _raidPending = new int[EnemyInfo.KindCount];
         private int _rustDay = -1;
         private float _raidHealth = 1f;
         private int _raidNight = -1;
@@ -212,7 +212,7 @@ namespace GarteTo.Gameplay
                     break;
                 }
                 case DayEventKind.GoldenDigger:
-                    Track(Spawn(EnemyKind.Digger, anchor, health: rust.Health * 2.2f, loot: rust.Loot * 3f, paint: 4));
+                    Track(Spawn(EnemyKind.Digger, anchor, health: rust.Health * 2.2f, loot: rust.Loot * 3f, paint: DayPlan.GoldPaint));
                     break;
                 case DayEventKind.SupplyDrop:
                     var boot = NetBootstrap.Instance;
@@ -250,13 +250,13 @@ namespace GarteTo.Gameplay
         static Vector3 EventPoint(Vector3 from)
         {
             // Twelve random tries on a 38-unit ring, each kept only if more than 26 from the base
-            // and within 165 of the origin. The 165 equals WorldEdge.
+            // and within 165 of the origin.
             for (int i = 0; i < 12; i++)
             {
                 var p = from + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f)
                           * Vector3.forward * EventSpawnDistance;
                 p.y = 0f;
-                if (BaseLayout.Distance(p) > 26f && p.magnitude < 165f) return p;
+                if (BaseLayout.Distance(p) > BaseLayout.ClearRadius && p.magnitude < WorldEdge) return p;
             }
             var away = Flat(from - BaseLayout.Center);
             // Avoids normalizing a zero vector when the vehicle sits on the base centre.
@@ -351,7 +351,7 @@ namespace GarteTo.Gameplay
                 // Spaces the remaining diggers over the phase less 30 s, never closer than 15 s.
                 // With 200 s left and 2 still pending, the gap is 170 / 3, about 57 s.
                 _nextDiggerAt = Time.time + Mathf.Max(15f,
-                    (cycle.PhaseRemaining - 30f) / Mathf.Max(1, _diggersPending + 1));
+                    (cycle.PhaseRemaining - CycleClock.DuskDuration) / Mathf.Max(1, _diggersPending + 1));
                 SpawnAround(vehicle, EnemyKind.Digger, 1, raider: false, lethal: false,
                     _rust.Health, spawnDistanceMin, spawnDistanceMax, aheadChance: 0.6f, aheadSpread: 80f,
                     loot: _rust.Loot);
@@ -390,10 +390,10 @@ namespace GarteTo.Gameplay
 
             // After a short grace the fifteen raid bursts are spread over the rest of the
             // night. The cap on living raiders grows with crew.
-            float window   = Mathf.Min(7f, cycle.PhaseDuration.Value * 0.15f);
-            float interval = (cycle.PhaseDuration.Value - window) / 15f;
+            float window   = Mathf.Min(RaidGrace, cycle.PhaseDuration.Value * 0.15f);
+            float interval = (cycle.PhaseDuration.Value - window) / GameCycle.RaidBursts;
             int expected   = cycle.PhaseElapsed < window
-                ? 0 : Mathf.Min(15, 1 + Mathf.FloorToInt((cycle.PhaseElapsed - window) / Mathf.Max(0.1f, interval)));
+                ? 0 : Mathf.Min(GameCycle.RaidBursts, 1 + Mathf.FloorToInt((cycle.PhaseElapsed - window) / Mathf.Max(0.1f, interval)));
 
             // Remaining room for raiders, never negative. At 0, no burst fires.
             int cap = Mathf.Max(0, Mathf.RoundToInt(raidMaxAlive * crew) - Enemies.CountRaiders());
@@ -403,12 +403,12 @@ namespace GarteTo.Gameplay
                 // Measured before the increment, so the first burst divides the pending total by
                 // 15. Only one burst fires per tick, at most every 0.5 s, so a schedule that fell
                 // behind catches up gradually.
-                int burstsLeft = 15 - cycle.RaidWave.Value;
+                int burstsLeft = GameCycle.RaidBursts - cycle.RaidWave.Value;
                 cycle.RaidWave.Value++;
                 SpawnRaidBurst(vehicle, burstsLeft, cap);
                 _nextRaidAt = Time.time + 0.5f;
             }
-            else if (cycle.RaidWave.Value == 15 && cap > 0 && Time.time >= _nextRaidAt)
+            else if (cycle.RaidWave.Value == GameCycle.RaidBursts && cap > 0 && Time.time >= _nextRaidAt)
             {
                 // Once the clock is out, the run's own total still drains in.
                 SpawnRaidBurst(vehicle, 1, cap);
@@ -459,7 +459,7 @@ namespace GarteTo.Gameplay
                 float bearing = (i % 2 == 0 ? quarterA : quarterB) + UnityEngine.Random.Range(-25f, 25f);
                 // Ring of 30–34 units around the base. A point within 12 of the vehicle is pushed
                 // 12 farther away from it.
-                Vector3 at = BaseLayout.Polar(bearing, UnityEngine.Random.Range(30f, 34f));
+                Vector3 at = BaseLayout.Polar(bearing, UnityEngine.Random.Range(BaseLayout.RaidSpawnMin, BaseLayout.RaidSpawnMax));
                 Vector3 fromVeh = Flat(at - vehicle.transform.position);
                 if (fromVeh.magnitude < 12f) at += fromVeh.normalized * 12f;
 

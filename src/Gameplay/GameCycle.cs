@@ -69,7 +69,7 @@ namespace GarteTo.Gameplay
         public readonly NetworkVariable<int> Day = new NetworkVariable<int>(1);
         public readonly NetworkVariable<int> RaidWave = new NetworkVariable<int>();
         public readonly NetworkVariable<double> PhaseStartedAt = new NetworkVariable<double>();
-        public readonly NetworkVariable<float> PhaseDuration = new NetworkVariable<float>(120f);
+        public readonly NetworkVariable<float> PhaseDuration = new NetworkVariable<float>(CycleClock.DayDuration);
         public readonly NetworkVariable<bool> VehicleHome = new NetworkVariable<bool>(true);
         public readonly NetworkVariable<int> Scrap = new NetworkVariable<int>();
         public readonly NetworkVariable<ulong> UpgradeBits = new NetworkVariable<ulong>();
@@ -78,10 +78,10 @@ namespace GarteTo.Gameplay
         public readonly NetworkVariable<int> CollectedScrap = new NetworkVariable<int>();
         public readonly NetworkVariable<int> ProgressUnits = new NetworkVariable<int>();
         /// <summary>
-        /// Slot value 255 lies outside the 0–11 upgrade id range, so ServerTryChooseUpgrade rejects
+        /// UpgradeDraft.None lies outside the 0–11 upgrade id range, so ServerTryChooseUpgrade rejects
         /// such a slot.
         /// </summary>
-        public readonly NetworkVariable<UpgradeDraft> Draft = new NetworkVariable<UpgradeDraft>(new UpgradeDraft(0, 255, 255, 255));
+        public readonly NetworkVariable<UpgradeDraft> Draft = new NetworkVariable<UpgradeDraft>(new UpgradeDraft(0));
         public readonly NetworkVariable<SimulationPause> ChoicePause = new NetworkVariable<SimulationPause>();
         public readonly NetworkVariable<RunEndReason> EndReason = new NetworkVariable<RunEndReason>();
         public readonly NetworkVariable<double> RunStartedAt = new NetworkVariable<double>();
@@ -94,10 +94,10 @@ namespace GarteTo.Gameplay
         public readonly NetworkVariable<Vector3> EventPosition = new NetworkVariable<Vector3>();
         public readonly NetworkVariable<DaySummary> Summary = new NetworkVariable<DaySummary>();
 
-        public float DayDuration { get; set; } = 120f;
-        public float NightDuration { get; set; } = 90f;
-        public float MorningDuration { get; set; } = 45f;
-        public float PrepDuration { get; set; } = 15f;
+        public float DayDuration { get; set; } = CycleClock.DayDuration;
+        public float NightDuration { get; set; } = CycleClock.NightDuration;
+        public float MorningDuration { get; set; } = CycleClock.MorningDuration;
+        public float PrepDuration { get; set; } = CycleClock.PrepDuration;
         public int Seed { get; private set; }
         public bool IsRunOver => Phase.Value == CyclePhase.GameOver;
         public bool IsNight => Phase.Value == CyclePhase.Night;
@@ -120,16 +120,16 @@ namespace GarteTo.Gameplay
         /// full.
         /// </summary>
         public int ScrapToNextLevel =>
-            CrewLevel.Value < 260
+            CrewLevel.Value < DraftProgression.MaxCrewLevel
                 ? DraftProgression.RemainingScrap(ProgressUnits.Value, CrewLevel.Value + 1, Level(UpgradeId.Storage))
                 : 0;
         /// <summary>
         /// ProgressUnits is kept at ten times scrap scale, so the next level needs Cost(level + 1)
         /// * 10 units, matching ServerOnScrapCollected.
         /// </summary>
-        public float LevelProgress01 => CrewLevel.Value < 260
+        public float LevelProgress01 => CrewLevel.Value < DraftProgression.MaxCrewLevel
             ? Mathf.Clamp01(ProgressUnits.Value / (float)(DraftProgression.Cost(CrewLevel.Value + 1) *
-                10))
+                DraftProgression.UnitsPerScrap))
             : 1f;
         public bool VehicleParked => VehicleHome.Value && (IsNight || IsPrep);
         public bool IsDusk => Phase.Value == CyclePhase.Day && CycleClock.IsDusk(PhaseRemaining);
@@ -161,7 +161,7 @@ namespace GarteTo.Gameplay
                 case CyclePhase.Day:
                     // Dusk news is skipped for days of 31 seconds or less, and its first argument
                     // tells clients whether the vehicle is home.
-                    if (!_duskAnnounced && IsDusk && !(PhaseDuration.Value <= 31f)) { _duskAnnounced = true; NewsRpc(News.Dusk, VehicleHome.Value ? 1 : 0, 0, 0); }
+                    if (!_duskAnnounced && IsDusk && !(PhaseDuration.Value <= CycleClock.DuskDuration + 1f)) { _duskAnnounced = true; NewsRpc(News.Dusk, VehicleHome.Value ? 1 : 0, 0, 0); }
                     if (PhaseRemaining <= 0f) ServerEndDay();
                     break;
                 case CyclePhase.Prep:
@@ -183,7 +183,7 @@ namespace GarteTo.Gameplay
             // The thresholds differ so the flag does not flicker at the edge. Example: at distance
             // 12.0 a vehicle already home stays home, while one outside stays outside until it
             // gets under 11.5.
-            var home = VehicleHome.Value ? distance < 12.5f : distance < 11.5f;
+            var home = VehicleHome.Value ? distance < BaseLayout.LeaveRadius : distance < BaseLayout.HomeRadius;
             var arrived = false;
             if (home != VehicleHome.Value)
             {
@@ -234,7 +234,7 @@ namespace GarteTo.Gameplay
                 var total = 0;
                 // Counts levels of ids 0–11. In level mode only draft-eligible ids count, so
                 // PendingChoices compares crew level with picks that came from drafts.
-                for (byte i = 0; i < 12; i++)
+                for (byte i = 0; i < UpgradeCatalog.Count; i++)
                 {
                     var id = (UpgradeId)i;
                     if (LegacyUpgrades.Value || DraftProgression.IsEligible(id)) total += Level(id);
@@ -322,7 +322,7 @@ namespace GarteTo.Gameplay
             CrewLevel.Value = 0;
             // Raising the revision makes any choice request built from an earlier draft fail its
             // revision check.
-            Draft.Value = new UpgradeDraft(Draft.Value.Revision + 1, 255, 255, 255);
+            Draft.Value = new UpgradeDraft(Draft.Value.Revision + 1);
             NightKills.Value = 0;
             TotalScrap.Value = 0;
             Summary.Value = default;
@@ -483,21 +483,21 @@ namespace GarteTo.Gameplay
             if (!IsServer || !ChoicesOpen || amount <= 0) return;
             CollectedScrap.Value += amount; TotalScrap.Value += amount; _dayScrap += amount;
             // Totals keep counting at the level cap, but progress stops.
-            if (CrewLevel.Value >= 260) return;
+            if (CrewLevel.Value >= DraftProgression.MaxCrewLevel) return;
             // Each scrap is worth 10 units plus one per Storage level, computed in long to avoid
             // overflow. Example: Storage 2 and 5 scrap give 60 units. If the next cost is 4, 40
             // units buy one level and 20 carry over.
-            var progress = ProgressUnits.Value + (long)amount * (10 + Level(UpgradeId.Storage));
+            var progress = ProgressUnits.Value + (long)amount * (DraftProgression.UnitsPerScrap + Level(UpgradeId.Storage));
             var levelsGained = 0;
-            while (CrewLevel.Value < 260)
+            while (CrewLevel.Value < DraftProgression.MaxCrewLevel)
             {
-                var required = DraftProgression.Cost(CrewLevel.Value + 1) * 10;
+                var required = DraftProgression.Cost(CrewLevel.Value + 1) * DraftProgression.UnitsPerScrap;
                 if (progress < required) break;
                 progress -= required;
                 CrewLevel.Value++; levelsGained++;
             }
             // Leftover progress is dropped at the cap and otherwise clamped to int range.
-            ProgressUnits.Value = CrewLevel.Value == 260
+            ProgressUnits.Value = CrewLevel.Value == DraftProgression.MaxCrewLevel
                 ? 0 : (int)System.Math.Min(int.MaxValue, progress);
             // The draft is rolled before syncing the pause, since the pause needs cards to be
             // present.
@@ -529,7 +529,7 @@ namespace GarteTo.Gameplay
             // refused.
             if (!IsServer || !ChoicesOpen || PendingChoices <= 0 || revision != Draft.Value.Revision) return false;
             var raw = Draft.Value.At(slot);
-            if (raw >= 12 || !DraftProgression.IsEligible((UpgradeId)raw)) return false;
+            if (raw >= UpgradeCatalog.Count || !DraftProgression.IsEligible((UpgradeId)raw)) return false;
             var id = (UpgradeId)raw;
             var current = Level(id);
             if (UpgradeCatalog.IsMaxed(id, current)) return false;
@@ -537,7 +537,7 @@ namespace GarteTo.Gameplay
             ApplyUpgrade(id, current + 1);
             // The draft is emptied under a new revision; EnsureDraft then rolls the next one, two
             // revisions on, if more picks remain.
-            Draft.Value = new UpgradeDraft(revision + 1, byte.MaxValue, byte.MaxValue, byte.MaxValue);
+            Draft.Value = new UpgradeDraft(revision + 1);
             EnsureDraft(); SyncChoicePause();
             NewsRpc(News.Upgraded, (int)id, current + 1, player);
             return true;
@@ -591,7 +591,7 @@ namespace GarteTo.Gameplay
         public bool ServerTryUpgrade(UpgradeId id, int buyer = 0)
         {
             // The legacy shop path, usable only while ShopOpen; ids of 12 and above are refused.
-            if (!IsServer || !ShopOpen || (byte)id >= 12) return false;
+            if (!IsServer || !ShopOpen || (byte)id >= UpgradeCatalog.Count) return false;
             var current = Level(id);
             if (UpgradeCatalog.IsMaxed(id, current)) return false;
             var cost = UpgradeCatalog.Cost(id, current + 1);

@@ -304,7 +304,7 @@ namespace GarteTo.Gameplay
             if (Random.value < EnemyInfo.FuelChance(kind))
             {
                 var spot = Random.insideUnitCircle.normalized * 1.3f;
-                net.ServerSpawnLoot(LootKind.Fuel, 3, core + new Vector3(spot.x, 0f, spot.y));
+                net.ServerSpawnLoot(LootKind.Fuel, HeatModel.FuelPerCanister, core + new Vector3(spot.x, 0f, spot.y));
             }
         }
 
@@ -329,7 +329,7 @@ namespace GarteTo.Gameplay
 
         [Rpc(SendTo.ClientsAndHost)]
         private void ThrowRpc(Vector3 from, Vector3 to, float flight)
-            => Fx.Slag(from, to, flight, 2f);
+            => Fx.Slag(from, to, flight, WelderRadius);
 
         [Rpc(SendTo.ClientsAndHost)]
         private void KickRpc(Vector3 at)

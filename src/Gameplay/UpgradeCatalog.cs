@@ -156,13 +156,13 @@ namespace GarteTo.Gameplay
             return (bits & ~(LevelMask << shift)) | ((ulong)Mathf.Clamp(level, 0, MaxLevel) << shift);
         }
 
-        public static float MaxHull(int level) => 300f + 50f * level;
+        public static float MaxHull(int level) => HeatModel.MaxHull + 50f * level;
         /// <summary>
         /// Speed stops growing after level 10, where the multiplier is 1.6.
         /// </summary>
         public static float SpeedMultiplier(int level) => 1f + 0.06f * Mathf.Min(level, 10);
-        public static int CargoSlots(int level) => 40 + 15 * level;
-        public static int FuelCapacity(int level) => 30 + 5 * level;
+        public static int CargoSlots(int level) => HeatModel.CargoSlots + 15 * level;
+        public static int FuelCapacity(int level) => HeatModel.FuelCapacity + 5 * level;
         public static int StartFuel(int level) => HeatModel.StartFuel + 2 * level;
         public static float CannonDamageMultiplier(int level) => 1f + 0.2f * level;
         /// <summary>

@@ -62,7 +62,7 @@ namespace GarteTo.Gameplay
         public VehicleRepair Repair { get; private set; }
         public Rigidbody Body => _body;
         public float ReplicatedSpeed { get { Vector3 v = NetVelocity.Value; return new Vector2(v.x, v.z).magnitude; } }
-        public float BoostCooldown01 => Mathf.Clamp01((_boostReadyAt - Time.time) / 4f);
+        public float BoostCooldown01 => Mathf.Clamp01((_boostReadyAt - Time.time) / (HeatModel.BoostDuration + 1f));
         public bool IsBoosting => Time.time < _boostUntil;
         /// <summary>Headless bots need one deterministic drive path; displays and touch still use DisplayCamera.</summary>
         public Vector2? DebugDriveInput { get; set; }
@@ -118,7 +118,7 @@ namespace GarteTo.Gameplay
         /// every shift point, then climbs again. Replicated, so both cabs agree.</summary>
         public float EngineRpm01 => NetRpm.Value;
 
-        public float EngineRpm => EngineRunning.Value ? 800f + EngineRpm01 * 2400f : 0f;
+        public float EngineRpm => EngineRunning.Value ? ManualTransmission.IdleRpm + EngineRpm01 * ManualTransmission.RpmRange : 0f;
         public string GearError { get; private set; } = "";
 
         /// <summary>What the driver's clutch pedal actually reads this frame. Anyone who is not the local
@@ -141,15 +141,15 @@ namespace GarteTo.Gameplay
 
             if (!EngineRunning.Value && local.Input.Work.WasPressedThisFrame())
                 TryStartEngine();
-            if (local.Input.GearUp.WasPressedThisFrame()) TrySelectGear(Mathf.Min(4, Gear.Value + 1));
-            if (local.Input.GearDown.WasPressedThisFrame()) TrySelectGear(Mathf.Max(-1, Gear.Value - 1));
+            if (local.Input.GearUp.WasPressedThisFrame()) TrySelectGear(Mathf.Min(ManualTransmission.TopGear, Gear.Value + 1));
+            if (local.Input.GearDown.WasPressedThisFrame()) TrySelectGear(Mathf.Max(ManualTransmission.Reverse, Gear.Value - 1));
 
             if (EngineRunning.Value && local.Input.Action2.WasPressedThisFrame() && Time.time >= _boostReadyAt
-                && Systems.Heat.Value >= 8f)
+                && Systems.Heat.Value >= HeatModel.BoostCost)
             {
-                _boostUntil = Time.time + 3f;
-                _boostReadyAt = Time.time + 3f + 1f; // the cooldown the hint promises, counted from the end of the burn
-                Systems.ConsumeHeatRpc(8f);
+                _boostUntil = Time.time + HeatModel.BoostDuration;
+                _boostReadyAt = Time.time + HeatModel.BoostDuration + 1f; // the cooldown the hint promises, counted from the end of the burn
+                Systems.ConsumeHeatRpc(HeatModel.BoostCost);
                 Fx.Burst(transform.position - transform.forward * 3 + Vector3.up * 1.5f, Palette.Fire5, 8);
             }
         }
@@ -164,7 +164,7 @@ namespace GarteTo.Gameplay
             if (gear == Gear.Value) return true;
             if (!ManualTransmission.CanShift(gear, SignedSpeed, LocalClutch))
             {
-                GearError = LocalClutch < 0.85f ? "ВЫЖМИТЕ C — СЦЕПЛЕНИЕ" : "ПРИТОРМОЗИТЕ ПЕРЕД СМЕНОЙ НАПРАВЛЕНИЯ";
+                GearError = LocalClutch < ManualTransmission.ClutchDisengaged ? "ВЫЖМИТЕ C — СЦЕПЛЕНИЕ" : "ПРИТОРМОЗИТЕ ПЕРЕД СМЕНОЙ НАПРАВЛЕНИЯ";
                 GameAudio.Play(Sfx.GearGrind, transform.position);
                 return false;
             }
@@ -306,7 +306,7 @@ namespace GarteTo.Gameplay
                     : Mathf.Lerp(0.45f, 1f, Mathf.Clamp01(Mathf.Cos(heading * Mathf.Deg2Rad)));
             }
 
-            int want = reverse ? -1 : ManualTransmission.AutomaticGear(ReplicatedSpeed);
+            int want = reverse ? ManualTransmission.Reverse : ManualTransmission.AutomaticGear(ReplicatedSpeed);
             if (!ManualTransmission.CanSelect(want, SignedSpeed))
             {
                 throttle = 0; brake = 1f; clutch = 1f; return;
@@ -338,14 +338,14 @@ namespace GarteTo.Gameplay
             bool lugging = grounded && !IsHeldAtBase && EngineRunning.Value && ManualTransmission.IsLugging(
                 Gear.Value, SignedSpeed, surface, Clutch.Value);
             _lugSeconds = lugging ? _lugSeconds + Time.fixedDeltaTime : 0f;
-            if (_lugSeconds >= 0.7f) { EngineRunning.Value = false; _boostUntil = 0f; _lugSeconds = 0f; }
+            if (_lugSeconds >= ManualTransmission.StallDelay) { EngineRunning.Value = false; _boostUntil = 0f; _lugSeconds = 0f; }
             float rpmTarget = ManualTransmission.RpmTarget(
                 Gear.Value, SignedSpeed, Throttle.Value, Clutch.Value, EngineRunning.Value);
             NetRpm.Value = Mathf.Round(Mathf.MoveTowards(NetRpm.Value, rpmTarget,
                 Time.fixedDeltaTime * 1.8f) * 100) / 100f;
             Vector3 local = transform.InverseTransformDirection(_body.linearVelocity);
-            bool revSpinning = EngineRunning.Value && grounded && Gear.Value != 0
-                               && Clutch.Value < 0.85f;
+            bool revSpinning = EngineRunning.Value && grounded && Gear.Value != ManualTransmission.Neutral
+                               && Clutch.Value < ManualTransmission.ClutchDisengaged;
             float rev = revSpinning ? Throttle.Value * (1f - Clutch.Value) * Mathf.Clamp01(1f - Mathf.Abs(local.z) / 5f) : 0f;
             WheelSlip.Value = grounded
                 ? Mathf.Round(Mathf.Clamp01(Mathf.Abs(local.x) / 4f
@@ -369,8 +369,8 @@ namespace GarteTo.Gameplay
             float upgrade = UpgradeCatalog.SpeedMultiplier(GameCycle.LevelOf(UpgradeId.Engine));
             float buffs = Systems.SpeedBuffMultiplier
                           * DayPlan.SpeedMultiplier(GameCycle.Instance != null ? GameCycle.Instance.Weather.Value : WeatherKind.Clear);
-            float speedCap = 12f * upgrade * buffs
-                             * s.SpeedMultiplier * Systems.CargoSpeedMultiplier * (boosting ? 1.4f : 1f)
+            float speedCap = HeatModel.BaseMaxSpeed * upgrade * buffs
+                             * s.SpeedMultiplier * Systems.CargoSpeedMultiplier * (boosting ? HeatModel.BoostSpeedMultiplier : 1f)
                              * (HeatModel.Zone(heat) == HeatZone.Hot ? 1.2f : 1f);
 
             float yawTarget = Mathf.Clamp(forwardSpeed / 4.3f * Mathf.Tan(steer * 32f * Mathf.Deg2Rad) * Mathf.Rad2Deg, -maxYawRate, maxYawRate);
@@ -379,9 +379,9 @@ namespace GarteTo.Gameplay
             float direction = Mathf.Sign(gear);
             float force = engineForce * enginePower * upgrade
                           * buffs * ManualTransmission.TorqueRatio(gear)
-                          * (boosting ? 1.4f : 1f);
+                          * (boosting ? HeatModel.BoostSpeedMultiplier : 1f);
             if (EngineRunning.Value && ManualTransmission.CanPull(gear, forwardSpeed, surface)
-                && Clutch.Value < 0.85f && throttle > 0 && brake < 0.1f
+                && Clutch.Value < ManualTransmission.ClutchDisengaged && throttle > 0 && brake < 0.1f
                 && forwardSpeed * direction < gearSpeedCap)
                 _body.AddForce(fwd * (direction * throttle * force * (1f - Clutch.Value)));
 
@@ -438,7 +438,7 @@ namespace GarteTo.Gameplay
             _body.angularVelocity = Vector3.zero;
             _body.position = position;
             _body.rotation = rotation;
-            Gear.Value = 0;
+            Gear.Value = ManualTransmission.Neutral;
             EngineRunning.Value = true;
             Clutch.Value = NetRpm.Value = WheelSlip.Value = _lugSeconds = 0f;
             _autoReleaseUntil = _boostReadyAt = _boostUntil = 0f;

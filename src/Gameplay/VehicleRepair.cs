@@ -115,11 +115,11 @@ namespace GarteTo.Gameplay
             int round = RepairChallenge.Round(judged);
             // At most one health tick per round: spamming is an RPC per keypress, not a win.
             if (round <= AttemptedRound.Value) return false;
-            _nextAttempt = Time.time + 0.55f;
+            _nextAttempt = Time.time + RepairChallenge.AttemptCooldown;
             AttemptedRound.Value = round;
             LastSuccess.Value = RepairChallenge.Hit(judged);
             if (!LastSuccess.Value) return false;
-            _vehicle.Systems.ServerRepair(4f);
+            _vehicle.Systems.ServerRepair(RepairChallenge.RepairAmount);
             RepairedRpc();
             return true;
         }

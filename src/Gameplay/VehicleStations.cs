@@ -22,7 +22,7 @@ namespace GarteTo.Gameplay
         // Warmth thaws a fully iced station in ten seconds.
         private const float HotThawPerSecond = 0.1f;
 
-        [SerializeField] private Transform[] sockets = new Transform[4];
+        [SerializeField] private Transform[] sockets = new Transform[StationInfo.Count];
         private VehicleController _vehicle;
 
         private readonly NetworkVariable<ulong> _driver = new NetworkVariable<ulong>(NoOne);
@@ -202,7 +202,7 @@ namespace GarteTo.Gameplay
         {
             // Network ownership of the whole vehicle follows the human at the
             // wheel. A bot or an empty seat leaves it with the server.
-            ulong owner = 0;
+            ulong owner = NetworkManager.ServerClientId;
             if (TryGetOccupant(StationId.Driver, out var p) && !p.IsBot) owner = p.OwnerClientId;
             if (NetworkObject.OwnerClientId != owner) NetworkObject.ChangeOwnership(owner);
         }

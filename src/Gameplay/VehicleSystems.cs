@@ -26,9 +26,9 @@ namespace GarteTo.Gameplay
         /// Heat stays between 0 and 100; 60 is the level restored on reset, at home and by morning
         /// service.
         /// </summary>
-        public readonly NetworkVariable<float> Heat = new(60f);
-        public readonly NetworkVariable<int> Fuel = new(12);
-        public readonly NetworkVariable<float> Hull = new(300f);
+        public readonly NetworkVariable<float> Heat = new(HeatModel.Start);
+        public readonly NetworkVariable<int> Fuel = new(HeatModel.StartFuel);
+        public readonly NetworkVariable<float> Hull = new(HeatModel.MaxHull);
         public readonly NetworkVariable<int> Scrap = new();
         /// <summary>
         /// Both buff fields hold absolute server times from GameCycle.TimeFor; any stamp at or
@@ -88,8 +88,8 @@ namespace GarteTo.Gameplay
             ? Mathf.Max(0, (float)(SpeedBuffUntil.Value - ServerNow)) : 0;
         public float DamageBuffRemaining => IsSpawned
             ? Mathf.Max(0, (float)(DamageBuffUntil.Value - ServerNow)) : 0;
-        public float SpeedBuffMultiplier => SpeedBuffRemaining > 0 ? 1.35f : 1;
-        public float WeaponDamageMultiplier => DamageBuffRemaining > 0 ? 1.5f : 1;
+        public float SpeedBuffMultiplier => SpeedBuffRemaining > 0 ? BoosterPickup.SpeedMultiplier : 1;
+        public float WeaponDamageMultiplier => DamageBuffRemaining > 0 ? BoosterPickup.DamageMultiplier : 1;
 
         private void Awake()
         {
@@ -108,14 +108,14 @@ namespace GarteTo.Gameplay
             if (cycle != null && cycle.VehicleHome.Value)
             {
                 // Debaixo do cais o fogo volta da revisão e nada drena até o jogador sair.
-                if (Heat.Value < 60)
+                if (Heat.Value < HeatModel.Start)
                 {
-                    Heat.Value = Mathf.Min(60, Heat.Value + HomeWarmPerSecond * Time.deltaTime);
+                    Heat.Value = Mathf.Min(HeatModel.Start, Heat.Value + HomeWarmPerSecond * Time.deltaTime);
                 }
                 return;
             }
 
-            float normalizedSpeed = _vehicle.ReplicatedSpeed / 12;
+            float normalizedSpeed = _vehicle.ReplicatedSpeed / HeatModel.BaseMaxSpeed;
             // Feeding starts below 42 and is limited by the cooldown in AutoFeedBoiler, so one
             // stoke from 40 gives 58 and feeding stops until heat falls again.
             if (Heat.Value < 42 && Fuel.Value > 0)
@@ -123,9 +123,9 @@ namespace GarteTo.Gameplay
             float drain = HeatModel.Drain(normalizedSpeed, _vehicle.NetBoosting.Value);
             // Night triples the drain and weather multiplies on top: a base drain of 1 at night
             // with a weather factor of 1.5 removes 4.5 heat per second.
-            if (cycle != null && cycle.IsNight) { drain *= 3; }
+            if (cycle != null && cycle.IsNight) { drain *= HeatModel.NightDrainMultiplier; }
             if (cycle != null) { drain *= DayPlan.HeatDrainMultiplier(cycle.Weather.Value); }
-            Heat.Value = Mathf.Clamp(Heat.Value - drain * Time.deltaTime, 0, 100);
+            Heat.Value = Mathf.Clamp(Heat.Value - drain * Time.deltaTime, 0, HeatModel.Max);
             // À noite, com fogo baixo, o frio corrói o casco.
             if (cycle != null && cycle.IsNight && !cycle.VehicleHome.Value)
             { ServerDamage(HeatModel.NightColdDamage(Heat.Value) * Time.deltaTime); }
@@ -175,7 +175,7 @@ namespace GarteTo.Gameplay
         public int ServerAddLoot(LootKind kind)
         {
             // This overload gives 3 fuel for a fuel pickup and 1 of anything else.
-            int amount = kind == LootKind.Fuel ? 3 : 1;
+            int amount = kind == LootKind.Fuel ? HeatModel.FuelPerCanister : 1;
             return ServerAddLoot(kind, amount);
         }
 
@@ -263,7 +263,7 @@ namespace GarteTo.Gameplay
             Hull.Value = MaxHull;
             ServerRefuelTo(StartFuel);
             // Heat above 60 is kept; only a colder fire is raised to 60.
-            Heat.Value = Mathf.Max(Heat.Value, 60);
+            Heat.Value = Mathf.Max(Heat.Value, HeatModel.Start);
             _vehicle.Stations.ServerClearIce();
             _vehicle.Weapons.ServerResetWeapons();
             if (_vehicle.Repair != null) { _vehicle.Repair.ServerSetMode(false); }
@@ -288,7 +288,7 @@ namespace GarteTo.Gameplay
             {
                 return;
             }
-            Heat.Value = 60;
+            Heat.Value = HeatModel.Start;
             Fuel.Value = StartFuel;
             Hull.Value = MaxHull;
             Scrap.Value = 0;
@@ -304,9 +304,9 @@ namespace GarteTo.Gameplay
         [Rpc(SendTo.Server)]
         public void RequestRestartRpc(RpcParams rpcParams = default)
         {
-            // Only a request from client id 0 is acted on; requests from any other sender are
+            // Only a request from the host is acted on; requests from any other sender are
             // ignored.
-            if (rpcParams.Receive.SenderClientId != 0)
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId)
             {
                 return;
             }
@@ -328,9 +328,9 @@ namespace GarteTo.Gameplay
             }
             // The 0.8 second cooldown allows at most one stoke per interval, even though Update
             // calls this every frame while heat stays under 42.
-            _nextStokeAllowed = Time.time + 0.8f;
+            _nextStokeAllowed = Time.time + HeatModel.StokeCooldown;
             Fuel.Value--;
-            Heat.Value = Mathf.Min(100, Heat.Value + 18);
+            Heat.Value = Mathf.Min(HeatModel.Max, Heat.Value + HeatModel.StokeHeat);
             StokedRpc();
         }
 
@@ -355,7 +355,7 @@ namespace GarteTo.Gameplay
             }
             // The requested amount is clamped to 0..8 per call, so a negative value cannot add
             // heat, and heat never drops below 0.
-            Heat.Value = Mathf.Max(0, Heat.Value - Mathf.Clamp(amount, 0, 8));
+            Heat.Value = Mathf.Max(0, Heat.Value - Mathf.Clamp(amount, 0, HeatModel.BoostCost));
         }
     }
 }

@@ -8,7 +8,7 @@ namespace GarteTo.Gameplay
     /// </summary>
     public sealed class VehicleVisuals : MonoBehaviour
     {
-        [SerializeField] Renderer[] stationLamps = new Renderer[4];
+        [SerializeField] Renderer[] stationLamps = new Renderer[StationInfo.Count];
         [SerializeField] Light boilerLight;
         [SerializeField] Renderer boilerGlow;
         [SerializeField] Transform[] rollingWheels = new Transform[0];
@@ -97,7 +97,7 @@ namespace GarteTo.Gameplay
 
         void UpdateBoiler()
         {
-            float heat = _vehicle.Systems.Heat.Value / 100f;
+            float heat = _vehicle.Systems.Heat.Value / HeatModel.Max;
             if (boilerLight != null)
             {
                 // stepped flicker around a heat-driven level

@@ -40,7 +40,7 @@ namespace GarteTo.Gameplay
         [SerializeField] private LayerMask mgMask = ~0;
 
         /// <summary>0..1 — тепло ствола.</summary>
-        public float BarrelHeat01 => Mathf.InverseLerp(20f, 180f, BarrelTemperature.Value);
+        public float BarrelHeat01 => Mathf.InverseLerp(BarrelHeatModel.Ambient, BarrelHeatModel.Overheat, BarrelTemperature.Value);
 
         /// <summary>0..1 — готовность пушки; уйдёт в составном замке, не в полоске=готово.</summary>
         public float ReloadProgress01 => cannonReload <= 0f
@@ -53,7 +53,7 @@ namespace GarteTo.Gameplay
         /// <summary>Перегрев ИЛИ замок клина (пульт стрелка заморожен) — ровно одна причина «заклинило» для пулемёта.</summary>
         public bool IsJammed => Overheated.Value || (_vehicle != null && _vehicle.Stations.IsFrozen(StationId.Shooter));
 
-        public readonly NetworkVariable<float> BarrelTemperature = new(20f);
+        public readonly NetworkVariable<float> BarrelTemperature = new(BarrelHeatModel.Ambient);
         public readonly NetworkVariable<bool> Overheated = new(false);
 
         private VehicleController _vehicle;
@@ -80,7 +80,7 @@ namespace GarteTo.Gameplay
                                           * UpgradeCatalog.MachineGunDamageMultiplier(GameCycle.LevelOf(UpgradeId.MachineGun))
                                           * _vehicle.Systems.WeaponDamageMultiplier;
 
-        private float ShotHeat => 3.6f
+        private float ShotHeat => BarrelHeatModel.ShotHeat
                                   * UpgradeCatalog.MachineGunHeatMultiplier(GameCycle.LevelOf(UpgradeId.MachineGun))
                                   * (_vehicle.Systems.WeaponDamageMultiplier > 1f ? 0.5f : 1f);
 
@@ -92,7 +92,7 @@ namespace GarteTo.Gameplay
             {
                 BarrelTemperature.Value =
                     BarrelHeatModel.Cool(BarrelTemperature.Value, Overheated.Value, Time.deltaTime);
-                if (Overheated.Value && BarrelTemperature.Value <= 55f) Overheated.Value = false;
+                if (Overheated.Value && BarrelTemperature.Value <= BarrelHeatModel.Unlock) Overheated.Value = false;
             }
 
             if (_vehicle.IsParkedForNight)
@@ -283,9 +283,9 @@ namespace GarteTo.Gameplay
                 var end = RaycastMachineGun(shooter.AimPoint.Value, shooter.AimYaw.Value,
                     out var target);
                 target?.RequestDamage(MachineGunDamage);
-                BarrelTemperature.Value = Mathf.Min(180f, BarrelTemperature.Value + ShotHeat);
+                BarrelTemperature.Value = Mathf.Min(BarrelHeatModel.Overheat, BarrelTemperature.Value + ShotHeat);
                 MachineGunFiredRpc(mountMuzzle.position, end);
-                if (BarrelTemperature.Value >= 180f)
+                if (BarrelTemperature.Value >= BarrelHeatModel.Overheat)
                 {
                     Overheated.Value = true;
                     break;
@@ -323,7 +323,7 @@ namespace GarteTo.Gameplay
         public void ServerResetWeapons()
         {
             if (!IsServer) return;
-            BarrelTemperature.Value = 20f;
+            BarrelTemperature.Value = BarrelHeatModel.Ambient;
             Overheated.Value = false;
             _botNextShot = _botReloadReadyAt = _reloadReadyAt = _serverReloadReadyAt = 0f;
         }
