@@ -134,10 +134,10 @@ namespace GarteTo.Gameplay
             }
 
             // Свой ствол следует за вводом (_localYaw), чужой — за AimYaw занявшего пост.
-            float servedYaw = occupantIsLocal ? _localYaw
+            float targetYaw = occupantIsLocal ? _localYaw
                             : occupant != null ? occupant.AimYaw.Value : _shownYaw;
             // Чужой угол догоняется поворотом в полтора раза быстрее хода ствола, без скачков.
-            _shownYaw = occupantIsLocal ? servedYaw : Mathf.MoveTowardsAngle(_shownYaw, servedYaw, Traverse * 1.5f * Time.deltaTime);
+            _shownYaw = occupantIsLocal ? targetYaw : Mathf.MoveTowardsAngle(_shownYaw, targetYaw, Traverse * 1.5f * Time.deltaTime);
 
             if (pivot != null) pivot.rotation = Quaternion.Euler(0, _shownYaw, 0);
 

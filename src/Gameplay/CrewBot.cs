@@ -27,15 +27,7 @@ namespace GarteTo.Gameplay
         CrewPlayer _crew;
         Vector3 _aim;
         Vector2 _move;
-        byte _buttons;
-
-        // The bot's button names, as CrewPlayer.Buttons carries them.
-        static class StationInput
-        {
-            public const byte Action = (byte)CrewPlayer.Buttons.Action1, TileDown = (byte)CrewPlayer.Buttons.Secondary,
-                PrimaryFire = (byte)CrewPlayer.Buttons.Primary, HeatVent = (byte)CrewPlayer.Buttons.Work,
-                GrappleActivate = (byte)CrewPlayer.Buttons.Secondary;
-        }
+        CrewPlayer.Buttons _buttons;
 
         Vector3 _wanderTarget;
         float _nextWander;
@@ -43,7 +35,7 @@ namespace GarteTo.Gameplay
         float _reverseUntil;
         float _escapeUntil;
         Vector3 _escapeTarget;
-        bool _coolingBarrel ;
+        bool _coolingBarrel;
 
         EnemyBase _target;
         Vector2 _aimError;
@@ -64,7 +56,7 @@ namespace GarteTo.Gameplay
             if (_crew == null || !_crew.IsServer || !_crew.IsSpawned) return;
 
             _move = Vector2.zero;
-            _buttons = 0;
+            _buttons = CrewPlayer.Buttons.None;
 
             // Just as for a human: once the run is over the bot stops driving and shooting.
             var vehicle = VehicleController.Active;
@@ -84,7 +76,7 @@ namespace GarteTo.Gameplay
                 }
             }
 
-            _crew.ServerSetBotInput(_move, _aim, _buttons);
+            _crew.ServerSetBotInput(_move, _aim, (byte)_buttons);
         }
 
         // ------------------------------------------------------------ driver
@@ -111,7 +103,7 @@ namespace GarteTo.Gameplay
                 if (toPad.magnitude > 3f && vehicle.ReplicatedSpeed < 3f)
                     _move = IsoMath.WorldToScreenDir(toPad.normalized) * 0.45f;
                 else
-                    _buttons |= StationInput.Action;
+                    _buttons |= CrewPlayer.Buttons.Action1;
                 _stuckFor = 0;
                 return;
             }
@@ -193,19 +185,19 @@ namespace GarteTo.Gameplay
                 _reverseUntil = Time.time + 1.4f;
                 _nextWander = 0f;
 
-                // Near the base, away from the pad is always out; elsewhere turn off sideways.
+                // Near the base, away from its centre is always out; elsewhere turn off sideways.
                 var position = vehicle.transform.position;
                 var away = Quaternion.Euler(0f,
                     Random.value < 0.5f ? Random.Range(70f, 140f) : Random.Range(-140f, -70f), 0f)
                     * vehicle.transform.forward;
-                var fromPad = Flat(position - BaseLayout.Center);
-                bool atBase = BaseLayout.Distance(position) < BaseLayout.ClearRadius && fromPad.sqrMagnitude > 1f;
-                _escapeTarget = position + (atBase ? fromPad.normalized * 10f : Flat(away).normalized * 18f);
+                var fromCenter = Flat(position - BaseLayout.Center);
+                bool atBase = BaseLayout.Distance(position) < BaseLayout.ClearRadius && fromCenter.sqrMagnitude > 1f;
+                _escapeTarget = position + (atBase ? fromCenter.normalized * 10f : Flat(away).normalized * 18f);
                 _escapeUntil = _reverseUntil + 3f;
             }
             if (Time.time >= _reverseUntil) return false;
 
-            _buttons |= StationInput.TileDown;
+            _buttons |= CrewPlayer.Buttons.Secondary;
             return true;
         }
 
@@ -224,11 +216,11 @@ namespace GarteTo.Gameplay
             float gateAlong = Vector3.Dot(v, gateward);
             var across = v - gateward * gateAlong;
             float crossOff = across.magnitude;
-            bool heading = Vector3.Dot(Flat(forward).normalized, -gateward) > 0.6f;
+            bool facingIn = Vector3.Dot(Flat(forward).normalized, -gateward) > 0.6f;
 
             // Lined up with the gate and facing in (or still far out): drive in along the axis.
             if (gateAlong > 14f && crossOff < 2.5f + (gateAlong - 14f) * 0.4f
-                && (heading || gateAlong > 34f))
+                && (facingIn || gateAlong > 34f))
                 return BaseLayout.Center + gateward * Mathf.Max(0f, gateAlong - 9f);
 
             if (gateAlong > -crossOff * 0.2f)
@@ -309,7 +301,7 @@ namespace GarteTo.Gameplay
             var flight = Flat(target.transform.position - position).magnitude / 30f;
             _aim = target.AimCenter + target.Velocity * flight
                  + new Vector3(_aimError.x, 0f, _aimError.y);
-            _buttons |= StationInput.PrimaryFire;
+            _buttons |= CrewPlayer.Buttons.Primary;
         }
 
         // -------------------------------------------------------------- shooter
@@ -325,17 +317,17 @@ namespace GarteTo.Gameplay
                 return;
             }
 
-            var seed = Time.time * 1.7f;
+            var noiseTime = Time.time * 1.7f;
             _aim = target.AimCenter
-                 + new Vector3(Mathf.PerlinNoise(_seed, seed) - 0.5f, 0f, Mathf.PerlinNoise(seed, _seed) - 0.5f) * 1.6f;
+                 + new Vector3(Mathf.PerlinNoise(_seed, noiseTime) - 0.5f, 0f, Mathf.PerlinNoise(noiseTime, _seed) - 0.5f) * 1.6f;
 
             // Near the jam point, stop squeezing the trigger and wait for the barrel to cool.
             if (vehicle.Weapons.BarrelTemperature.Value > 145f) _coolingBarrel = true;
-            if (vehicle.Weapons.BarrelTemperature.Value < 95f)            _coolingBarrel = false;
+            if (vehicle.Weapons.BarrelTemperature.Value < 95f) _coolingBarrel = false;
 
             if (_coolingBarrel || vehicle.Weapons.IsJammed) return;
 
-            _buttons |= StationInput.PrimaryFire;
+            _buttons |= CrewPlayer.Buttons.Primary;
         }
 
         // ------------------------------------------------------------ collector
@@ -348,20 +340,20 @@ namespace GarteTo.Gameplay
             // Clear the ice on the seat first.
             if (vehicle.Stations.IceOf(StationId.Collector) > 0.3f)
             {
-                _buttons |= StationInput.HeatVent;
+                _buttons |= CrewPlayer.Buttons.Work;
                 return;
             }
 
             // Use the magnet when there is room in the bay and at least two crates in reach.
             if (harpoon.MagnetReady && !systems.CargoFull && CountCratesNear(vehicle, harpoon.MagnetRadius) >= 2)
             {
-                _buttons |= StationInput.GrappleActivate;
+                _buttons |= CrewPlayer.Buttons.Secondary;
             }
 
             if (harpoon.State.Value == VehicleHarpoon.HookState.Attached)
             {
                 _aim = harpoon.HookPosition.Value;
-                _buttons |= StationInput.PrimaryFire;
+                _buttons |= CrewPlayer.Buttons.Primary;
                 return;
             }
 
@@ -374,9 +366,9 @@ namespace GarteTo.Gameplay
                 {
                     if (harpoon.State.Value == VehicleHarpoon.HookState.Idle)
                     {
-                        var closeOut = systems.Hull.Value < systems.MaxHull * 0.8f;
-                        repair.ServerSetMode(closeOut);
-                        if (closeOut)
+                        var keepRepairing = systems.Hull.Value < systems.MaxHull * 0.8f;
+                        repair.ServerSetMode(keepRepairing);
+                        if (keepRepairing)
                         {
                             repair.ServerBotTick();
                             return;
@@ -391,7 +383,7 @@ namespace GarteTo.Gameplay
                 && TryNearestCrate(harpoon.CraneTipPosition, harpoon.Range - 1f, out var crate))
             {
                 _aim = crate.transform.position;
-                _buttons |= StationInput.PrimaryFire;
+                _buttons |= CrewPlayer.Buttons.Primary;
             }
         }
 
@@ -424,7 +416,7 @@ namespace GarteTo.Gameplay
             _aim = target.transform.position;
             if (NightVisibility.InCone(target.transform.position, position, lamp.BeamDirection,
                                        lamp.BeamRange, 16f))
-                _buttons |= StationInput.PrimaryFire;
+                _buttons |= CrewPlayer.Buttons.Primary;
         }
 
         void ManTower(BaseTower tower)
@@ -432,7 +424,7 @@ namespace GarteTo.Gameplay
             if (tower == null) return;
             var position = tower.PivotPosition;
 
-            if (tower.Ice.Value > 0.3f) _buttons |= StationInput.HeatVent;
+            if (tower.Ice.Value > 0.3f) _buttons |= CrewPlayer.Buttons.Work;
 
             var target = Enemies.Nearest(position, tower.MinRange + 1f, tower.Range - 1f);
             if (target == null)
@@ -452,7 +444,7 @@ namespace GarteTo.Gameplay
                 ? Flat(target.transform.position - position).magnitude / 28f
                 : 0.1f;
             _aim = target.AimCenter + target.Velocity * flight + new Vector3(_aimError.x, 0f, _aimError.y);
-            _buttons |= StationInput.PrimaryFire;
+            _buttons |= CrewPlayer.Buttons.Primary;
         }
 
         void Porter()
@@ -480,7 +472,7 @@ namespace GarteTo.Gameplay
             if (to.magnitude > 1f) _move = IsoMath.WorldToScreenDir(to.normalized);
 
             if (damaged != null && TargetMath.Distance(damaged, position) < 1.9f)
-                _buttons |= StationInput.HeatVent;
+                _buttons |= CrewPlayer.Buttons.Work;
         }
 
         static BaseTower NeediestTower(float below)

@@ -60,17 +60,17 @@ namespace GarteTo.Gameplay
 
             bool first = true;
             // Inactive children are included, so hidden parts burn too.
-            foreach (MeshRenderer source3d in source.GetComponentsInChildren<MeshRenderer>(true))
+            foreach (MeshRenderer sourceRenderer in source.GetComponentsInChildren<MeshRenderer>(true))
             {
-                MeshFilter sourceFilter = source3d.GetComponent<MeshFilter>();
+                MeshFilter sourceFilter = sourceRenderer.GetComponent<MeshFilter>();
                 if (sourceFilter == null || sourceFilter.sharedMesh == null) continue;
 
                 GameObject part = new GameObject("BurningSilhouette");
                 part.transform.SetParent(owner.transform, false);
-                part.transform.SetPositionAndRotation(source3d.transform.position, source3d.transform.rotation);
+                part.transform.SetPositionAndRotation(sourceRenderer.transform.position, sourceRenderer.transform.rotation);
                 // The owner is a fresh root with unit scale, so copying lossyScale as the local
                 // scale keeps each part's world size.
-                part.transform.localScale = source3d.transform.lossyScale;
+                part.transform.localScale = sourceRenderer.transform.lossyScale;
 
                 MeshFilter filter = part.AddComponent<MeshFilter>();
                 filter.sharedMesh = sourceFilter.sharedMesh;
@@ -86,12 +86,12 @@ namespace GarteTo.Gameplay
                 // would also pull in the world origin.
                 if (first)
                 {
-                    burn._bounds = source3d.bounds;
+                    burn._bounds = sourceRenderer.bounds;
                     first = false;
                 }
                 else
                 {
-                    burn._bounds.Encapsulate(source3d.bounds);
+                    burn._bounds.Encapsulate(sourceRenderer.bounds);
                 }
             }
 

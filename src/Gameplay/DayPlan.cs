@@ -186,12 +186,12 @@ namespace GarteTo.Gameplay
         {
             DayEventKind current = DayEventKind.None;
             DayEventKind prior = DayEventKind.None;
-            int run = 1;
+            int quietDays = 1;
             for (int d = 2; d <= day; d++)
             {
-                if (!RawEvent(seed, d) && run < 2)
+                if (!RawEvent(seed, d) && quietDays < 2)
                 {
-                    run++;
+                    quietDays++;
                     current = DayEventKind.None;
                     continue;
                 }
@@ -199,7 +199,7 @@ namespace GarteTo.Gameplay
                 if ((byte)roll == (byte)prior) roll = 1 + (roll % 3);
                 current = (DayEventKind)(byte)roll;
                 prior = current;
-                run = 0;
+                quietDays = 0;
             }
             return current;
         }

@@ -109,9 +109,9 @@ namespace GarteTo.Gameplay
             foreach (EnemyBase enemy in EnemyBase.All)
             {
                 if (visibleOnly && !enemy.IsVisible) continue;
-                float distance = FlatSqr(enemy.transform.position - position);
-                if (distance < minSquared || distance > bestSquared) continue;
-                bestSquared = distance;
+                float distanceSquared = FlatSqr(enemy.transform.position - position);
+                if (distanceSquared < minSquared || distanceSquared > bestSquared) continue;
+                bestSquared = distanceSquared;
                 best = enemy;
             }
             return best;

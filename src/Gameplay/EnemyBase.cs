@@ -299,19 +299,19 @@ namespace GarteTo.Gameplay
             var crownCount = 3;
             for (var i = 0; i < crownCount; i++)
             {
-                var prefab = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                prefab.name = "NightFrostCrown";
-                prefab.layer = gameObject.layer;
-                var collider = prefab.GetComponent<Collider>();
+                var spike = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                spike.name = "NightFrostCrown";
+                spike.layer = gameObject.layer;
+                var collider = spike.GetComponent<Collider>();
                 collider.enabled = false;
                 Destroy(collider);
-                prefab.transform.SetParent(view, false);
+                spike.transform.SetParent(view, false);
                 var radius = Mathf.Max(0.5f, bodyRadius);
-                prefab.transform.localPosition = new Vector3((i - (crownCount - 1) * 0.5f) * radius * 0.45f,
+                spike.transform.localPosition = new Vector3((i - (crownCount - 1) * 0.5f) * radius * 0.45f,
                     Kind == EnemyKind.Shardling ? 0.65f : Kind == EnemyKind.Brute ? 2.25f : 1.85f, -0.15f);
-                prefab.transform.localScale = new Vector3(0.13f, i == 1 ? 0.65f : 0.42f, 0.15f);
-                prefab.transform.localRotation = Quaternion.Euler(-15f, 0f, ((i - 1) * -24f));
-                var renderer = prefab.GetComponent<Renderer>();
+                spike.transform.localScale = new Vector3(0.13f, i == 1 ? 0.65f : 0.42f, 0.15f);
+                spike.transform.localRotation = Quaternion.Euler(-15f, 0f, ((i - 1) * -24f));
+                var renderer = spike.GetComponent<Renderer>();
                 renderer.sharedMaterial = body.sharedMaterial;
                 Fx.SetColor(renderer, Palette.Rime5);
             }

@@ -193,8 +193,8 @@ namespace GarteTo.Gameplay
             {
                 case DayEventKind.Caravan:
                 {
-                    Vector3 away = Flat(vehicle.transform.position - anchor);
-                    Vector3 forward = away.normalized;
+                    Vector3 toVehicle = Flat(vehicle.transform.position - anchor);
+                    Vector3 forward = toVehicle.normalized;
                     Vector3 side = Vector3.Cross(Vector3.up, forward) * (UnityEngine.Random.value < 0.5f ? 1f : -1f);
                     // Keep the convoy inside the basin even at the corner bays.
                     if (Flat(anchor + side * 40f).magnitude > WorldEdge) side = -side;
@@ -272,7 +272,7 @@ namespace GarteTo.Gameplay
             _nextEventTrack = Time.time + 0.25f;
 
             bool killed = false, lost = false;
-            Vector3 live = Vector3.zero;
+            Vector3 positionSum = Vector3.zero;
             int liveCount = 0;
             // Walks backwards so RemoveAt does not skip the next entry.
             for (int i = _eventTargets.Count - 1; i >= 0; i--)
@@ -280,7 +280,7 @@ namespace GarteTo.Gameplay
                 var enemy = _eventTargets[i];
                 if (enemy != null && enemy.IsSpawned)
                 {
-                    live += enemy.transform.position;
+                    positionSum += enemy.transform.position;
                     liveCount++;
                     continue;
                 }
@@ -296,7 +296,7 @@ namespace GarteTo.Gameplay
             var crateAlive = _eventLoot != null && _eventLoot.IsSpawned;
             // The marker follows the centroid of living targets, then the crate once they are
             // gone.
-            if (liveCount > 0) _eventAnchor = live / liveCount;
+            if (liveCount > 0) _eventAnchor = positionSum / liveCount;
             else if (crateAlive) _eventAnchor = _eventLoot.transform.position;
 
             // Clearing is checked before the timeout, so a clear on the last tick still counts.
@@ -390,28 +390,28 @@ namespace GarteTo.Gameplay
 
             // After a short grace the fifteen raid bursts are spread over the rest of the
             // night. The cap on living raiders grows with crew.
-            float window   = Mathf.Min(RaidGrace, cycle.PhaseDuration.Value * 0.15f);
-            float interval = (cycle.PhaseDuration.Value - window) / GameCycle.RaidBursts;
-            int expected   = cycle.PhaseElapsed < window
-                ? 0 : Mathf.Min(GameCycle.RaidBursts, 1 + Mathf.FloorToInt((cycle.PhaseElapsed - window) / Mathf.Max(0.1f, interval)));
+            float grace   = Mathf.Min(RaidGrace, cycle.PhaseDuration.Value * 0.15f);
+            float interval = (cycle.PhaseDuration.Value - grace) / GameCycle.RaidBursts;
+            int expected   = cycle.PhaseElapsed < grace
+                ? 0 : Mathf.Min(GameCycle.RaidBursts, 1 + Mathf.FloorToInt((cycle.PhaseElapsed - grace) / Mathf.Max(0.1f, interval)));
 
             // Remaining room for raiders, never negative. At 0, no burst fires.
-            int cap = Mathf.Max(0, Mathf.RoundToInt(raidMaxAlive * crew) - Enemies.CountRaiders());
+            int slots = Mathf.Max(0, Mathf.RoundToInt(raidMaxAlive * crew) - Enemies.CountRaiders());
 
-            if (cycle.RaidWave.Value < expected && cap > 0 && Time.time >= _nextRaidAt)
+            if (cycle.RaidWave.Value < expected && slots > 0 && Time.time >= _nextRaidAt)
             {
                 // Measured before the increment, so the first burst divides the pending total by
                 // 15. Only one burst fires per tick, at most every 0.5 s, so a schedule that fell
                 // behind catches up gradually.
                 int burstsLeft = GameCycle.RaidBursts - cycle.RaidWave.Value;
                 cycle.RaidWave.Value++;
-                SpawnRaidBurst(vehicle, burstsLeft, cap);
+                SpawnRaidBurst(vehicle, burstsLeft, slots);
                 _nextRaidAt = Time.time + 0.5f;
             }
-            else if (cycle.RaidWave.Value == GameCycle.RaidBursts && cap > 0 && Time.time >= _nextRaidAt)
+            else if (cycle.RaidWave.Value == GameCycle.RaidBursts && slots > 0 && Time.time >= _nextRaidAt)
             {
                 // Once the clock is out, the run's own total still drains in.
-                SpawnRaidBurst(vehicle, 1, cap);
+                SpawnRaidBurst(vehicle, 1, slots);
                 _nextRaidAt = Time.time + 1f;
             }
 
@@ -460,8 +460,8 @@ namespace GarteTo.Gameplay
                 // Ring of 30–34 units around the base. A point within 12 of the vehicle is pushed
                 // 12 farther away from it.
                 Vector3 at = BaseLayout.Polar(bearing, UnityEngine.Random.Range(BaseLayout.RaidSpawnMin, BaseLayout.RaidSpawnMax));
-                Vector3 fromVeh = Flat(at - vehicle.transform.position);
-                if (fromVeh.magnitude < 12f) at += fromVeh.normalized * 12f;
+                Vector3 fromVehicle = Flat(at - vehicle.transform.position);
+                if (fromVehicle.magnitude < 12f) at += fromVehicle.normalized * 12f;
 
                 Spawn(kind, at, raider: true, lethal: false, _raidHealth);
             }
@@ -504,11 +504,11 @@ namespace GarteTo.Gameplay
         private void SpawnAround(VehicleController vehicle, EnemyKind kind, int count, bool raider, bool lethal,
             float health, float minDistance, float maxDistance, float aheadChance = 0.6f, float aheadSpread = 80f, float loot = 1f)
         {
-            Vector3 fwd = Flat(vehicle.NetVelocity.Value);
+            Vector3 velocity = Flat(vehicle.NetVelocity.Value);
             // Moving faster than 2 units/s uses the heading, otherwise a random one. Atan2(x, z)
             // matches the Y angle of Quaternion.Euler.
-            float driveBearing = fwd.sqrMagnitude > 4f
-                ? Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg
+            float driveBearing = velocity.sqrMagnitude > 4f
+                ? Mathf.Atan2(velocity.x, velocity.z) * Mathf.Rad2Deg
                 : UnityEngine.Random.Range(0f, 360f);
 
             float bearing = (UnityEngine.Random.value < aheadChance)
@@ -516,7 +516,7 @@ namespace GarteTo.Gameplay
                 : UnityEngine.Random.Range(0f, 360f);
 
             // Leads the point by 1.5 s of travel.
-            Vector3 at = vehicle.transform.position + fwd * 1.5f
+            Vector3 at = vehicle.transform.position + velocity * 1.5f
                        + Quaternion.Euler(0f, bearing, 0f) * Vector3.forward
                          * UnityEngine.Random.Range(minDistance, maxDistance);
             // A spawn that lands inside the base is pushed out past its edge.
@@ -551,7 +551,7 @@ namespace GarteTo.Gameplay
             bool night = cycle != null && cycle.IsNight;
 
             // An explicit paint wins; otherwise night spawns and rust units wear the cycle's variant.
-            int figure = paint >= 0 ? paint : (cycle != null && (night || EnemyInfo.IsRust(kind)) ? cycle.Variant.Value : 0);
+            int variant = paint >= 0 ? paint : (cycle != null && (night || EnemyInfo.IsRust(kind)) ? cycle.Variant.Value : 0);
             bool rust = EnemyInfo.IsRust(kind);
 
             var instance = Instantiate(prefab, position, Quaternion.identity);
@@ -560,15 +560,15 @@ namespace GarteTo.Gameplay
             enemy.SpawnRaider = raider;
             enemy.SpawnAtNight = night;
             enemy.SpawnLethal = lethal;
-            enemy.SpawnPaint = figure;
+            enemy.SpawnPaint = variant;
             // A rust multiplier takes precedence. Night, raider and lethal spawns of other kinds
             // get the frost multiplier.
             bool frost = night || raider || lethal;
             enemy.SpawnHealthMultiplier = health
-                * (rust ? DayPlan.RustHealth(figure) : frost ? DayPlan.FrostHealth(figure) : 1f);
+                * (rust ? DayPlan.RustHealth(variant) : frost ? DayPlan.FrostHealth(variant) : 1f);
             if (enemy is RustMech rustMech)
             {
-                rustMech.SpawnLootMultiplier = loot * DayPlan.RustLoot(figure);
+                rustMech.SpawnLootMultiplier = loot * DayPlan.RustLoot(variant);
                 rustMech.SpawnCaravanHeading = caravan;
             }
             // true destroys the object with its scene.

@@ -81,11 +81,11 @@ namespace GarteTo.Gameplay {
             go.transform.position = new Vector3 ( at.x, 0.06f, at.z );
             go.transform.localScale = new Vector3 ( radius * 2f, 0.01f, radius * 2f );
 
-            var mesh = go.GetComponent<MeshRenderer> ();
-            mesh.sharedMaterial = lib.Unlit;
-            mesh.shadowCastingMode = ShadowCastingMode.Off;
-            mesh.receiveShadows = false;
-            SetColor ( mesh, color );
+            var renderer = go.GetComponent<MeshRenderer> ();
+            renderer.sharedMaterial = lib.Unlit;
+            renderer.shadowCastingMode = ShadowCastingMode.Off;
+            renderer.receiveShadows = false;
+            SetColor ( renderer, color );
             go.AddComponent<FxLifetime> ().Init ( life, 0.85f );
         }
 
@@ -166,11 +166,11 @@ namespace GarteTo.Gameplay {
             go.transform.SetPositionAndRotation ( position, Quaternion.Euler ( 0f, Random.Range ( 0f, 90f ), 0f ) );
             go.transform.localScale = Vector3.one * size;
 
-            var mesh = go.GetComponent<MeshRenderer> ();
-            mesh.sharedMaterial = lib.Unlit;
-            mesh.shadowCastingMode = ShadowCastingMode.Off;
-            mesh.receiveShadows = false;
-            SetColor ( mesh, color );
+            var renderer = go.GetComponent<MeshRenderer> ();
+            renderer.sharedMaterial = lib.Unlit;
+            renderer.shadowCastingMode = ShadowCastingMode.Off;
+            renderer.receiveShadows = false;
+            SetColor ( renderer, color );
             return go;
         }
     }

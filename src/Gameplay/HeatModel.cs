@@ -159,13 +159,13 @@ namespace GarteTo.Gameplay {
         // Every unclaimed crate in reach, nearest first, at most max of them.
         public static void ServerFindFree ( Vector3 position, float radius, int max, System.Collections.Generic.List<LootCrate> result ) {
             result.Clear ();
-            float bestSq = radius * radius;
+            float radiusSq = radius * radius;
             foreach (var crate in s_All) {
                 if (crate.Hooked.Value || !crate.IsSpawned)
                     continue;
                 var delta = crate.transform.position - position;
                 delta.y = 0f;
-                if (delta.sqrMagnitude <= bestSq)
+                if (delta.sqrMagnitude <= radiusSq)
                     result.Add ( crate );
             }
             result.Sort ( ( a, b ) => FlatSqr ( a.transform.position - position )
@@ -200,8 +200,8 @@ namespace GarteTo.Gameplay {
         // Server-driven move towards the target on the XZ plane, keeping the crate's height.
         public void ServerPullTowards ( Vector3 target, float step ) {
             var here = transform.position;
-            var flatHere = new Vector3 ( target.x, here.y, target.z );
-            transform.position = Vector3.MoveTowards ( here, flatHere, step );
+            var flatTarget = new Vector3 ( target.x, here.y, target.z );
+            transform.position = Vector3.MoveTowards ( here, flatTarget, step );
         }
 
         public void ServerSetAmount ( int amount ) {

@@ -52,10 +52,10 @@ namespace GarteTo.Gameplay
                             break;
                         }
                         Vector3 toward = Flat(TargetMath.ClosestPoint(target, pos) - pos);
-                        float m = toward.magnitude;
+                        float distance = toward.magnitude;
                         // Below 0.01 the direction is unreliable, so the zombie gets no chase
                         // force.
-                        step = (m > 0.01f ? toward / m : Vector3.zero) * speed;
+                        step = (distance > 0.01f ? toward / distance : Vector3.zero) * speed;
                         step += Separation(pos, 0.9f) * 2f;
                         step += Avoidance(pos, step, speed, target);
                     }

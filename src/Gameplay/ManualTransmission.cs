@@ -87,9 +87,9 @@ namespace GarteTo.Gameplay {
             float throttleRpm = Mathf.Clamp01 ( throttle ) * 0.92f;
             if (gear == Neutral)
                 return throttleRpm;
-            float groundedRpm = Mathf.Clamp01 ( Mathf.Abs ( signedSpeed )
+            float wheelRpm = Mathf.Clamp01 ( Mathf.Abs ( signedSpeed )
                 / Mathf.Max ( 1f, HeatModel.BaseMaxSpeed * SpeedRatio ( gear ) ) );
-            return Mathf.Lerp ( groundedRpm, throttleRpm, Mathf.Clamp01 ( clutch ) );
+            return Mathf.Lerp ( wheelRpm, throttleRpm, Mathf.Clamp01 ( clutch ) );
         }
 
         public static int AutomaticGear ( float speed ) => speed < 3.4f ? 1 : speed < 5.7f ? 2 : speed < 8f ? 3 : 4;

@@ -298,13 +298,13 @@ namespace GarteTo.Gameplay
         {
             var net = NetBootstrap.Instance;
             if (net == null) return;
-            var core = Flat(at);
+            var ground = Flat(at);
             var scrap = EnemyInfo.ScrapDrop(kind, _loot);
-            if (scrap > 0) net.ServerSpawnLoot(LootKind.Scrap, scrap, core);
+            if (scrap > 0) net.ServerSpawnLoot(LootKind.Scrap, scrap, ground);
             if (Random.value < EnemyInfo.FuelChance(kind))
             {
                 var spot = Random.insideUnitCircle.normalized * 1.3f;
-                net.ServerSpawnLoot(LootKind.Fuel, HeatModel.FuelPerCanister, core + new Vector3(spot.x, 0f, spot.y));
+                net.ServerSpawnLoot(LootKind.Fuel, HeatModel.FuelPerCanister, ground + new Vector3(spot.x, 0f, spot.y));
             }
         }
 
@@ -353,22 +353,22 @@ namespace GarteTo.Gameplay
         {
             if (view == null) return;
             var t = Mathf.Floor(Time.time * 12f) / 12f + animPhase;   // stop-motion
-            bool onFoot = State.Value == Mode.Roam || State.Value == Mode.Chase || State.Value == Mode.Flee;
-            float bob = onFoot ? Mathf.Floor(t * 10f) % 2f * 0.04f : 0f;
+            bool moving = State.Value == Mode.Roam || State.Value == Mode.Chase || State.Value == Mode.Flee;
+            float bob = moving ? Mathf.Floor(t * 10f) % 2f * 0.04f : 0f;
             float rock = State.Value == Mode.Windup ? Mathf.Sin(t * 40f) * 4f : 0f;
 
             view.localPosition = new Vector3(0f, bob, 0f);
             view.localRotation = Quaternion.Euler(
                 State.Value == Mode.Windup ? -10f : State.Value == Mode.Flee ? 8f : 0f, 0f, rock);
 
-            _wheelAngle += (onFoot ? 360f : 0f) * Time.deltaTime * (State.Value == Mode.Flee ? 2f : 1f);
+            _wheelAngle += (moving ? 360f : 0f) * Time.deltaTime * (State.Value == Mode.Flee ? 2f : 1f);
             var snapped = Mathf.Floor(_wheelAngle / 45f) * 45f;
             foreach (var w in wheels)
                 if (w != null) w.localRotation = Quaternion.Euler(snapped, 0f, 0f);
 
             // The legs swing only while moving; a walker's right leg cocks back
             // for the kick during its windup.
-            float walk = onFoot ? Mathf.Sin(t * 7f) * 28f : 0f;
+            float walk = moving ? Mathf.Sin(t * 7f) * 28f : 0f;
             if (legLeft != null) legLeft.localRotation = Quaternion.Euler(walk, 0f, 0f);
             if (legRight != null)
                 legRight.localRotation = Quaternion.Euler(
@@ -383,12 +383,12 @@ namespace GarteTo.Gameplay
                 arm.localRotation = Quaternion.Euler(swing, 0f, 0f);
             }
 
-            bool hot = Mathf.Repeat(Time.time * 8f, 1f) > 0.5f;
+            bool blink = Mathf.Repeat(Time.time * 8f, 1f) > 0.5f;
             if (lamp != null)
                 Fx.SetColor(lamp, State.Value == Mode.Windup
-                    ? (hot ? Palette.Danger3 : Palette.Fire6) : State.Value == Mode.Flee ? Palette.Fire7 : Palette.Fire5);
+                    ? (blink ? Palette.Danger3 : Palette.Fire6) : State.Value == Mode.Flee ? Palette.Fire7 : Palette.Fire5);
             if (smokestack != null)
-                Fx.SetColor(smokestack, onFoot && hot ? Palette.Dusk3 : Palette.Dusk1);
+                Fx.SetColor(smokestack, moving && blink ? Palette.Dusk3 : Palette.Dusk1);
 
             var paint = DayPlan.RustPaint(Paint.Value);
             if (body != null)

@@ -58,24 +58,24 @@ namespace GarteTo.Gameplay
             {
                 case Mode.Seek:
                     var target = CurrentTarget(position);
-                    Vector3 next = Vector3.zero;
+                    Vector3 desired = Vector3.zero;
                     bool inLeapRange = false;
 
                     if (target is VehicleController vehicleTarget)
                     {
-                        next = Toward(position, vehicleTarget.transform.position + vehicleTarget.NetVelocity.Value * 0.4f);
+                        desired = Toward(position, vehicleTarget.transform.position + vehicleTarget.NetVelocity.Value * 0.4f);
                         inLeapRange = Flat(vehicleTarget.transform.position - position).magnitude < LeapTriggerDistance;
                     }
                     else if (target is BaseStructure structure)
                     {
-                        next = Toward(position, TargetMath.ClosestPoint(structure, position));
-                        next += Avoidance(position, next, speed, structure);
+                        desired = Toward(position, TargetMath.ClosestPoint(structure, position));
+                        desired += Avoidance(position, desired, speed, structure);
                         inLeapRange = TargetMath.Distance(structure, position) < StructureLeapDistance;
                     }
 
                     float moveSpeed = speed * SpeedMultiplier;
-                    next += Separation(position, 1.2f) * 4f;
-                    velocity = Vector3.MoveTowards(velocity, Vector3.ClampMagnitude(next, moveSpeed), 30f * dt);
+                    desired += Separation(position, 1.2f) * 4f;
+                    velocity = Vector3.MoveTowards(velocity, Vector3.ClampMagnitude(desired, moveSpeed), 30f * dt);
                     position += velocity * dt;
                     position = PushOutOfBase(position);
                     position.y = 0f;
@@ -220,8 +220,8 @@ namespace GarteTo.Gameplay
             else view.localPosition = Vector3.zero;      // Windup/Leap own the body transform themselves.
 
             // Open wings and 10 Hz jitter while telegraphing.
-            float wide = State.Value == Mode.Windup ? 1f + 0.30f * Mathf.Round(Mathf.Repeat(Time.time * 20f, 1f)) : 1f;
-            view.localScale = Vector3.one * wide;
+            float pulse = State.Value == Mode.Windup ? 1f + 0.30f * Mathf.Round(Mathf.Repeat(Time.time * 20f, 1f)) : 1f;
+            view.localScale = Vector3.one * pulse;
             if (body != null)
             {
                 Color color = IsFlashing ? Palette.Ice8

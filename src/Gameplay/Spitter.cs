@@ -51,7 +51,7 @@ namespace GarteTo.Gameplay
             switch (State.Value)
             {
                 case Mode.Move:
-                    Vector3 next = Vector3.zero;
+                    Vector3 desired = Vector3.zero;
                     if (target != null)
                     {
                         Vector3 point = TargetMath.ClosestPoint(target, position);
@@ -60,12 +60,12 @@ namespace GarteTo.Gameplay
                         Vector3 direction = distance > 0.01f ? toward / distance : Vector3.forward;
 
                         // Hold the band; strafe across it.
-                        if (distance > PreferredMax) next = direction * speed;
-                        else if (distance < PreferredMin) next = -direction * speed;
-                        else next = Vector3.Cross(Vector3.up, direction) * (_strafeSign * speed * 0.4f);
+                        if (distance > PreferredMax) desired = direction * speed;
+                        else if (distance < PreferredMin) desired = -direction * speed;
+                        else desired = Vector3.Cross(Vector3.up, direction) * (_strafeSign * speed * 0.4f);
 
-                        next += Separation(position, 1.4f) * 2f;
-                        next += Avoidance(position, next, speed, target);
+                        desired += Separation(position, 1.4f) * 2f;
+                        desired += Avoidance(position, desired, speed, target);
                         Face(point, position);
 
                         if (distance <= FireRange && Time.time >= _nextShotAt)
@@ -80,7 +80,7 @@ namespace GarteTo.Gameplay
                         }
                     }
 
-                    velocity = Vector3.MoveTowards(velocity, Vector3.ClampMagnitude(next, speed), 10f * dt);
+                    velocity = Vector3.MoveTowards(velocity, Vector3.ClampMagnitude(desired, speed), 10f * dt);
                     position += velocity * dt;
                     break;
 

@@ -27,11 +27,11 @@ namespace GarteTo.Gameplay
             var l = frame.InverseTransformPoint(world);
             float bx = half.x + radius, bz = half.y + radius;
             if (Mathf.Abs(l.x) >= bx || Mathf.Abs(l.z) >= bz) return false;
-            float pr = bx - l.x, pl = bx + l.x, pf = bz - l.z, pb2 = bz + l.z;
-            float m = Mathf.Min(Mathf.Min(pr, pl), Mathf.Min(pf, pb2));
-            if (m == pf) { l.z = bz; localNormal = Vector3.forward; }
-            else if (m == pb2) { l.z = -bz; localNormal = Vector3.back; }
-            else if (m == pr) { l.x = bx; localNormal = Vector3.right; }
+            float toRight = bx - l.x, toLeft = bx + l.x, toFront = bz - l.z, toBack = bz + l.z;
+            float nearest = Mathf.Min(Mathf.Min(toRight, toLeft), Mathf.Min(toFront, toBack));
+            if (nearest == toFront) { l.z = bz; localNormal = Vector3.forward; }
+            else if (nearest == toBack) { l.z = -bz; localNormal = Vector3.back; }
+            else if (nearest == toRight) { l.x = bx; localNormal = Vector3.right; }
             else { l.x = -bx; localNormal = Vector3.left; }
             var y = world.y;
             world = frame.TransformPoint(l); world.y = y;

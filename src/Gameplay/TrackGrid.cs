@@ -35,7 +35,7 @@ namespace GarteTo.Gameplay
             float length = Vector2.Distance(from, to);
             int steps = Mathf.Max(1, Mathf.CeilToInt(length / (Texel * 0.5f)));
             int reach = Mathf.CeilToInt(halfWidth / Texel);
-            float radius2 = halfWidth * halfWidth;
+            float radiusSq = halfWidth * halfWidth;
 
             for (int i = 0; i <= steps; i++)
             {
@@ -48,9 +48,9 @@ namespace GarteTo.Gameplay
                     if (!Inside(cx, cz)) continue;
                     float x = WorldMin + (cx + 0.5f) * Texel - p.x;
                     float z = WorldMin + (cz + 0.5f) * Texel - p.y;
-                    if (x * x + z * z > radius2) continue;
-                    int i2 = cz * Size + cx;
-                    if (_cells[i2] == 0) { _cells[i2] = 255; StampedCells++; }
+                    if (x * x + z * z > radiusSq) continue;
+                    int index = cz * Size + cx;
+                    if (_cells[index] == 0) { _cells[index] = 255; StampedCells++; }
                 }
             }
         }

@@ -282,7 +282,7 @@ namespace GarteTo.Gameplay
 
             // Only the cab driving this could ever hold a debug move; everyone else ignores the field.
             if (driver != CrewPlayer.Local || driver.Input == null) return;
-            if (driver.DebugMove is { } local) { AutoDrive(local, false, out steer, out throttle, out brake, out clutch); return; }
+            if (driver.DebugMove is { } driverMove) { AutoDrive(driverMove, false, out steer, out throttle, out brake, out clutch); return; }
             if (driver.Input.GameplayBlocked) { UiClutch = UiThrottle = UiBrake = 0; return; }
             steer = driver.Input.Steer.ReadValue<float>();
             throttle = Mathf.Max(driver.Input.Throttle.ReadValue<float>(), UiThrottle);
@@ -299,8 +299,8 @@ namespace GarteTo.Gameplay
             if (direction.sqrMagnitude <= 0.04f && !reverse) brake = 0.6f;
             else
             {
-                Vector3 deck = IsoMath.ScreenToWorldDir(direction);
-                float heading = Vector3.SignedAngle(transform.forward, deck, Vector3.up);
+                Vector3 wanted = IsoMath.ScreenToWorldDir(direction);
+                float heading = Vector3.SignedAngle(transform.forward, wanted, Vector3.up);
                 steer = Mathf.Clamp(heading / 38f, -1f, 1f);
                 throttle = reverse ? 0.7f
                     : Mathf.Lerp(0.45f, 1f, Mathf.Clamp01(Mathf.Cos(heading * Mathf.Deg2Rad)));
@@ -344,12 +344,12 @@ namespace GarteTo.Gameplay
             NetRpm.Value = Mathf.Round(Mathf.MoveTowards(NetRpm.Value, rpmTarget,
                 Time.fixedDeltaTime * 1.8f) * 100) / 100f;
             Vector3 local = transform.InverseTransformDirection(_body.linearVelocity);
-            bool revSpinning = EngineRunning.Value && grounded && Gear.Value != ManualTransmission.Neutral
+            bool wheelsDriven = EngineRunning.Value && grounded && Gear.Value != ManualTransmission.Neutral
                                && Clutch.Value < ManualTransmission.ClutchDisengaged;
-            float rev = revSpinning ? Throttle.Value * (1f - Clutch.Value) * Mathf.Clamp01(1f - Mathf.Abs(local.z) / 5f) : 0f;
+            float wheelSpin = wheelsDriven ? Throttle.Value * (1f - Clutch.Value) * Mathf.Clamp01(1f - Mathf.Abs(local.z) / 5f) : 0f;
             WheelSlip.Value = grounded
                 ? Mathf.Round(Mathf.Clamp01(Mathf.Abs(local.x) / 4f
-                                            + rev * (surface == SurfaceType.Ice ? 1f : 0.7f)) * 100f) / 100f
+                                            + wheelSpin * (surface == SurfaceType.Ice ? 1f : 0.7f)) * 100f) / 100f
                 : 0f;
         }
 
@@ -400,8 +400,8 @@ namespace GarteTo.Gameplay
             float grip = handbrake ? s.Grip * 0.25f : s.Grip;
             _body.AddForce(-right * (lateralSpeed * grip), ForceMode.VelocityChange);
 
-            float yaw = s.SteerControl * (handbrake ? 0.6f : 1f);
-            float yawRate = Mathf.Lerp(_body.angularVelocity.y, yawTarget * Mathf.Deg2Rad, yaw);
+            float steerControl = s.SteerControl * (handbrake ? 0.6f : 1f);
+            float yawRate = Mathf.Lerp(_body.angularVelocity.y, yawTarget * Mathf.Deg2Rad, steerControl);
             _body.angularVelocity = new Vector3(0, yawRate, 0);
         }
 

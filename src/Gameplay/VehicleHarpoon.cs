@@ -93,9 +93,9 @@ namespace GarteTo.Gameplay
             }
 
             CrewPlayer me = CrewPlayer.Local;
-            bool frozen = _vehicle.Systems.IsGameOver || _vehicle.IsParkedForNight
+            bool locked = _vehicle.Systems.IsGameOver || _vehicle.IsParkedForNight
                           || (_vehicle.Repair != null && _vehicle.Repair.Repairing.Value);
-            if (station == StationId.Collector && me != null && me.Input != null && !frozen)
+            if (station == StationId.Collector && me != null && me.Input != null && !locked)
             {
                 UpdateLocalCollector(me);
             }
@@ -103,7 +103,7 @@ namespace GarteTo.Gameplay
             if (IsServer)
             {
                 // A bot sitting in the Collector seat works the crane on the server.
-                if (!frozen && _vehicle.Stations.TryGetOccupant(StationId.Collector, out CrewPlayer bot) && bot.IsBot)
+                if (!locked && _vehicle.Stations.TryGetOccupant(StationId.Collector, out CrewPlayer bot) && bot.IsBot)
                 {
                     UpdateBotCollector(bot);
                 }

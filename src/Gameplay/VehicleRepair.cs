@@ -111,13 +111,13 @@ namespace GarteTo.Gameplay
             if (!IsServer || !Repairing.Value || !CanWork || Time.time < _nextAttempt) return false;
             double now = NetworkManager.ServerTime.Time;
             if (at < now - 0.3 || at > now + 0.05) return false;
-            double judged = System.Math.Max(0, at - StartedAt.Value);
-            int round = RepairChallenge.Round(judged);
+            double elapsed = System.Math.Max(0, at - StartedAt.Value);
+            int round = RepairChallenge.Round(elapsed);
             // At most one health tick per round: spamming is an RPC per keypress, not a win.
             if (round <= AttemptedRound.Value) return false;
             _nextAttempt = Time.time + RepairChallenge.AttemptCooldown;
             AttemptedRound.Value = round;
-            LastSuccess.Value = RepairChallenge.Hit(judged);
+            LastSuccess.Value = RepairChallenge.Hit(elapsed);
             if (!LastSuccess.Value) return false;
             _vehicle.Systems.ServerRepair(RepairChallenge.RepairAmount);
             RepairedRpc();

@@ -65,7 +65,7 @@ namespace GarteTo.Gameplay
         private float _shownTurretYaw;
         private float _shownMountYaw;
         private float _botReloadReadyAt;
-        private float _botNextShot;
+        private float _nextShot;
         private float _botTurretYaw;
         private float _botMountYaw;
         private StationId _lastLocalStation = StationId.None;
@@ -192,9 +192,9 @@ namespace GarteTo.Gameplay
             forward.y = 0f;
             forward.Normalize();
 
-            var output = origin + forward * dist;
-            output.y = 0f;
-            return output;
+            var point = origin + forward * dist;
+            point.y = 0f;
+            return point;
         }
 
         [Rpc(SendTo.Server)]
@@ -226,9 +226,9 @@ namespace GarteTo.Gameplay
             }
 
             var dist = Mathf.Clamp(dir.magnitude, cannonMinRange, cannonRange);
-            var output = origin + dir.normalized * dist;
-            output.y = 0f;
-            return output;
+            var point = origin + dir.normalized * dist;
+            point.y = 0f;
+            return point;
         }
 
         private void ServerFireCannon(Vector3 origin, Vector3 target, ulong shooterClient)
@@ -275,11 +275,11 @@ namespace GarteTo.Gameplay
             if (_vehicle.Systems.IsGameOver || IsJammed || !shooter.IsHeld(CrewPlayer.Buttons.Primary)) return;
 
             var interval = 1f / (mgRate * HeatModel.FireRateMultiplier(_vehicle.Systems.Heat.Value));
-            if (_botNextShot < Time.time - 0.1f) _botNextShot = Time.time - 0.1f;
+            if (_nextShot < Time.time - 0.1f) _nextShot = Time.time - 0.1f;
 
-            while (_botNextShot <= Time.time)
+            while (_nextShot <= Time.time)
             {
-                _botNextShot += interval;
+                _nextShot += interval;
                 var end = RaycastMachineGun(shooter.AimPoint.Value, shooter.AimYaw.Value,
                     out var target);
                 target?.RequestDamage(MachineGunDamage);
@@ -306,10 +306,10 @@ namespace GarteTo.Gameplay
             target = null;
             var origin = mountMuzzle.position;
             var toPoint = new Vector3(aimPoint.x, aimPoint.y > 0.01f ? aimPoint.y : 0.8f, aimPoint.z) - origin;
-            var worldYaw = transform.TransformDirection(Quaternion.Euler(0f, yaw, 0f) * Vector3.forward);
+            var heading = transform.TransformDirection(Quaternion.Euler(0f, yaw, 0f) * Vector3.forward);
             var horizontal = new Vector2(toPoint.x, toPoint.z).magnitude;
             var pitch = Mathf.Atan2(toPoint.y, Mathf.Max(horizontal, 1f));
-            var direction = worldYaw * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch);
+            var direction = heading * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch);
             direction = Quaternion.Euler(0f, Random.Range(-mgSpread, mgSpread), 0f) * direction;
 
             if (!Physics.Raycast(origin, direction, out var hit, mgRange, mgMask,
@@ -325,7 +325,7 @@ namespace GarteTo.Gameplay
             if (!IsServer) return;
             BarrelTemperature.Value = BarrelHeatModel.Ambient;
             Overheated.Value = false;
-            _botNextShot = _botReloadReadyAt = _reloadReadyAt = _serverReloadReadyAt = 0f;
+            _nextShot = _botReloadReadyAt = _reloadReadyAt = _serverReloadReadyAt = 0f;
         }
 
         private float LocalYawTo(Transform pivot, Vector3 worldPoint)

@@ -163,18 +163,18 @@ namespace GarteTo.Gameplay
             day = Mathf.Max(1, day);
             // Welder share is zero on day 1, 0.24 on day 2, 0.30 on day 3, and capped at 0.35 from
             // day 4.
-            float share = day == 1 ? 0f : Mathf.Min(0.35f, 0.12f + 0.06f * day);
+            float welders = day == 1 ? 0f : Mathf.Min(0.35f, 0.12f + 0.06f * day);
             const float walkers = 0.35f;
             // Carts get what is left, with 0.05 more taken away on day 1, and never drop below
             // 0.3. That gives 0.35 on day 3 and 0.30 from day 4 on.
-            float carts = Mathf.Max(0.3f, 1f - walkers - share - (day == 1 ? 0.05f : 0f));
+            float carts = Mathf.Max(0.3f, 1f - walkers - welders - (day == 1 ? 0.05f : 0f));
             // One digger per two days from day 2, at most 4 from day 8.
             int diggers = day < 2 ? 0 : Mathf.Min(4, day / 2);
             // Alive count is 6 + day, capped at 14 from day 8. Health and loot grow by 15% and 20%
             // for each day after the first.
             return new RustSpec(
                 alive: Mathf.Min(14, 6 + day),
-                carts, walkers, share,
+                carts, walkers, welders,
                 diggers,
                 health: 1f + 0.15f * (day - 1),
                 loot: 1f + 0.2f * (day - 1));
