@@ -146,7 +146,7 @@ namespace GarteTo.Gameplay
         {
             for (int i = 0; i < 2; i++)
             {
-                BaseTower tower = BaseTower.Get((BaseTower.Weapon)(byte)i);
+                BaseTower tower = BaseTower.Get((BaseTower.Weapon)i);
                 if (tower == null) continue;
                 if (tower.Ammo.Value >= tower.AmmoCapacity) continue;
                 if (TargetMath.Distance(tower.Structure, position) > DeliverRadius + BodyRadius) continue;
@@ -159,7 +159,7 @@ namespace GarteTo.Gameplay
         {
             for (int i = 0; i < 2; i++)
             {
-                BaseTower tower = BaseTower.Get((BaseTower.Weapon)(byte)i);
+                BaseTower tower = BaseTower.Get((BaseTower.Weapon)i);
                 if (tower != null && tower.Ammo.Value < tower.AmmoCapacity) return true;
             }
             return false;
@@ -178,9 +178,8 @@ namespace GarteTo.Gameplay
 
             if (vehicle != null)
             {
-                Vector3 ignored;
                 TargetMath.PushOut(vehicle.transform, VehicleController.HullHalfSize,
-                                   BodyRadius, ref position, out ignored);
+                                   BodyRadius, ref position, out _);
             }
 
             position.y = 0f;

@@ -58,7 +58,7 @@ namespace GarteTo.Gameplay
         /// <summary>Точка оси ствола (или самой турели, если оси нет).</summary>
         public Vector3 PivotPosition => pivot != null ? pivot.position : transform.position;
         public Vector3 MuzzlePosition => muzzle != null ? muzzle.position : PivotPosition;
-        public int HitMask => (int)hitMask;
+        public int HitMask => hitMask;
 
         /// <summary>Ёмкость боезапаса с поправкой на текущий уровень улучшения «Турелей».</summary>
         public int AmmoCapacity => Mathf.RoundToInt((weapon == Weapon.Cannon ? CannonAmmo : MgAmmo)

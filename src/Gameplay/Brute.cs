@@ -75,7 +75,7 @@ namespace GarteTo.Gameplay
                             Vector3 aim = point;
                             if (target is VehicleController vehicle)
                             { aim = vehicle.transform.position + Flat(vehicle.NetVelocity.Value) * 0.35f; } // lead, slight
-                            _chargeDirection = (Flat(aim - position)).normalized;
+                            _chargeDirection = Flat(aim - position).normalized;
                             // A zero vector normalizes to zero, so an aim point straight overhead
                             // would leave no direction; fall back to facing.
                             if (_chargeDirection.sqrMagnitude < 0.01f) _chargeDirection = transform.forward;
@@ -137,7 +137,7 @@ namespace GarteTo.Gameplay
             }
 
             // The hull is a wall no matter what state the brute is in.
-            PushOutOfVehicle(ref position, out Vector3 wallPush);
+            PushOutOfVehicle(ref position, out _);
             position = PushOutOfBase(position);
             // Enemies move on the ground plane only.
             position.y = 0;

@@ -80,8 +80,7 @@ namespace GarteTo.Gameplay
 
             Vector3 target = Vector3.zero;
             var v = VehicleController.Active;
-            bool hasSubject = v != null;
-            HasSubject = hasSubject;
+            HasSubject = v != null;
             if (v != null)
             {
                 // Remote instances are not simulated locally, so this reads the

@@ -143,8 +143,7 @@ namespace GarteTo.Gameplay
                 throttle = BaseLayout.Distance(position) < 22f ? 0.55f : 1f;
             else
             {
-                var wt = Time.time * 0.2f;
-                throttle = 0.7f + 0.3f * Mathf.PerlinNoise(_seed + 7f, wt);
+                throttle = 0.7f + 0.3f * Mathf.PerlinNoise(_seed + 7f, Time.time * 0.2f);
             }
             _move *= throttle;
         }
@@ -516,7 +515,7 @@ namespace GarteTo.Gameplay
             foreach (var candidate in LootCrate.All)
             {
                 if (candidate.Hooked.Value) continue;
-                var d = (Flat(candidate.transform.position - position)).sqrMagnitude;
+                var d = Flat(candidate.transform.position - position).sqrMagnitude;
                 if (d > best || d < floor) continue;
                 best = d;
                 crate = candidate;
@@ -542,7 +541,7 @@ namespace GarteTo.Gameplay
             float best = maxDistance * maxDistance;
             foreach (var candidate in BoosterPickup.All)
             {
-                var d = (Flat(candidate.transform.position - position)).sqrMagnitude;
+                var d = Flat(candidate.transform.position - position).sqrMagnitude;
                 if (d > best) continue;
                 best = d;
                 booster = candidate;
@@ -558,7 +557,7 @@ namespace GarteTo.Gameplay
             foreach (var candidate in EnemyBase.All)
             {
                 if (!EnemyInfo.IsRust(candidate.Kind)) continue;
-                var d = (Flat(candidate.transform.position - position)).sqrMagnitude;
+                var d = Flat(candidate.transform.position - position).sqrMagnitude;
                 if (d > bestSq || d < floorSq) continue;
                 bestSq = d;
                 best = candidate;

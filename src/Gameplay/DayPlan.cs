@@ -196,8 +196,8 @@ namespace GarteTo.Gameplay
                     continue;
                 }
                 int roll = 1 + Roll(seed, d, 31).Next(3);
-                if ((byte)roll == (byte)prior) roll = 1 + (roll % 3);
-                current = (DayEventKind)(byte)roll;
+                if (roll == (int)prior) roll = 1 + (roll % 3);
+                current = (DayEventKind)roll;
                 prior = current;
                 quietDays = 0;
             }

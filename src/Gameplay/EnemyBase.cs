@@ -310,7 +310,7 @@ namespace GarteTo.Gameplay
                 spike.transform.localPosition = new Vector3((i - (crownCount - 1) * 0.5f) * radius * 0.45f,
                     Kind == EnemyKind.Shardling ? 0.65f : Kind == EnemyKind.Brute ? 2.25f : 1.85f, -0.15f);
                 spike.transform.localScale = new Vector3(0.13f, i == 1 ? 0.65f : 0.42f, 0.15f);
-                spike.transform.localRotation = Quaternion.Euler(-15f, 0f, ((i - 1) * -24f));
+                spike.transform.localRotation = Quaternion.Euler(-15f, 0f, (i - 1) * -24f);
                 var renderer = spike.GetComponent<Renderer>();
                 renderer.sharedMaterial = body.sharedMaterial;
                 Fx.SetColor(renderer, Palette.Rime5);

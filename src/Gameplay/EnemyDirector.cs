@@ -390,7 +390,7 @@ namespace GarteTo.Gameplay
 
             // After a short grace the fifteen raid bursts are spread over the rest of the
             // night. The cap on living raiders grows with crew.
-            float grace   = Mathf.Min(RaidGrace, cycle.PhaseDuration.Value * 0.15f);
+            float grace    = Mathf.Min(RaidGrace, cycle.PhaseDuration.Value * 0.15f);
             float interval = (cycle.PhaseDuration.Value - grace) / GameCycle.RaidBursts;
             int expected   = cycle.PhaseElapsed < grace
                 ? 0 : Mathf.Min(GameCycle.RaidBursts, 1 + Mathf.FloorToInt((cycle.PhaseElapsed - grace) / Mathf.Max(0.1f, interval)));
@@ -524,9 +524,8 @@ namespace GarteTo.Gameplay
             // Anything within 17 of the base is moved to 19 from its centre.
             if (BaseLayout.Distance(at) < 17f)
             {
-                var centre = BaseLayout.Center;
                 var away = Flat(at - BaseLayout.Center);
-                at = centre + away.normalized * 19f;
+                at = BaseLayout.Center + away.normalized * 19f;
             }
 
             for (int i = 0; i < count; i++)

@@ -161,7 +161,7 @@ namespace GarteTo.Gameplay
                 case CyclePhase.Day:
                     // Dusk news is skipped for days of 31 seconds or less, and its first argument
                     // tells clients whether the vehicle is home.
-                    if (!_duskAnnounced && IsDusk && !(PhaseDuration.Value <= CycleClock.DuskDuration + 1f)) { _duskAnnounced = true; NewsRpc(News.Dusk, VehicleHome.Value ? 1 : 0, 0, 0); }
+                    if (!_duskAnnounced && IsDusk && PhaseDuration.Value > CycleClock.DuskDuration + 1f) { _duskAnnounced = true; NewsRpc(News.Dusk, VehicleHome.Value ? 1 : 0, 0, 0); }
                     if (PhaseRemaining <= 0f) ServerEndDay();
                     break;
                 case CyclePhase.Prep:

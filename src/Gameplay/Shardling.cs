@@ -198,8 +198,7 @@ namespace GarteTo.Gameplay
             _leapStructure = null;
             _latchedStructure = null;
             if (LatchedStation.Value != -1) LatchedStation.Value = -1;
-            Vector3 point = Flat(transform.position);
-            transform.position = point;
+            transform.position = Flat(transform.position);
             State.Value = Mode.Stunned;
             _stateUntil = Time.time + duration;
             ForgetTarget();

@@ -7,7 +7,6 @@ using Unity.Netcode;
 using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Palette = GarteTo.Core.Palette;
 
 namespace GarteTo.Gameplay
 {
@@ -242,7 +241,7 @@ namespace GarteTo.Gameplay
 
             int bestVotes = 0;
             for (int i = 0; i < _surfaceVotes.Length; i++)
-                if (_surfaceVotes[i] > bestVotes) { bestVotes = _surfaceVotes[i]; surface = (SurfaceType)(byte)i; }
+                if (_surfaceVotes[i] > bestVotes) { bestVotes = _surfaceVotes[i]; surface = (SurfaceType)i; }
 
             // The track the plow just opened beneath us overrides the ground it's laid on.
             bool onTrack = false;
