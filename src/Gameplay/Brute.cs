@@ -5,7 +5,7 @@ using UnityEngine;
 namespace GarteTo.Gameplay
 {
     /// <summary>
-    /// The durable: walks, telegraphs with a wind-up, then charges in a straight line. Armored block with
+    /// The heavy: walks, telegraphs with a wind-up, then charges in a straight line. Armored block with
     /// chunk arms and a slow walk. A vehicle it catches takes 50 and a hard knock. If it runs into a
     /// structure instead it smashes it for 70. Running into anything stuns it: a window where guns pile
     /// damage on.

@@ -69,28 +69,28 @@ namespace GarteTo.Gameplay
             return hit;
         }
 
-        /// <summary>Round reset: remove everything from the field without an obituary or drops.</summary>
+        /// <summary>Restart: remove everything from the field without death effects or drops.</summary>
         public static void ServerDespawnAll()
         {
             foreach (EnemyBase enemy in Snapshot()) enemy.ServerDespawnQuietly();
         }
 
-        /// <summary>Controller-death reset: remove everything from the field through the normal death presentation.</summary>
+        /// <summary>Dawn: every night-born enemy burns away.</summary>
         public static void ServerShatterAll()
         {
             foreach (EnemyBase enemy in Snapshot()) enemy.ServerShatter();
         }
 
-        /// <summary>No mope is allowed to wander off with the controller and stay there.</summary>
+        /// <summary>Removes the enemies left far behind; raiders stay.</summary>
         public static void ServerDespawnFarFrom(Vector3 origin, float distance)
         {
             float distanceSquared = distance * distance;
             foreach (EnemyBase enemy in Snapshot())
             {
                 if (enemy.IsRaider) continue;
-                // Squared range times 4 doubles the distance: with distance 100, a pinned mope is
+                // Squared range times 4 doubles the distance: with distance 100, a pinned enemy is
                 // kept out to 200.
-                if (FlatSqr(enemy.transform.position - origin) > (enemy.Pinned ? distanceSquared * 4f : distanceSquared)) // a pinned mope gets a wider range
+                if (FlatSqr(enemy.transform.position - origin) > (enemy.Pinned ? distanceSquared * 4f : distanceSquared)) // a pinned enemy gets a wider range
                     enemy.ServerDespawnQuietly();
             }
         }

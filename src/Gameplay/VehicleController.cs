@@ -11,7 +11,7 @@ using UnityEngine.InputSystem;
 namespace GarteTo.Gameplay
 {
     /// <summary>
-    /// Custom lightweight ice-rod controller. We avoid the built-in WheelCollider rig on purpose: raycast
+    /// Custom lightweight vehicle controller. We avoid the built-in WheelCollider rig on purpose: raycast
     /// suspension gives direct, predictable tuning with no inspector fiddling and runs on anything. The
     /// driver owns the simulation; everyone else receives a tiny replicated state.
     /// </summary>
@@ -63,7 +63,7 @@ namespace GarteTo.Gameplay
         public float ReplicatedSpeed { get { Vector3 v = NetVelocity.Value; return new Vector2(v.x, v.z).magnitude; } }
         public float BoostCooldown01 => Mathf.Clamp01((_boostReadyAt - Time.time) / (HeatModel.BoostDuration + 1f));
         public bool IsBoosting => Time.time < _boostUntil;
-        /// <summary>Headless bots need one deterministic drive path; displays and touch still use DisplayCamera.</summary>
+        /// <summary>When set, the vehicle drives itself in this screen direction instead of reading the driver.</summary>
         public Vector2? DebugDriveInput { get; set; }
 
         public bool IsParkedForNight => GameCycle.Instance != null && GameCycle.Instance.BaseDefense;
@@ -105,7 +105,7 @@ namespace GarteTo.Gameplay
                               && CrewPlayer.Local != null
                               && Stations.OccupantOf(StationId.Driver) == CrewPlayer.Local.CrewId;
 
-        /// <summary>On-screen controls (mobile): held by the display's DriveControls before it feeds input.</summary>
+        /// <summary>The on-screen pedals, as the HUD holds them.</summary>
         public float UiClutch { get; set; }
         public float UiThrottle { get; set; }
         public float UiBrake { get; set; }
@@ -114,7 +114,7 @@ namespace GarteTo.Gameplay
         public float SignedSpeed => Vector3.Dot(NetVelocity.Value, transform.forward);
 
         /// <summary>Engine speed as a 0..1 dial reading, like the real gauge: idle climbs, then falls at
-        /// every shift point, then climbs again. Replicated, so both cabs agree.</summary>
+        /// every shift point, then climbs again. Replicated, so all peers agree.</summary>
         public float EngineRpm01 => NetRpm.Value;
 
         public float EngineRpm => EngineRunning.Value ? ManualTransmission.IdleRpm + EngineRpm01 * ManualTransmission.RpmRange : 0f;
@@ -202,7 +202,7 @@ namespace GarteTo.Gameplay
 
             if (Systems.IsGameOver)
             {
-                // Slowly wind down so the player sees the snow-god's rings, not a full stop.
+                // Wind down slowly rather than stop dead.
                 _body.linearVelocity *= 0.92f;
                 _body.angularVelocity *= 0.9f;
                 PublishState(NetSurface.Value, false);
@@ -262,7 +262,7 @@ namespace GarteTo.Gameplay
             steer = throttle = brake = clutch = 0;
             handbrake = false;
 
-            // Parked at base overrides everything — even a display bot's drive: it can press up all it likes.
+            // Parked at base overrides everything — even the debug drive.
             if (IsHeldAtBase) { handbrake = true; brake = 1f; return; }
 
             if (DebugDriveInput is { } debugMove) { AutoDrive(debugMove, false, out steer, out throttle, out brake, out clutch); return; }
@@ -279,7 +279,7 @@ namespace GarteTo.Gameplay
                 return;
             }
 
-            // Only the cab driving this could ever hold a debug move; everyone else ignores the field.
+            // Only the driver's own peer could ever hold a debug move; everyone else ignores the field.
             if (driver != CrewPlayer.Local || driver.Input == null) return;
             if (driver.DebugMove is { } driverMove) { AutoDrive(driverMove, false, out steer, out throttle, out brake, out clutch); return; }
             if (driver.Input.GameplayBlocked) { UiClutch = UiThrottle = UiBrake = 0; return; }

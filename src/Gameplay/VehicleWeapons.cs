@@ -8,7 +8,7 @@ namespace GarteTo.Gameplay
     /// <summary>
     /// Огневая машины: пушка наводчика (инерционный наводчик, выстрел + урон по области) и
     /// пулемёт стрелка (лучом, нагрев ствола, перегрев-клин). Прицеливает каждый у своего пульта
-    /// (CrewPlatform), клиенты чувствуют себя мгновенно, сервер — проводит выстрел один раз.
+    /// (CrewPlayer), клиенты чувствуют себя мгновенно, сервер — проводит выстрел один раз.
     /// </summary>
     public sealed class VehicleWeapons : NetworkBehaviour
     {
@@ -22,12 +22,12 @@ namespace GarteTo.Gameplay
         [SerializeField] private float cannonDamage = 60f;
         [SerializeField] private float cannonRadius = 2.2f;
 
-        /// <summary>Треугольник с мёртвой зоной избавляет от «безопасного лагеря у борта».</summary>
+        /// <summary>Круг у машины, внутри которого взрыв снаряда врагов не задевает.</summary>
         public const float CannonSafeRadius = 4f;
 
         private const ulong BotShooter = ulong.MaxValue;
 
-        /// <summary>Ближний минимум для важного фактора риска пушки: упреждение от противника во много метров всё равно задевает борт, но не даёт спать рядом.</summary>
+        /// <summary>Ближе этой дистанции пушка не бьёт.</summary>
         public float CannonMinRange => cannonMinRange;
 
         [Header("Пулемёт (стрелок)")] [SerializeField] private Transform mountPivot;
@@ -42,7 +42,7 @@ namespace GarteTo.Gameplay
         /// <summary>0..1 — тепло ствола.</summary>
         public float BarrelHeat01 => Mathf.InverseLerp(BarrelHeatModel.Ambient, BarrelHeatModel.Overheat, BarrelTemperature.Value);
 
-        /// <summary>0..1 — готовность пушки; уйдёт в составном замке, не в полоске=готово.</summary>
+        /// <summary>0..1 — готовность пушки.</summary>
         public float ReloadProgress01 => cannonReload <= 0f
             ? 1f
             : 1f - Mathf.Clamp01((_reloadReadyAt - Time.time) / _reloadLength);
@@ -170,7 +170,7 @@ namespace GarteTo.Gameplay
             ServerFireCannon(origin, CannonTarget(bot.AimPoint.Value), BotShooter);
         }
 
-        /// <summary>Заклинило башню (оператор-факт: атака противника корпусу) — пушка перезаряжается вдвое дольше, пока длится.</summary>
+        /// <summary>Пока котёл остыл, пушка перезаряжается вдвое дольше.</summary>
         private float CurrentReload()
         {
             return cannonReload * UpgradeCatalog.CannonReloadMultiplier(GameCycle.LevelOf(UpgradeId.Cannon))
@@ -242,7 +242,7 @@ namespace GarteTo.Gameplay
         private System.Collections.IEnumerator ServerShellImpact(Vector3 target, float delay)
         {
             yield return new WaitForSeconds(delay);
-            // Поворотная точка для бронесектора — собственный центр корпуса, не фиксированный в 0,0.
+            // Безопасный круг считается от центра корпуса.
             Enemies.ServerDamageInRadius(target, cannonRadius, CannonDamage, transform.position, CannonSafeRadius);
         }
 
@@ -336,8 +336,7 @@ namespace GarteTo.Gameplay
 
         /// <summary>
         /// Вид в наводку с сервера: наш пост — точное предсказание, другой — угол наводчика/стрелка;
-        /// рывков (-145 → +172, обход «мимо 180») нет — локальный выбор пути попал в шаре досягаемости,
-        /// не-локальный путь проигрывается целиком: вокруг «до конца» (предел плавки).
+        /// чужой угол догоняется плавно, без рывков.
         /// </summary>
         private void ApplyYaw(Transform pivot, StationId station, float localPredicted,
             ref float shown, float traverse)
