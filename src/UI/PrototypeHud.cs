@@ -132,7 +132,7 @@ namespace GarteTo.UI
             DrawLine(Point(GearSlot(-1)), Point(new Vector2(.12f, .5f)), 4f, Palette.Ice4);
             DrawLine(Point(GearSlot(1)), Point(GearSlot(2)), 4f, Palette.Ice4);
             DrawLine(Point(GearSlot(3)), Point(GearSlot(4)), 4f, Palette.Ice4);
-            for (int gear = -1; gear <= 4; gear++)
+            for (int gear = ManualTransmission.Reverse; gear <= ManualTransmission.TopGear; gear++)
             {
                 Vector2 point = Point(GearSlot(gear));
                 Rect slot = new(point.x - 12f, point.y - 11f, 24f, 22f);
@@ -154,7 +154,7 @@ namespace GarteTo.UI
                 if (Mathf.Abs(relative.y - .5f) < .14f)
                 {
                     _lever = new Vector2(Mathf.Clamp(relative.x, .12f, .88f), .5f);
-                    vehicle.TrySelectGear(0);
+                    vehicle.TrySelectGear(ManualTransmission.Neutral);
                 }
                 else
                 {
@@ -166,8 +166,8 @@ namespace GarteTo.UI
             }
             if (_draggingGear && e.type == EventType.MouseUp)
             {
-                int target = 0; float best = float.MaxValue;
-                for (int gear = -1; gear <= 4; gear++)
+                int target = ManualTransmission.Neutral; float best = float.MaxValue;
+                for (int gear = ManualTransmission.Reverse; gear <= ManualTransmission.TopGear; gear++)
                 {
                     float distance = (GearSlot(gear) - _lever).sqrMagnitude;
                     if (distance < best) { best = distance; target = gear; }
@@ -201,7 +201,7 @@ namespace GarteTo.UI
             GUILayout.Label("ЛКМ / Space — поймать зелёную зону. Одна попытка за проход, +4 корпуса.", _label);
             Rect bar = GUILayoutUtility.GetRect(300f, 24f);
             Fill(bar, Palette.Ice0);
-            Fill(new Rect(bar.x + bar.width * (repair.Target - 0.065f), bar.y, bar.width * 0.13f, bar.height), Palette.Olive4);
+            Fill(new Rect(bar.x + bar.width * (repair.Target - RepairChallenge.WindowWidth * 0.5f), bar.y, bar.width * RepairChallenge.WindowWidth, bar.height), Palette.Olive4);
             Fill(new Rect(bar.x + bar.width * repair.Cursor - 2f, bar.y - 2f, 4f, bar.height + 4f), Palette.Fire6);
             GUILayout.Label(repair.AttemptedRound.Value == repair.Round
                 ? (repair.LastSuccess.Value ? "Попадание: +4. Следующая зона сейчас появится…" : "Мимо. Ждите следующую зону…")
@@ -297,7 +297,7 @@ namespace GarteTo.UI
             GUILayout.Space(6f);
             GUILayout.Label("Боты на постах (для хоста):", _label);
             GUILayout.BeginHorizontal();
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < StationInfo.Count; i++)
                 bootstrap.BotStations[i] = GUILayout.Toggle(bootstrap.BotStations[i], StationInfo.Title((StationId)(byte)i), GUILayout.Width(105f));
             GUILayout.EndHorizontal();
             GUILayout.Label("Вы займёте первый свободный пост. Пост бота можно занять клавишами 1–4.", _label);
@@ -378,7 +378,7 @@ namespace GarteTo.UI
             string role = manager.IsHost ? "хост" : manager.IsServer ? "сервер" : "клиент";
             string ping = "";
             if (!manager.IsServer && manager.NetworkConfig.NetworkTransport is Netcode.Transports.UTP.UnityTransport transport)
-                ping = $"  пинг {transport.GetCurrentRtt(0)} мс";
+                ping = $"  пинг {transport.GetCurrentRtt(Netcode.NetworkManager.ServerClientId)} мс";
             string killSuffix = vehicle != null ? $"  убито {vehicle.Systems.Kills.Value}" : "";
             int nearby = 0;
             foreach (var enemy in EnemyBase.All)
@@ -469,7 +469,7 @@ namespace GarteTo.UI
             Color heatColor = heatZone == HeatZone.Hot ? Palette.Fire5
                 : heatZone == HeatZone.Freezing ? Palette.Ice5 : Palette.Fire3;
             string heatWord = heatZone switch { HeatZone.Hot => "жар!", HeatZone.Freezing => "холод!", _ => "норма" };
-            Bar("Жар", systems.Heat.Value / 100f, heatColor,
+            Bar("Жар", systems.Heat.Value / HeatModel.Max, heatColor,
                 $"{systems.Heat.Value:0} {heatWord}");
             GUILayout.Label($"Топливо {systems.Fuel.Value}/{systems.FuelCapacity}   Трюм: лом {systems.Scrap.Value}/{systems.CargoCapacity}   {vehicle.ReplicatedSpeed:0.0} м/с", _label);
             GUILayout.Label("Под колёсами: " + SurfaceTitle(vehicle), _label);
@@ -607,7 +607,7 @@ namespace GarteTo.UI
             if (_narrow && _height < 700f) return;
             BeginPanel(rect);
             GUILayout.Label("Экипаж", _title);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < StationInfo.Count; i++)
             {
                 StationId id = (StationId)(byte)i;
                 string who = "свободно";

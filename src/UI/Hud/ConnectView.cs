@@ -15,9 +15,9 @@ namespace GarteTo.UI.Hud
         private readonly RectTransform _root, _layout, _internet, _lan;
         private readonly UiButton _internetTab, _lanTab, _create, _join, _hostLan, _joinLan, _cancel, _solo;
         private readonly TMP_InputField _code, _port, _address;
-        private readonly UiButton[] _bots = new UiButton[4];
-        private readonly Image[] _checks = new Image[4];
-        private readonly UiLabel[] _botState = new UiLabel[4];
+        private readonly UiButton[] _bots = new UiButton[StationInfo.Count];
+        private readonly Image[] _checks = new Image[StationInfo.Count];
+        private readonly UiLabel[] _botState = new UiLabel[StationInfo.Count];
         private readonly UiLabel _botCount, _status, _cloud;
         private int _mode;
         private bool _visible;
@@ -27,23 +27,23 @@ namespace GarteTo.UI.Hud
         public ConnectView(HudRoot hud, RectTransform parent)
         {
             _hud = hud; UiFactory f = hud.Factory;
-            _root = f.Rect(parent, "Connect", 0, 0, 640, 360);
+            _root = f.Rect(parent, "Connect", 0, 0, UiTheme.Width, UiTheme.Height);
             _root.anchorMin = Vector2.zero; _root.anchorMax = Vector2.one; _root.offsetMin = _root.offsetMax = Vector2.zero;
-            RectTransform art = f.Rect(_root, "Title artwork", 0, 0, 640, 360);
+            RectTransform art = f.Rect(_root, "Title artwork", 0, 0, UiTheme.Width, UiTheme.Height);
             art.anchorMin = Vector2.zero; art.anchorMax = Vector2.one; art.offsetMin = art.offsetMax = Vector2.zero;
             RawImage splash = art.gameObject.AddComponent<RawImage>();
             splash.texture = Resources.Load<Texture2D>("Branding/splash");
             splash.raycastTarget = false;
             var fit = art.gameObject.AddComponent<AspectRatioFitter>(); fit.aspectMode = AspectRatioFitter.AspectMode.EnvelopeParent;
-            fit.aspectRatio = splash.texture != null ? (float)splash.texture.width / splash.texture.height : 640f / 360f;
+            fit.aspectRatio = splash.texture != null ? (float)splash.texture.width / splash.texture.height : (float)UiTheme.Width / UiTheme.Height;
             f.Dither(_root, "Menu dither");
-            _layout = f.Rect(_root, "Connect layout", 0, 0, 640, 360);
+            _layout = f.Rect(_root, "Connect layout", 0, 0, UiTheme.Width, UiTheme.Height);
             f.Text(_layout, "Logo shadow", "GarteTo", 36, 48, 285, 58, 48, Palette.Fire2, TextAlignmentOptions.MidlineLeft);
             f.Text(_layout, "Logo outline", "GarteTo", 34, 46, 285, 58, 48, Palette.Ice0, TextAlignmentOptions.MidlineLeft);
             f.Text(_layout, "GarteTo", "GarteTo", 32, 44, 285, 58, 48, Palette.Fire6, TextAlignmentOptions.MidlineLeft);
             f.Text(_layout, "Crew title", "ЭКИПАЖ ЛЕДОВОГО ВЕЗДЕХОДА", 32, 115, 294, 18, 12, Palette.Fire6, TextAlignmentOptions.MidlineLeft);
             f.Text(_layout, "Version", "ПРОТОТИП V0.10 · ДО 4 ИГРОКОВ\nСОЛО С БОТАМИ · ИНТЕРНЕТ · LAN НА PC", 32, 141, 282, 24, 8, Palette.Ice7, TextAlignmentOptions.TopLeft, true);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < StationInfo.Count; i++)
             {
                 int x = 32 + i * 70;
                 f.Icon(_layout, UiTheme.VehicleIcons[i], x + 14, 185, 32);
@@ -78,7 +78,7 @@ namespace GarteTo.UI.Hud
             f.Fill(panel, "Bots divider", 6, 137, 252, 1, Palette.Ice4);
             f.Text(panel, "Bot section", "БОТЫ НА ПОСТАХ · ДЛЯ ХОСТА", 6, 142, 196, 12, 8, Palette.Fire5, TextAlignmentOptions.MidlineLeft);
             _botCount = f.Text(panel, "Bot count", "", 208, 142, 50, 12, 8, Palette.Fire6, TextAlignmentOptions.Right);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < StationInfo.Count; i++)
             {
                 int station = i; _bots[i] = f.Button(panel, "Bot " + UiTheme.VehicleIcons[i], "", 6 + (i % 2) * 128, 160 + (i / 2) * 26, 124, 24,
                     () => NetBootstrap.Instance.BotStations[station] = !NetBootstrap.Instance.BotStations[station], false);
@@ -112,7 +112,7 @@ namespace GarteTo.UI.Hud
         {
             UiFactory.Show(_root, show);
             if (!show || bootstrap == null) { _visible = false; return; }
-            _layout.anchoredPosition = new Vector2(Mathf.Floor((_hud.Size.x - 640) / 2), -Mathf.Floor((_hud.Size.y - 360) / 2));
+            _layout.anchoredPosition = new Vector2(Mathf.Floor((_hud.Size.x - UiTheme.Width) / 2), -Mathf.Floor((_hud.Size.y - UiTheme.Height) / 2));
             bool busy = bootstrap.Connecting || bootstrap.IsRunning;
             UiFactory.Show(_internet, _mode == 0); UiFactory.Show(_lan, _mode == 1);
             _internetTab.interactable = !busy; _lanTab.interactable = !busy && !NetBootstrap.BrowserPlayer;
@@ -124,7 +124,7 @@ namespace GarteTo.UI.Hud
             _port.interactable = _address.interactable = _code.interactable = _hostLan.interactable = _joinLan.interactable = !busy;
             _cloud.Set(bootstrap.CloudConfigured ? "" : "ИНТЕРНЕТ НЕ НАСТРОЕН: СВЯЖИТЕ UNITY CLOUD");
             int mask = 0, botCount = 0;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < StationInfo.Count; i++)
             {
                 if (bootstrap.BotStations[i]) { mask |= 1 << i; botCount++; }
                 _bots[i].interactable = !busy;
@@ -132,7 +132,7 @@ namespace GarteTo.UI.Hud
             if (_oldMask != mask)
             {
                 _oldMask = mask;
-                for (int i = 0; i < 4; i++) { bool bot = bootstrap.BotStations[i]; _checks[i].sprite = _hud.Skin.Get(bot ? "ui_toggle_on" : "ui_toggle_off"); _botState[i].Set(bot ? "БОТ" : "ДЛЯ ЛЮДЕЙ"); _botState[i].Color(bot ? Palette.Olive4 : Palette.Ice6); }
+                for (int i = 0; i < StationInfo.Count; i++) { bool bot = bootstrap.BotStations[i]; _checks[i].sprite = _hud.Skin.Get(bot ? "ui_toggle_on" : "ui_toggle_off"); _botState[i].Set(bot ? "БОТ" : "ДЛЯ ЛЮДЕЙ"); _botState[i].Color(bot ? Palette.Olive4 : Palette.Ice6); }
                 _botCount.Number("{0} ИЗ 4", botCount);
             }
             UiFactory.Show(_cancel, busy); _status.Text.rectTransform.sizeDelta = new Vector2(busy ? 170 : 252, 32);
@@ -150,7 +150,7 @@ namespace GarteTo.UI.Hud
                 if (_mode == 0) UiFactory.Navigate(_code, hostAction == _code ? tab : hostAction, _bots[0], joinAction, joinAction);
                 else { UiFactory.Navigate(_port, tab, _address, _hostLan, _hostLan); UiFactory.Navigate(_hostLan, tab, _address, _port, _port); UiFactory.Navigate(_address, _port, _bots[0], _joinLan, _joinLan); }
                 if (joinAction != textField) UiFactory.Navigate(joinAction, hostAction, _bots[1], _mode == 0 ? _code : _address, _mode == 0 ? _code : _address);
-                for (int i = 0; i < 4; i++) UiFactory.Navigate(_bots[i], i < 2 ? (_mode == 0 ? (Selectable)_code : _address) : _bots[i - 2], i < 2 ? _bots[i + 2] : tab, _bots[i ^ 1], _bots[i ^ 1]);
+                for (int i = 0; i < StationInfo.Count; i++) UiFactory.Navigate(_bots[i], i < 2 ? (_mode == 0 ? (Selectable)_code : _address) : _bots[i - 2], i < 2 ? _bots[i + 2] : tab, _bots[i ^ 1], _bots[i ^ 1]);
                 UiFactory.Navigate(_cancel, _cancel, _cancel, _cancel, _cancel);
                 UiFactory.Navigate(_solo, _bots[2], _internetTab, _bots[0], _create);
                 UiFactory.Navigate(_internetTab, _solo, hostAction, _solo, _lanTab.interactable ? (Selectable)_lanTab : _solo);

@@ -23,7 +23,7 @@ namespace GarteTo.UI.Hud
         {
             _hud = hud;
             UiFactory f = hud.Factory;
-            _root = f.Rect(parent, "GameOver", 0, 0, 640, 360);
+            _root = f.Rect(parent, "GameOver", 0, 0, UiTheme.Width, UiTheme.Height);
             _root.anchorMin = Vector2.zero; _root.anchorMax = Vector2.one; _root.offsetMin = _root.offsetMax = Vector2.zero;
             f.Dither(_root, "Game over dither");
             _panel = f.Panel(_root, "Run results", 152, 60, 336, 240, null, true);

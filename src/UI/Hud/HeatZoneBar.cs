@@ -4,6 +4,7 @@
  * into a single fill that runs left to right across the zones, with the marker at its edge.
  */
 using GarteTo.Core;
+using GarteTo.Gameplay;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -38,7 +39,7 @@ namespace GarteTo.UI.Hud
 
         public void Set(float heat)
         {
-            int target = HudFormat.FillWidth(heat / 100f, 108);
+            int target = HudFormat.FillWidth(heat / HeatModel.Max, 108);
             int remaining = 0;
             for (int z = 0; z < 3; z++)
             {

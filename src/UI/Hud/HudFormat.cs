@@ -40,8 +40,8 @@ namespace GarteTo.UI.Hud
 
         public static void HeatWidths(int width, out int cold, out int normal, out int hot)
         {
-            cold = Mathf.RoundToInt(width * 0.15f);
-            normal = Mathf.RoundToInt(width * 0.70f) - cold;
+            cold = Mathf.RoundToInt(width * (HeatModel.FreezingBelow / HeatModel.Max));
+            normal = Mathf.RoundToInt(width * (HeatModel.HotAbove / HeatModel.Max)) - cold;
             hot = width - cold - normal;
         }
     }

@@ -15,16 +15,16 @@ namespace GarteTo.UI.Hud
         private readonly HudRoot _hud;
         private readonly UiFactory _f;
         private readonly RectTransform _crew;
-        private readonly Image[] _roles = new Image[4];
-        private readonly Image[] _shapes = new Image[4];
-        private readonly UiLabel[] _crewLabels = new UiLabel[4];
+        private readonly Image[] _roles = new Image[StationInfo.Count];
+        private readonly Image[] _shapes = new Image[StationInfo.Count];
+        private readonly UiLabel[] _crewLabels = new UiLabel[StationInfo.Count];
         private readonly int[] _crewKeys = { -1, -1, -1, -1 };
         private readonly RectTransform _phase, _vehicle, _defense, _debug, _hints;
         private readonly UiLabel _phaseTitle, _phaseSub, _timer, _phaseBottom, _heatValue, _heatTrend, _hullValue, _fuel, _cargo, _surface;
         private readonly UiLabel _lampValue, _cannonValue, _mgValue, _walls, _porter, _nightKills, _scrap, _debugText, _hintText, _buffs;
         private readonly UiBar _hull, _lamp, _mg;
         private readonly HeatZoneBar _heat;
-        private readonly Image[] _raid = new Image[15];
+        private readonly Image[] _raid = new Image[GameCycle.RaidBursts];
         private readonly Image[] _cannon = new Image[10];
         private readonly Image _hullIcon, _phaseIcon, _dayLine, _dayFill, _duskFill, _dayMarker;
         private long _phaseKey = -1;
@@ -51,7 +51,7 @@ namespace GarteTo.UI.Hud
             _f = hud.Factory;
 
             _crew = _f.Panel(parent, "CrewStrip", 8, 8, 162, 38);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < StationInfo.Count; i++)
             {
                 int x = 6 + i * 38;
                 _roles[i] = _f.Icon(_crew, UiTheme.VehicleIcons[i], x + 10, 5);
@@ -173,7 +173,7 @@ namespace GarteTo.UI.Hud
                 if (!bootstrap.Network.IsServer)
                 {
                     UnityTransport transport = bootstrap.Network.NetworkConfig.NetworkTransport as UnityTransport;
-                    rtt = transport != null ? transport.GetCurrentRtt(0) : 0;
+                    rtt = transport != null ? transport.GetCurrentRtt(NetworkManager.ServerClientId) : 0;
                 }
                 _debugText.Set($"{(bootstrap.Network.IsHost ? "ХОСТ" : "КЛИЕНТ")} · ПИНГ {rtt} МС · {CrewPlayer.HumanCount}/4 · {_fps:0} FPS\nИЗМОРОЗЬ {Enemies.AliveCount} · ВИДНО {visible} · УБИТО {vehicle.Systems.Kills.Value}\n{(bootstrap.Network.IsHost ? "<color=#F9B347>N НОЧЬ · F5 ФАЗА · F6 +50 ЛОМА</color>" : "F1 — СКРЫТЬ ОТЛАДКУ")}");
             }
@@ -181,7 +181,7 @@ namespace GarteTo.UI.Hud
 
         private void RefreshCrew(VehicleController v, bool night)
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < StationInfo.Count; i++)
             {
                 bool present = v.Stations.TryGetOccupant((StationId)i, out CrewPlayer occupant);
                 int key = (night ? 1 : 0) | (present ? occupant.Number.Value << 1 : 0) | (present && occupant.IsBot ? 32 : 0) | (present && occupant == CrewPlayer.Local ? 64 : 0);
@@ -226,8 +226,8 @@ namespace GarteTo.UI.Hud
                 _phaseBottom.Color(cold ? Palette.Danger3 : Palette.Ice6);
                 UiFactory.Show(_dayLine, c.Phase.Value == CyclePhase.Day);
                 _phaseBottom.Show(c.Phase.Value != CyclePhase.Day);
-                int count = prep ? Mathf.CeilToInt(c.PhaseRemaining / Mathf.Max(1, c.PhaseDuration.Value) * 15) : c.RaidWave.Value;
-                for (int i = 0; i < 15; i++)
+                int count = prep ? Mathf.CeilToInt(c.PhaseRemaining / Mathf.Max(1, c.PhaseDuration.Value) * GameCycle.RaidBursts) : c.RaidWave.Value;
+                for (int i = 0; i < GameCycle.RaidBursts; i++)
                 {
                     UiFactory.Show(_raid[i], (c.IsNight && !cold) | prep);
                     _raid[i].color = i < count ? Palette.Rime4 : Palette.Ice1;
@@ -238,7 +238,7 @@ namespace GarteTo.UI.Hud
                 int fill = HudFormat.FillWidth(c.PhaseElapsed / Mathf.Max(1, c.PhaseDuration.Value), 170);
                 _dayFill.rectTransform.sizeDelta = new Vector2(fill, 4);
                 _dayFill.color = c.IsDusk ? Palette.Fire4 : Palette.Ice4;
-                int start = HudFormat.FillWidth(1 - Mathf.Min(1, 30f / Mathf.Max(1, c.PhaseDuration.Value)), 170);
+                int start = HudFormat.FillWidth(1 - Mathf.Min(1, CycleClock.DuskDuration / Mathf.Max(1, c.PhaseDuration.Value)), 170);
                 _duskFill.rectTransform.anchoredPosition = new Vector2(start, 0);
                 _duskFill.rectTransform.sizeDelta = new Vector2(170 - start, 4);
                 _dayMarker.rectTransform.anchoredPosition = new Vector2(fill, 2);

@@ -147,7 +147,7 @@ namespace GarteTo.UI.Hud
             MenuCanvas = CreateCanvas("Menus v1", 20);
             // Stretched to fill the whole HUD canvas, so hiding this one layer hides the frame,
             // station and summary together.
-            GameplayLayer = Factory.Rect(HudCanvas.transform, "Gameplay", 0, 0, 640, 360);
+            GameplayLayer = Factory.Rect(HudCanvas.transform, "Gameplay", 0, 0, UiTheme.Width, UiTheme.Height);
             GameplayLayer.anchorMin = Vector2.zero; GameplayLayer.anchorMax = Vector2.one;
             GameplayLayer.offsetMin = GameplayLayer.offsetMax = Vector2.zero;
             Input = new HudInput(this);

@@ -22,10 +22,10 @@ namespace GarteTo.UI.Hud
         public PauseView(HudRoot hud, RectTransform parent)
         {
             _hud = hud; UiFactory f = hud.Factory;
-            _root = f.Rect(parent, "Pause", 0, 0, 640, 360);
+            _root = f.Rect(parent, "Pause", 0, 0, UiTheme.Width, UiTheme.Height);
             Stretch(_root);
             f.Dither(_root, "Pause dither");
-            _layout = f.Rect(_root, "Pause layout", 0, 0, 640, 360);
+            _layout = f.Rect(_root, "Pause layout", 0, 0, UiTheme.Width, UiTheme.Height);
 
             RectTransform p=f.Panel(_layout,"Pause panel",48,48,200,264);
             f.Text(p,"Pause title","ПАУЗА",8,7,184,22,16,Palette.Fire6);
@@ -71,7 +71,7 @@ namespace GarteTo.UI.Hud
         public void BuildConfirmation(RectTransform parent)
         {
             UiFactory f=_hud.Factory;
-            _confirm=f.Rect(parent,"Confirm leave",0,0,640,360);
+            _confirm=f.Rect(parent,"Confirm leave",0,0,UiTheme.Width,UiTheme.Height);
             Stretch(_confirm);
             f.Dither(_confirm,"Confirmation dither");
             _confirmPanel=f.Panel(_confirm,"Leave warning",196,118,248,124,null,true);
@@ -89,7 +89,7 @@ namespace GarteTo.UI.Hud
             UiFactory.Show(_root,show);
             if(show)
             {
-                _layout.anchoredPosition=new Vector2(Mathf.Floor((_hud.Size.x - 640f) / 2f), -Mathf.Floor((_hud.Size.y - 360f) / 2f));
+                _layout.anchoredPosition=new Vector2(Mathf.Floor((_hud.Size.x - UiTheme.Width) / 2f), -Mathf.Floor((_hud.Size.y - UiTheme.Height) / 2f));
                 UiFactory.Show(_controls,_hud.ControlsOpen);
                 NetBootstrap net=NetBootstrap.Instance;
                 bool relay=net!=null&&net.ViaRelay;

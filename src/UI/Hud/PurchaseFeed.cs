@@ -23,7 +23,7 @@ namespace GarteTo.UI.Hud
         public PurchaseFeed(HudRoot hud, RectTransform parent)
         {
             _hud=hud; UiFactory f=hud.Factory;
-            _root = f.Rect(parent, "Purchase feed", 0, Top, Width, 130, new Vector2(1, 1));
+            _root = f.Rect(parent, "Purchase feed", 0, Top, Width, Slots * Step, new Vector2(1, 1));
             for(int i=0;i<Slots;i++)
             {
                 RectTransform row = f.Image(_root, "Purchase "+i, "ui_frame_toast_9s", 0, i*Step, Width, Height).rectTransform;
@@ -50,7 +50,7 @@ namespace GarteTo.UI.Hud
             Color who=Palette.Fire6;
             foreach(CrewPlayer c in CrewPlayer.All)if(c.Number.Value==buyer){who=c.Color;break;}
             e.Who.Set(buyer>0?$"P{buyer} КУПИЛ":"КУПЛЕНО");e.Who.Color(who);
-            e.Shape.sprite=_hud.Skin.Get("ui_shape_p"+Mathf.Clamp(buyer,1,4));UiFactory.Show(e.Shape,buyer>0);
+            e.Shape.sprite=_hud.Skin.Get("ui_shape_p"+Mathf.Clamp(buyer,1,NetBootstrap.MaxPlayers));UiFactory.Show(e.Shape,buyer>0);
             e.What.Set($"{UpgradeCatalog.Title(id).ToUpperInvariant()} · УР {level}");
             e.Until=Time.unscaledTime+Lifetime;
         }

@@ -74,7 +74,7 @@ namespace GarteTo.UI.Hud
             _f.Fill(gate.transform, "Third channel", 49, 6, 2, 38, Palette.Ice4);
 
             var slots = new Image[6];
-            for (var gear = -1; gear <= 4; gear++)
+            for (var gear = ManualTransmission.Reverse; gear <= ManualTransmission.TopGear; gear++)
             {
                 var at = GearGate.Slot(gear);
                 var position = new Vector2(Mathf.RoundToInt(at.x * 56) - 5, Mathf.RoundToInt(at.y * 50) - 5);
@@ -302,7 +302,7 @@ namespace GarteTo.UI.Hud
             {
                 var temperature = v.Weapons.BarrelTemperature.Value;
                 var jammedBarrel = v.Weapons.Overheated.Value;
-                var hot = temperature >= 140f;
+                var hot = temperature >= UiTheme.BarrelHot;
 
                 _main.Set("СТВОЛ");
                 _bar.Set(v.Weapons.BarrelHeat01,
@@ -412,9 +412,9 @@ namespace GarteTo.UI.Hud
             var stalled = !v.EngineRunning.Value;
             _footer.Set(showingError ? "! " + v.GearError
                 : stalled ? "ЗАГЛОХ · C + E ЗАПУСК · НАЧНИТЕ С 1"
-                : v.Clutch.Value >= 0.85f ? "СЦЕПЛЕНИЕ ВЫЖАТО · ВЫБЕРИТЕ ПЕРЕДАЧУ"
+                : v.Clutch.Value >= ManualTransmission.ClutchDisengaged ? "СЦЕПЛЕНИЕ ВЫЖАТО · ВЫБЕРИТЕ ПЕРЕДАЧУ"
                 : "C СЦЕПЛЕНИЕ · , / . ПЕРЕДАЧИ · SPACE РУЧНИК");
-            _footer.Color(showingError || stalled ? Palette.Danger3 : v.Clutch.Value >= 0.85f ? Palette.Fire6 : Palette.Ice6);
+            _footer.Color(showingError || stalled ? Palette.Danger3 : v.Clutch.Value >= ManualTransmission.ClutchDisengaged ? Palette.Fire6 : Palette.Ice6);
             _rpm.Color(stalled ? Palette.Danger3 : Palette.Ice6);
         }
 

@@ -75,7 +75,7 @@ namespace GarteTo.UI.Hud
             {
                 // Over the neutral rail: the lever springs to it and neutral is selected.
                 _lever = new Vector2(Mathf.Clamp(local.x, 3f / 28f, 25f / 28f), 0.5f);
-                v.TrySelectGear(0);
+                v.TrySelectGear(ManualTransmission.Neutral);
             }
             else
             {
@@ -101,14 +101,14 @@ namespace GarteTo.UI.Hud
                 return;
             }
             // Snap to the nearest gear; a lever left on the rail stays neutral.
-            int gear = 0;
+            int gear = ManualTransmission.Neutral;
             if (Mathf.Abs(_lever.y - 0.5f) >= 0.14f)
             {
                 float best = float.MaxValue;
-                for (int g = -1; g <= 4; g++)
+                for (int g = ManualTransmission.Reverse; g <= ManualTransmission.TopGear; g++)
                 {
                     float d = (Slot(g) - _lever).sqrMagnitude;
-                    if (g != 0 && d < best) { best = d; gear = g; }
+                    if (g != ManualTransmission.Neutral && d < best) { best = d; gear = g; }
                 }
             }
             if (!v.TrySelectGear(gear))
@@ -123,9 +123,9 @@ namespace GarteTo.UI.Hud
             {
                 return;
             }
-            for (int g = -1; g <= 4; g++)
+            for (int g = ManualTransmission.Reverse; g <= ManualTransmission.TopGear; g++)
             {
-                _slots[g + 1].color = v.Gear.Value == g ? Palette.Fire3 : g == 0 ? Palette.Ice1 : Palette.Ice2;
+                _slots[g + 1].color = v.Gear.Value == g ? Palette.Fire3 : g == ManualTransmission.Neutral ? Palette.Ice1 : Palette.Ice2;
             }
             var at = _dragging ? _lever : Slot(v.Gear.Value);
             _knob.anchoredPosition = new Vector2(Mathf.Round(at.x * 56f) - 4f, -Mathf.Round(at.y * 50f) + 4f);

@@ -213,7 +213,7 @@ namespace GarteTo.UI.Hud
         // A tiled dither stretched over the whole parent; it catches clicks.
         public Image Dither(Transform parent, string name)
         {
-            var image = Image(parent, name, "ui_dither_50", 0, 0, 640, 360, false, true);
+            var image = Image(parent, name, "ui_dither_50", 0, 0, UiTheme.Width, UiTheme.Height, false, true);
             image.type = UnityEngine.UI.Image.Type.Tiled;
             var rect = image.rectTransform;
             rect.anchorMin = Vector2.zero;

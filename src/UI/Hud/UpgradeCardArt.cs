@@ -22,7 +22,7 @@ namespace GarteTo.UI.Hud
                 // The cache stays null here, so the load is tried again on every call until the
                 // texture exists.
                 if (atlas == null) return null;
-                _sprites = new Sprite[12];
+                _sprites = new Sprite[UpgradeCatalog.Count];
                 for (int i = 0; i < _sprites.Length; i++)
                 {
                     Rect area = AtlasV1Rects[i];

@@ -45,7 +45,7 @@ namespace GarteTo.UI.Hud
         {
             _hud = hud;
             var f = hud.Factory;
-            _root = f.Rect(parent, "Upgrade choices", 0, 0, 640, 360);
+            _root = f.Rect(parent, "Upgrade choices", 0, 0, UiTheme.Width, UiTheme.Height);
             // Both anchors at the corners with zero offsets make the backdrop cover the whole
             // parent, whatever size Rect gave it.
             _root.anchorMin = Vector2.zero; _root.anchorMax = Vector2.one;
@@ -105,17 +105,17 @@ namespace GarteTo.UI.Hud
             _revision = draft.Revision;
             _title.Set(choice ? $"УРОВЕНЬ {cycle.UpgradeCount + 1} · ОДНА ИЗ ТРЁХ" : $"ЭКИПАЖ · УРОВЕНЬ {cycle.CrewLevel.Value}");
             _hint.Set(choice ? "ОБЩИЙ ВЫБОР ЭКИПАЖА · ПЕРВЫЙ ПОДТВЕРЖДЁННЫЙ ПРИМЕНЯЕТСЯ ДЛЯ ВСЕХ" : "СОБИРАЙТЕ ЛОМ КРАНОМ · СЛЕДУЮЩИЙ УРОВЕНЬ ОТКРОЕТ ТРИ КАРТОЧКИ");
-            _progress.Set(cycle.CrewLevel.Value >= 260 ? "ВСЕ УРОВНИ ПОЛУЧЕНЫ" : $"ДО СЛЕДУЮЩЕГО: {cycle.ScrapToNextLevel} ЛОМА");
+            _progress.Set(cycle.CrewLevel.Value >= DraftProgression.MaxCrewLevel ? "ВСЕ УРОВНИ ПОЛУЧЕНЫ" : $"ДО СЛЕДУЮЩЕГО: {cycle.ScrapToNextLevel} ЛОМА");
             _bar.Set(cycle.LevelProgress01, Palette.Olive3, Palette.Olive4);
             _footer.Set(choice ? $"БОЙ НА ПАУЗЕ · ВЫБОРОВ: {cycle.PendingChoices} · 1 / 2 / 3 ИЛИ МЫШЬ" : "ЛОМ СРАЗУ ДАЁТ ОПЫТ · ПРИ УРОВНЕ ВЫБОР ОТКРОЕТСЯ САМ");
             for (int i = 0; i < 3; i++)
             {
                 // With no choice pending, every slot reads 255. That fails the raw < 12 test, so
                 // all three cards take the placeholder branch.
-                byte raw = choice ? draft.At(i) : (byte)255;
+                byte raw = choice ? draft.At(i) : UpgradeDraft.None;
                 // Only values below 12 are cast to UpgradeId, which keeps UpgradeCardArt's index
                 // inside its 12 sprites.
-                bool valid = raw < 12 && DraftProgression.IsEligible((UpgradeId)raw);
+                bool valid = raw < UpgradeCatalog.Count && DraftProgression.IsEligible((UpgradeId)raw);
                 _buttons[i].interactable = valid;
                 // Hiding the image keeps an earlier card's sprite from showing, since the sprite
                 // itself is not cleared.

@@ -94,7 +94,7 @@ namespace GarteTo.UI.Hud
             Vector2 dir = new Vector2(target.x - half.x, half.y - target.y).normalized;
             octant = HudFormat.ArrowOctant(dir);
             Vector2 step = new Vector2(dir.x, -dir.y);
-            float tx = Mathf.Abs(step.x) > .001f ? (step.x > 0 ? size.x - 24f - half.x : 8f - half.x) / step.x : float.MaxValue;
+            float tx = Mathf.Abs(step.x) > .001f ? (step.x > 0 ? size.x - 24f - half.x : UiTheme.Margin - half.x) / step.x : float.MaxValue;
             float ty = Mathf.Abs(step.y) > .001f ? (step.y > 0 ? size.y - 112f - half.y : 122f - half.y) / step.y : float.MaxValue;
             Vector2 point = half + step * Mathf.Min(Mathf.Abs(tx), Mathf.Abs(ty));
             point.x = Mathf.Clamp(point.x, UiTheme.Margin, size.x - 24f);
