@@ -298,7 +298,7 @@ namespace GarteTo.UI
             GUILayout.Label("Боты на постах (для хоста):", _label);
             GUILayout.BeginHorizontal();
             for (int i = 0; i < StationInfo.Count; i++)
-                bootstrap.BotStations[i] = GUILayout.Toggle(bootstrap.BotStations[i], StationInfo.Title((StationId)(byte)i), GUILayout.Width(105f));
+                bootstrap.BotStations[i] = GUILayout.Toggle(bootstrap.BotStations[i], StationInfo.Title((StationId)i), GUILayout.Width(105f));
             GUILayout.EndHorizontal();
             GUILayout.Label("Вы займёте первый свободный пост. Пост бота можно занять клавишами 1–4.", _label);
             GUILayout.Space(6f);
@@ -380,11 +380,11 @@ namespace GarteTo.UI
             if (!manager.IsServer && manager.NetworkConfig.NetworkTransport is Netcode.Transports.UTP.UnityTransport transport)
                 ping = $"  пинг {transport.GetCurrentRtt(Netcode.NetworkManager.ServerClientId)} мс";
             string killSuffix = vehicle != null ? $"  убито {vehicle.Systems.Kills.Value}" : "";
-            int nearby = 0;
+            int visible = 0;
             foreach (var enemy in EnemyBase.All)
-                if (enemy.IsVisible) nearby++;
+                if (enemy.IsVisible) visible++;
             string horde = NightVisibility.IsDark
-                ? $"видно {nearby}"
+                ? $"видно {visible}"
                 : $"Изморозь {Enemies.AliveCount}";
             BeginPanel(new Rect(20f, 20f, 410f, 76f));
             GUILayout.Label($"{role}{ping}  людей {CrewPlayer.HumanCount}/4  {_fps:0} fps  {horde}{killSuffix}", _small);
@@ -609,7 +609,7 @@ namespace GarteTo.UI
             GUILayout.Label("Экипаж", _title);
             for (int i = 0; i < StationInfo.Count; i++)
             {
-                StationId id = (StationId)(byte)i;
+                StationId id = (StationId)i;
                 string who = "свободно";
                 Color color = Palette.Ice6;
                 if (vehicle.Stations.TryGetOccupant(id, out var player))
@@ -791,8 +791,8 @@ namespace GarteTo.UI
         {
             BeginPanel(new Rect(_width * .5f - 280f, _height * .5f - 130f, 560f, 260f));
             GUI.color = Palette.Danger3;
-            string killer = cycle.EndReason.Value == RunEndReason.LampOut ? "ФОНАРЬ ПОГАС" : "МАШИНУ СЪЕЛИ";
-            GUILayout.Label(killer, _big);
+            string title = cycle.EndReason.Value == RunEndReason.LampOut ? "ФОНАРЬ ПОГАС" : "МАШИНУ СЪЕЛИ";
+            GUILayout.Label(title, _big);
             GUI.color = Color.white;
             float seconds = cycle.RunSeconds;
             int nightsSurvived = Mathf.Max(0, cycle.Day.Value - 1);

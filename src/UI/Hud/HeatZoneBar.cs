@@ -40,17 +40,17 @@ namespace GarteTo.UI.Hud
         public void Set(float heat)
         {
             int target = HudFormat.FillWidth(heat / HeatModel.Max, 108);
-            int remaining = 0;
+            int zoneStart = 0;
             for (int z = 0; z < 3; z++)
             {
                 // Each zone takes the part of the total target that falls inside its own span:
                 // with widths 30, 48 and 30 and a target of 50, zone 0 gets 30, zone 1 gets 20 and
                 // zone 2 gets 0.
-                int width = Mathf.Clamp(target - remaining, 0, _width[z]);
+                int width = Mathf.Clamp(target - zoneStart, 0, _width[z]);
                 _fill[z].enabled = _shine[z].enabled = width > 0;
                 _fill[z].rectTransform.sizeDelta = new Vector2(width, 6);
                 _shine[z].rectTransform.sizeDelta = new Vector2(width, 1);
-                remaining += _width[z];
+                zoneStart += _width[z];
             }
             _marker.anchoredPosition = new Vector2(1 + target, 2);
         }

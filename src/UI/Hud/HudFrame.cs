@@ -209,7 +209,7 @@ namespace GarteTo.UI.Hud
             {
                 _phaseKey = key;
                 bool prep = c.IsPrep;
-                Color title = cold ? Palette.Danger3 : c.IsNight | prep ? Palette.Rime4 : c.IsDusk ? Palette.Fire4 : Palette.Fire6;
+                Color title = cold ? Palette.Danger3 : c.IsNight || prep ? Palette.Rime4 : c.IsDusk ? Palette.Fire4 : Palette.Fire6;
                 _phaseTitle.Color(title);
                 _timer.Color(prep ? c.PhaseRemaining <= 5 ? Palette.Danger3 : Palette.Rime4 : c.IsDusk ? Palette.Fire4 : Palette.Ice8);
                 _phaseTitle.Text.rectTransform.sizeDelta = new Vector2(cold ? 132 : 68, 17);
@@ -229,11 +229,11 @@ namespace GarteTo.UI.Hud
                 int count = prep ? Mathf.CeilToInt(c.PhaseRemaining / Mathf.Max(1, c.PhaseDuration.Value) * GameCycle.RaidBursts) : c.RaidWave.Value;
                 for (int i = 0; i < GameCycle.RaidBursts; i++)
                 {
-                    UiFactory.Show(_raid[i], (c.IsNight && !cold) | prep);
+                    UiFactory.Show(_raid[i], (c.IsNight && !cold) || prep);
                     _raid[i].color = i < count ? Palette.Rime4 : Palette.Ice1;
                 }
             }
-            if ((int)c.Phase.Value == (int)CyclePhase.Day)
+            if (c.Phase.Value == CyclePhase.Day)
             {
                 int fill = HudFormat.FillWidth(c.PhaseElapsed / Mathf.Max(1, c.PhaseDuration.Value), 170);
                 _dayFill.rectTransform.sizeDelta = new Vector2(fill, 4);
@@ -283,19 +283,19 @@ namespace GarteTo.UI.Hud
             if (cannon != null)
             {
                 for (int i = 0; i < 10; i++) _cannon[i].color = i < Mathf.CeilToInt(cannon.Ammo01 * 10) ? Palette.Fire5 : Palette.Ice1;
-                bool gone = !cannon.Structure.IsAlive || cannon.IsFrozen || !cannon.HasAmmo;
-                for (int i = 0; i < 10; i++) UiFactory.Show(_cannon[i], !gone);
-                _cannonValue.Text.rectTransform.anchoredPosition = new Vector2(gone ? 26 : 108, -25);
-                _cannonValue.Text.rectTransform.sizeDelta = new Vector2(gone ? 144 : 62, 14);
+                bool unusable = !cannon.Structure.IsAlive || cannon.IsFrozen || !cannon.HasAmmo;
+                for (int i = 0; i < 10; i++) UiFactory.Show(_cannon[i], !unusable);
+                _cannonValue.Text.rectTransform.anchoredPosition = new Vector2(unusable ? 26 : 108, -25);
+                _cannonValue.Text.rectTransform.sizeDelta = new Vector2(unusable ? 144 : 62, 14);
                 TowerValue(_cannonValue, cannon);
             }
             if (mg != null)
             {
-                bool gone = !mg.Structure.IsAlive || mg.IsFrozen || !mg.HasAmmo;
-                UiFactory.Show(_mg.Root, !gone);
-                _mgValue.Text.rectTransform.anchoredPosition = new Vector2(gone ? 26 : 140, -43);
-                _mgValue.Text.rectTransform.sizeDelta = new Vector2(gone ? 144 : 30, 14);
-                _mgValue.Text.alignment = gone ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.MidlineRight;
+                bool unusable = !mg.Structure.IsAlive || mg.IsFrozen || !mg.HasAmmo;
+                UiFactory.Show(_mg.Root, !unusable);
+                _mgValue.Text.rectTransform.anchoredPosition = new Vector2(unusable ? 26 : 140, -43);
+                _mgValue.Text.rectTransform.sizeDelta = new Vector2(unusable ? 144 : 30, 14);
+                _mgValue.Text.alignment = unusable ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.MidlineRight;
                 _mg.Set(mg.Ammo01, mg.HasAmmo ? Palette.Fire5 : Palette.Danger2, Palette.Fire6);
                 TowerValue(_mgValue, mg);
             }

@@ -43,9 +43,9 @@ namespace GarteTo.UI.Hud
             _pointer.position = Mouse.current.position.ReadValue();
             _hits.Clear();
             _system.RaycastAll(_pointer, _hits);
-            for (int z = 0; z < _hits.Count; z++)
+            for (int i = 0; i < _hits.Count; i++)
             {
-                var canvas = _hits[z].gameObject.GetComponentInParent<Canvas>();
+                var canvas = _hits[i].gameObject.GetComponentInParent<Canvas>();
                 // The HUD canvas (order 10) and the menus above it block driving;
                 // the world canvas below them does not.
                 if (canvas != null && canvas.sortingOrder >= 10)

@@ -77,8 +77,8 @@ namespace GarteTo.UI.Hud
             for (var gear = ManualTransmission.Reverse; gear <= ManualTransmission.TopGear; gear++)
             {
                 var at = GearGate.Slot(gear);
-                var position = new Vector2(Mathf.RoundToInt(at.x * 56) - 5, Mathf.RoundToInt(at.y * 50) - 5);
-                var slot = _f.Fill(gate.transform, "Gear " + ManualTransmission.Title(gear), (int)position.x, (int)position.y, 10, 10, Palette.Ice2);
+                int x = Mathf.RoundToInt(at.x * 56) - 5, y = Mathf.RoundToInt(at.y * 50) - 5;
+                var slot = _f.Fill(gate.transform, "Gear " + ManualTransmission.Title(gear), x, y, 10, 10, Palette.Ice2);
                 _f.Text(slot.transform, "Number", ManualTransmission.Title(gear), 0, 0, 10, 10, 8, Palette.Ice6, TextAlignmentOptions.Center);
                 slots[gear + 1] = slot;
             }
@@ -158,7 +158,7 @@ namespace GarteTo.UI.Hud
             repairBar.gameObject.AddComponent<UiActionSurface>().Click = AttemptRepair;
             _repairResult = _f.Text(_repair, "Attempt result", "", 0, 16, 204, 8, 8, Palette.Ice6, TextAlignmentOptions.MidlineLeft);
 
-            // ---- gunner lenses ----------------------------------------------------
+            // ---- lamp focus -------------------------------------------------------
             _focus = _f.Rect(_root, "Lamp focus", 6, 26, 204, 17);
             _wideFrame = _f.Image(_focus, "Wide beam", "ui_frame_tag_9s", 0, 0, 66, 16, true);
             _wideText = _f.Text(_wideFrame.transform, "Wide", "ШИРОКИЙ 70°", 3, 1, 60, 14,
@@ -348,27 +348,27 @@ namespace GarteTo.UI.Hud
                 UiFactory.Show(_hatch, false);
                 _repairResult.Set("");
                 var hook = v.Harpoon.State.Value;
-                var vh = v.Harpoon;
+                var harpoon = v.Harpoon;
 
                 if (v.Systems.CargoFull)
                 {
                     _footer.Set("ТРЮМ ПОЛОН · ДОМОЙ РАЗГРУЗИТЬСЯ");
                     _footer.Color(Palette.Danger3);
                 }
-                else if (vh.MagnetUnlocked)
+                else if (harpoon.MagnetUnlocked)
                 {
-                    var hook2 = hook switch
+                    var hookHint = hook switch
                     {
                         VehicleHarpoon.HookState.Attached => "ТЯНИТЕ ЛКМ",
                         VehicleHarpoon.HookState.Idle => "ЛКМ КРЮК",
                         _ => "КРЮК ЗАНЯТ"
                     };
-                    if (vh.MagnetReady)
+                    if (harpoon.MagnetReady)
                     {
-                        _footer.Set(hook2 + " · ПКМ МАГНИТ ГОТОВ");
+                        _footer.Set(hookHint + " · ПКМ МАГНИТ ГОТОВ");
                         _footer.Color(Palette.Rime4);
                     }
-                    else _footer.Number(hook2 + " · МАГНИТ {0:0} С", Mathf.Ceil(vh.MagnetCooldownRemaining));
+                    else _footer.Number(hookHint + " · МАГНИТ {0:0} С", Mathf.Ceil(harpoon.MagnetCooldownRemaining));
                 }
                 else
                 {
@@ -379,7 +379,7 @@ namespace GarteTo.UI.Hud
                         _ => "ВОЗВРАЩАЕТСЯ · КОТЁЛ ТОПИТ САМ"
                     };
                     if (hook == VehicleHarpoon.HookState.Idle)
-                        _footer.Number("ЛКМ — КРЮК В КУЧИ ЛОМА · ДО {0} ЗА РАЗ", vh.GrabCount);
+                        _footer.Number("ЛКМ — КРЮК В КУЧИ ЛОМА · ДО {0} ЗА РАЗ", harpoon.GrabCount);
                     else _footer.Set(line);
                 }
             }
@@ -441,11 +441,11 @@ namespace GarteTo.UI.Hud
 
             if (station == StationId.Driver)
             {
-                var lamp = BaseLamp.Instance != null && BaseLamp.Instance.Focused;
-                _wideText.Color(lamp ? Palette.Ice5 : Palette.Fire6);
-                _focusText.Color(lamp ? Palette.Fire6 : Palette.Ice5);
-                _focusFrame.sprite = _hud.Skin.Get(lamp ? "ui_frame_focus_9s" : "ui_frame_tag_9s");
-                _wideFrame.sprite = _hud.Skin.Get(!lamp ? "ui_frame_focus_9s" : "ui_frame_tag_9s");
+                var focused = BaseLamp.Instance != null && BaseLamp.Instance.Focused;
+                _wideText.Color(focused ? Palette.Ice5 : Palette.Fire6);
+                _focusText.Color(focused ? Palette.Fire6 : Palette.Ice5);
+                _focusFrame.sprite = _hud.Skin.Get(focused ? "ui_frame_focus_9s" : "ui_frame_tag_9s");
+                _wideFrame.sprite = _hud.Skin.Get(!focused ? "ui_frame_focus_9s" : "ui_frame_tag_9s");
                 _footer.Set("ЛКМ ДЕРЖАТЬ · СВЕТ НЕ РАНИТ — ОТКРЫВАЕТ ЦЕЛИ");
                 return;
             }

@@ -126,8 +126,8 @@ namespace GarteTo.UI.Hud
         public Image Image(Transform parent, string name, string sprite, int x, int y, int width, int height,
             bool sliced = false, bool raycast = false)
         {
-            var go = Rect(parent, name, x, y, width, height);
-            var image = go.gameObject.AddComponent<Image>();
+            var rect = Rect(parent, name, x, y, width, height);
+            var image = rect.gameObject.AddComponent<Image>();
             image.sprite = Skin.Get(sprite);
             image.type = sliced ? UnityEngine.UI.Image.Type.Sliced : UnityEngine.UI.Image.Type.Simple;
             image.raycastTarget = raycast;

@@ -29,7 +29,7 @@ namespace GarteTo.UI.Hud
                     // Centre pivot, 16 pixels per unit, and a full-rect mesh, so each sprite is a
                     // plain quad over its rectangle.
                     _sprites[i] = Sprite.Create(atlas, area, new Vector2(0.5f, 0.5f), 16f, 0, SpriteMeshType.FullRect);
-                    _sprites[i].name = "Upgrade " + (UpgradeId)(byte)i;
+                    _sprites[i].name = "Upgrade " + (UpgradeId)i;
                 }
             }
             // Valid ids are 0 to 11; UpgradeChoiceView checks raw < 12 before calling.

@@ -92,17 +92,17 @@ namespace GarteTo.UI.Hud
 
 		private void BuildColumn(UiFactory f, UpgradeId[] ids, Row[] rows, int x, UpgradeGroup group)
 		{
-			int my = 42;
-			f.Icon(_root, group == UpgradeGroup.Income ? "scrap" : "lamp", x + 1, my, 16);
+			int y = 42;
+			f.Icon(_root, group == UpgradeGroup.Income ? "scrap" : "lamp", x + 1, y, 16);
 			f.Text(_root, "Group heading",
 				(UpgradeCatalog.GroupTitle(group) + " — " + UpgradeCatalog.GroupHint(group)).ToUpperInvariant(),
-				x + 21, my, 190, 16, 8, Palette.Fire5);
-			my += 18;
+				x + 21, y, 190, 16, 8, Palette.Fire5);
+			y += 18;
 			for (int r = 0; r < ids.Length; r++)
 			{
 				UpgradeId id = ids[r];
 				var row = new Row { Id = id };
-				row.Button = f.Button(_root, $"Upgrade {id}", "", x, my,
+				row.Button = f.Button(_root, $"Upgrade {id}", "", x, y,
 					212, 28, () => Buy(id));
 				row.Title = f.Text(row.Button.transform, "Upgrade title", UpgradeCatalog.Title(id),
 					6, 1, 90, 15, 12);
@@ -113,7 +113,7 @@ namespace GarteTo.UI.Hud
 				row.Effect = f.Text(row.Button.transform, "Next effect", "",
 					6, 17, 200, 8, 8, Palette.Ice6);
 				rows[r] = row;
-				my += RowStep;
+				y += RowStep;
 			}
 		}
 

@@ -195,9 +195,9 @@ namespace GarteTo.UI.Hud
                 }
             }
             bool visible = Project(rig, BaseLayout.Center + Vector3.up * 7f, out Vector2 screen);
-            bool show2 = !cycle.VehicleHome.Value && !visible;
-            UiFactory.Show(_arrowRoot, show2);
-            if (!show2) return;
+            bool showArrow = !cycle.VehicleHome.Value && !visible;
+            UiFactory.Show(_arrowRoot, showArrow);
+            if (!showArrow) return;
             Vector2 size = _hud.Size;
             Vector2 edge = EdgePoint(screen, out int octant);
             int style = octant + (cycle.IsNight ? 16 : cycle.IsDusk ? 8 : 0);
