@@ -111,7 +111,7 @@ namespace GarteTo.Audio {
                 _music[i].loop = true;
                 // Unity ranks a lower number as more important, so music (32) outranks the loops
                 // (150 and 180).
-                _music[i].priority = VoiceCount;
+                _music[i].priority = 32;
             }
         }
 
@@ -236,7 +236,7 @@ namespace GarteTo.Audio {
             float rpm = running ? vehicle.EngineRpm01 : 0;
             // The rev layer's share. Neutral (gear 0) counts the clutch as fully engaged. The
             // maximum is 0.4 at full throttle.
-            float drive = running ? (vehicle.Gear.Value == 0 ? 1 : vehicle.Clutch.Value) * vehicle.Throttle.Value * 0.4f : 0;
+            float drive = running ? (vehicle.Gear.Value == ManualTransmission.Neutral ? 1 : vehicle.Clutch.Value) * vehicle.Throttle.Value * 0.4f : 0;
             EngineVolume = 0;
             for (int i = 0; i < _engine.Length; i++)
             {
@@ -258,7 +258,7 @@ namespace GarteTo.Audio {
                 float volume = audible && (byte)vehicle.NetSurface.Value == i
                     ? Mathf.Clamp01(speed / 9 + slipping) * 0.18f
                     : 0;
-                UpdateLoop(_tires[i], volume, Mathf.Lerp(0.78f, 1.3f, Mathf.Clamp01(speed / 12 + slipping * 0.5f)), 0.4f);
+                UpdateLoop(_tires[i], volume, Mathf.Lerp(0.78f, 1.3f, Mathf.Clamp01(speed / HeatModel.BaseMaxSpeed + slipping * 0.5f)), 0.4f);
                 TireVolume += _tires[i].volume;
             }
         }

@@ -297,7 +297,7 @@ namespace GarteTo.Net
         /// </summary>
         private byte NextFreeNumber()
         {
-            for (byte number = 1; number <= 4; number++)
+            for (byte number = 1; number <= NetBootstrap.MaxPlayers; number++)
             {
                 bool taken = false;
                 foreach (var player in s_ByCrewId.Values)

@@ -247,7 +247,7 @@ namespace GarteTo.Net
             SpawnCycle();
             SpawnBase();
             var vehicle = SpawnVehicle();
-            for (byte s = 0; s < 4; s++)
+            for (byte s = 0; s < StationInfo.Count; s++)
                 if (BotStations[s]) SpawnBot((StationId)s);
             vehicle.Stations.ServerSeatAllHumans();
             ServerPrepareDay(1);
@@ -266,10 +266,10 @@ namespace GarteTo.Net
         // plus the two towers, the lamp and the porter.
         private void SpawnBase()
         {
-            for (int i = 1; i < 12; i++)
+            for (int i = 1; i < BaseLayout.WallSegments; i++)
             {
                 float angle = BaseLayout.WallSegmentAngle(i);
-                Spawn(wallPrefab, BaseLayout.Polar(angle, 13f),
+                Spawn(wallPrefab, BaseLayout.Polar(angle, BaseLayout.WallRadius),
                       BaseLayout.Facing(angle));
             }
             Spawn(cannonTowerPrefab, BaseLayout.CannonTower, Quaternion.identity);
@@ -324,8 +324,8 @@ namespace GarteTo.Net
             for (int i = 0; i < boosterCount; i++)
             {
                 float angle = (float)(rng.NextDouble() * Math.PI * 2.0);
-                float r = 32f +
-                          (float)rng.NextDouble() * (boosterAreaRadius - 26f - 6f);
+                float r = BaseLayout.ClearRadius + 6f +
+                          (float)rng.NextDouble() * (boosterAreaRadius - BaseLayout.ClearRadius - 6f);
                 Vector3 pos = new Vector3(Mathf.Cos(angle) * r, 0f, Mathf.Sin(angle) * r);
                 ServerSpawnBooster(i % 2 == 0 ? BoosterKind.Speed : BoosterKind.Damage, pos);
             }
@@ -345,7 +345,7 @@ namespace GarteTo.Net
         public LootCrate ServerSpawnLoot(LootKind kind, int amount, Vector3 position)
         {
             if (!networkManager.IsServer || cratePrefab == null || amount <= 0) return null;
-            LootCrate.ServerTrimOldest(59);
+            LootCrate.ServerTrimOldest(LootCrate.MaxInWorld - 1);
             position.y = 0f;
             var go = Instantiate(cratePrefab, position, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 90f), 0f));
             var crate = go.GetComponent<LootCrate>();
@@ -407,7 +407,7 @@ namespace GarteTo.Net
                 case "night-away":
                     var vehicle = VehicleController.Active;
                     if (vehicle != null)
-                        vehicle.TeleportRpc(BaseLayout.Polar(45f, 60f) + Vector3.up * 0.2f,
+                        vehicle.TeleportRpc(BaseLayout.Polar(BaseLayout.GateAngle, 60f) + Vector3.up * 0.2f,
                                             BaseLayout.PadRotation);
                     cycle.VehicleHome.Value = false;
                     cycle.ServerBeginNight();

@@ -60,7 +60,7 @@ namespace GarteTo.Net
         /// <summary>
         /// Точка на дороге, где хост пересаживает клиента за руль.
         /// </summary>
-        private static Vector3 HandoffPoint => BaseLayout.Polar(45f, 40f);
+        private static Vector3 HandoffPoint => BaseLayout.Polar(BaseLayout.GateAngle, 40f);
 
         /// <summary>
         /// With neither flag the component disables itself, and Unity does not call Start on a
@@ -128,7 +128,7 @@ namespace GarteTo.Net
             var cycle = GameCycle.Instance;
             // Places the vehicle at BaseLayout.Polar(45, 80), 0.2 units above that point, with the
             // pad rotation.
-            vehicle.TeleportRpc(BaseLayout.Polar(45f, 80f) + Vector3.up * 0.2f, BaseLayout.PadRotation);
+            vehicle.TeleportRpc(BaseLayout.Polar(BaseLayout.GateAngle, 80f) + Vector3.up * 0.2f, BaseLayout.PadRotation);
             yield return new WaitForSecondsRealtime(1f);
 
             cycle.ServerBeginNight();
@@ -169,7 +169,7 @@ namespace GarteTo.Net
         private static string Seats(VehicleController vehicle)
         {
             var s = new StringBuilder();
-            for (byte i = 0; i < 4; i++)
+            for (byte i = 0; i < StationInfo.Count; i++)
             {
                 var id = (StationId)i;
                 s.Append(StationInfo.Short(id)).Append('=');
@@ -184,7 +184,7 @@ namespace GarteTo.Net
         /// </summary>
         private static string SeatOfBots(VehicleController vehicle)
         {
-            for (byte i = 0; i < 4; i++)
+            for (byte i = 0; i < StationInfo.Count; i++)
                 if (vehicle.Stations.IsBotAt((StationId)i)) return StationInfo.Title((StationId)i);
             return "—";
         }
@@ -570,7 +570,7 @@ namespace GarteTo.Net
             yield return new WaitForSecondsRealtime(5f);
             var orbitBefore = Flat(vehicle.transform.position - handoffAt).magnitude;
             var ownerBefore = vehicle.NetworkObject.OwnerClientId;
-            var geared = vehicle.Gear.Value > 0;
+            var geared = vehicle.Gear.Value > ManualTransmission.Neutral;
             Log($"под клиентом машина у хоста сдвинулась на {orbitBefore:0.0} м; владелец {ownerBefore}; передача {vehicle.Gear.Value}; убито {vehicle.Systems.Kills.Value}; посты: {Seats(vehicle)}");
 
             // 4) Взрыв и рестарт.
@@ -585,7 +585,7 @@ namespace GarteTo.Net
             // After 2 real seconds the run must be live again: run 1, day 1, hull at 300 and the
             // vehicle within 5 m of the spawn point.
             var restarted = !vehicle.Systems.IsGameOver && vehicle.Systems.Run.Value == 1
-                            && cycle.Day.Value == 1 && Mathf.Approximately(vehicle.Systems.Hull.Value, 300f) && dist < 5f;
+                            && cycle.Day.Value == 1 && Mathf.Approximately(vehicle.Systems.Hull.Value, HeatModel.MaxHull) && dist < 5f;
             Log($"взрыв: {died}, рестарт: {restarted}, машина в {dist:0.0} м от гаража");
 
             // 5) Клиент покупает прокачку, когда машина снова дома.
@@ -642,8 +642,8 @@ namespace GarteTo.Net
             // 8 give −20, −12, −4, 4, 12 and 20 around 45, so the first argument runs from 25 to
             // 65.
             for (var i = 0; i < 6; i++)
-                EnemyDirector.Instance.Spawn(EnemyKind.Walker, BaseLayout.Polar(45f + (i - 2.5f) * 8f, 22f),
-                    true, false, 1f, 1f, -1, default);
+                EnemyDirector.Instance.Spawn(EnemyKind.Walker, BaseLayout.Polar(BaseLayout.GateAngle + (i - 2.5f) * 8f, 22f),
+                    raider: true);
             var firstKillFrom = Time.time;
             while (cycle.NightKills.Value <= 0)
             {
@@ -682,13 +682,13 @@ namespace GarteTo.Net
             yield return new WaitForSecondsRealtime(0.5f);
             // Client id 0 is the server, so the vehicle must still exist and be owned by it again.
             var serverKept = VehicleController.Active != null
-                             && VehicleController.Active.NetworkObject.OwnerClientId == 0ul;
+                             && VehicleController.Active.NetworkObject.OwnerClientId == NetworkManager.ServerClientId;
             Log("клиент отключился: машина " + (serverKept ? "осталась, владелец — сервер" : "ПРОПАЛА") +
                 "; посты: " + (serverKept ? Seats(VehicleController.Active) : "—"));
 
             // Every flag gathered above must hold; ownerBefore != 0 confirms the client owned the
             // vehicle after the handoff, and any false flag gives exit code 5.
-            var ok = botDriving && botMoved > 3f && orbitBefore > 5f && geared && ownerBefore != 0ul
+            var ok = botDriving && botMoved > 3f && orbitBefore > 5f && geared && ownerBefore != NetworkManager.ServerClientId
                      && died && restarted && choiceQueueOk && hostFeedBuyer > 1
                      && nightDefense && dawnOk && serverKept;
             Finish(ok ? 0 : 5, ok ? "УСПЕХ" : "не все проверки прошли");

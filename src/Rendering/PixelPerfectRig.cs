@@ -78,8 +78,8 @@ namespace GarteTo.Rendering
             Scale = PixelScale.ComputeScale(screen.x, screen.y);
             LowRes = PixelScale.ComputeLowRes(screen.x, screen.y, Scale);
             // Un píxel de más por lado, fijo. No se escala con la ventana.
-            int totalWidth = LowRes.x + 2;
-            int totalHeight = LowRes.y + 2;
+            int totalWidth = LowRes.x + 2 * PixelScale.Margin;
+            int totalHeight = LowRes.y + 2 * PixelScale.Margin;
 
             ReleaseTarget();
             _target = new RenderTexture(totalWidth, totalHeight, 24, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB)
