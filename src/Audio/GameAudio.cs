@@ -236,14 +236,14 @@ namespace GarteTo.Audio {
             float rpm = running ? vehicle.EngineRpm01 : 0;
             // The rev layer's share. Neutral (gear 0) counts the clutch as fully engaged. The
             // maximum is 0.4 at full throttle.
-            float drive = running ? (vehicle.Gear.Value == ManualTransmission.Neutral ? 1 : vehicle.Clutch.Value) * vehicle.Throttle.Value * 0.4f : 0;
+            float revShare = running ? (vehicle.Gear.Value == ManualTransmission.Neutral ? 1 : vehicle.Clutch.Value) * vehicle.Throttle.Value * 0.4f : 0;
             EngineVolume = 0;
             for (int i = 0; i < _engine.Length; i++)
             {
                 // Layers 0 to 3 peak at rpm i/3. For example, rpm 0.5 gives 1.5, so layers 1 and 2
-                // play at 0.5 each. Layer 4 takes `drive`, and the others shrink by 1 - drive.
-                float pure = i == 4 ? drive : Mathf.Max(0, 1 - Mathf.Abs(rpm * 3 - i)) * (1 - drive);
-                float volume = running ? (0.11f + vehicle.Throttle.Value * 0.1f) * pure : 0;
+                // play at 0.5 each. Layer 4 takes `revShare`, and the others shrink by 1 - revShare.
+                float weight = i == 4 ? revShare : Mathf.Max(0, 1 - Mathf.Abs(rpm * 3 - i)) * (1 - revShare);
+                float volume = running ? (0.11f + vehicle.Throttle.Value * 0.1f) * weight : 0;
                 // The engine fades out faster (2 per second) than it fades in (0.8).
                 UpdateLoop(_engine[i], volume, Mathf.Lerp(0.82f, 1.26f, rpm), running ? 0.8f : 2);
                 EngineVolume += _engine[i].volume;
@@ -332,9 +332,9 @@ namespace GarteTo.Audio {
             voice.panStereo = pan;
             // Cannon through Loot and every enemy sound vary in pitch from 0.94 to 1.06. This
             // relies on the Sfx order.
-            bool recurring = ((int)effect >= (int)Sfx.Cannon && (int)effect <= (int)Sfx.Loot) ||
-                (int)effect >= (int)Sfx.ZombieAttack;
-            voice.pitch = recurring ? 0.94f + (float)audio._variation.NextDouble() * 0.12f : 1;
+            bool variesPitch = (effect >= Sfx.Cannon && effect <= Sfx.Loot) ||
+                effect >= Sfx.ZombieAttack;
+            voice.pitch = variesPitch ? 0.94f + (float)audio._variation.NextDouble() * 0.12f : 1;
             voice.Play();
         }
     }

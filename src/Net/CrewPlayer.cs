@@ -10,14 +10,14 @@ using UnityEngine.InputSystem;
 namespace GarteTo.Net
 {
     /// <summary>
-    /// One avatar per ship crew member (human or bot). Never simulates: the owning client
+    /// One avatar per crew member (human or bot). Never simulates: the owning client
     /// only publishes the input (<c>Move</c> / <c>AimPoint</c>) and intent (<c>HeldButtons</c> /
     /// station hop RPCs), the server simulates.
     /// </summary>
     [DefaultExecutionOrder(-100)]
     public sealed class CrewPlayer : NetworkBehaviour
     {
-        /// <summary>How far from the ship (on the ground plane) the synthesised
+        /// <summary>How far from the vehicle (on the ground plane) the synthesised
         /// aim point of the right stick is placed.</summary>
         private const float GamepadAimRange = 12f;
 
@@ -214,7 +214,7 @@ namespace GarteTo.Net
             for (int i = 0; i < Input.Hop.Length; i++)
             {
                 if (Input.Hop[i].WasPressedThisFrame())
-                    vehicle.Stations.RequestHopRpc((StationId)(byte)i);
+                    vehicle.Stations.RequestHopRpc((StationId)i);
             }
         }
 
@@ -251,7 +251,7 @@ namespace GarteTo.Net
             var vehicle = VehicleController.Active;
             Vector3 origin = vehicle != null ? vehicle.transform.position : Vector3.zero;
             // When parked for the night, aiming is relative to the base centre instead of the
-            // ship.
+            // vehicle.
             if (vehicle != null && vehicle.IsParkedForNight)
                 origin = BaseLayout.Center;
             // If neither the stick nor the mouse yields a point, the current value is kept.

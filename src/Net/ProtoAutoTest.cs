@@ -326,10 +326,10 @@ namespace GarteTo.Net
 
             // 3) Водим сами.
             var before = vehicle.transform.position;
-            var toward = Flat(before - BaseLayout.Center);
+            var outward = Flat(before - BaseLayout.Center);
             // Steers away from the base centre by turning that world direction into screen input;
             // within 1 m of the centre the vector is too short to use, so plain screen-up is sent.
-            CrewPlayer.Local.DebugMove = toward.sqrMagnitude > 1f ? IsoMath.WorldToScreenDir(toward.normalized) : Vector2.up;
+            CrewPlayer.Local.DebugMove = outward.sqrMagnitude > 1f ? IsoMath.WorldToScreenDir(outward.normalized) : Vector2.up;
             yield return new WaitForSecondsRealtime(4f);
             CrewPlayer.Local.DebugMove = null;
             Log($"клиент проехал {Flat(vehicle.transform.position - before).magnitude:0.0} м, Жар {vehicle.Systems.Heat.Value:0}");
@@ -514,14 +514,14 @@ namespace GarteTo.Net
             Log("клиент подключился; посты: " + Seats(vehicle));
 
             // 1) Хост сам проезжает немного вперёд.
-            var drivePos = vehicle.transform.position;
+            var hostFrom = vehicle.transform.position;
             CrewPlayer.Local.DebugMove = Vector2.up; // «вперёд» на экране
             // Three real seconds of forward input; the distance logged below is measured on the
             // ground plane only.
             yield return new WaitForSecondsRealtime(3f);
             CrewPlayer.Local.DebugMove = null;
             cycle = GameCycle.Instance;
-            Log($"хост проехал {Flat(vehicle.transform.position - drivePos).magnitude:0.0} м, колея: " +
+            Log($"хост проехал {Flat(vehicle.transform.position - hostFrom).magnitude:0.0} м, колея: " +
                 $"{SnowTracks.Instance.Grid.StampedCells} клеток; машина дома: {cycle.VehicleHome.Value}, " +
                 $"фаза {cycle.Phase.Value}");
 
@@ -568,10 +568,10 @@ namespace GarteTo.Net
             // Five real seconds pass while the client drives; the final check needs more than 5 m
             // of movement, a non-zero owner id and a gear above 0.
             yield return new WaitForSecondsRealtime(5f);
-            var orbitBefore = Flat(vehicle.transform.position - handoffAt).magnitude;
-            var ownerBefore = vehicle.NetworkObject.OwnerClientId;
+            var clientMoved = Flat(vehicle.transform.position - handoffAt).magnitude;
+            var ownerId = vehicle.NetworkObject.OwnerClientId;
             var geared = vehicle.Gear.Value > ManualTransmission.Neutral;
-            Log($"под клиентом машина у хоста сдвинулась на {orbitBefore:0.0} м; владелец {ownerBefore}; передача {vehicle.Gear.Value}; убито {vehicle.Systems.Kills.Value}; посты: {Seats(vehicle)}");
+            Log($"под клиентом машина у хоста сдвинулась на {clientMoved:0.0} м; владелец {ownerId}; передача {vehicle.Gear.Value}; убито {vehicle.Systems.Kills.Value}; посты: {Seats(vehicle)}");
 
             // 4) Взрыв и рестарт.
             vehicle.Systems.ServerDamage(9999f);
@@ -686,9 +686,9 @@ namespace GarteTo.Net
             Log("клиент отключился: машина " + (serverKept ? "осталась, владелец — сервер" : "ПРОПАЛА") +
                 "; посты: " + (serverKept ? Seats(VehicleController.Active) : "—"));
 
-            // Every flag gathered above must hold; ownerBefore != 0 confirms the client owned the
+            // Every flag gathered above must hold; ownerId != 0 confirms the client owned the
             // vehicle after the handoff, and any false flag gives exit code 5.
-            var ok = botDriving && botMoved > 3f && orbitBefore > 5f && geared && ownerBefore != NetworkManager.ServerClientId
+            var ok = botDriving && botMoved > 3f && clientMoved > 5f && geared && ownerId != NetworkManager.ServerClientId
                      && died && restarted && choiceQueueOk && hostFeedBuyer > 1
                      && nightDefense && dawnOk && serverKept;
             Finish(ok ? 0 : 5, ok ? "УСПЕХ" : "не все проверки прошли");

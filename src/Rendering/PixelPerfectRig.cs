@@ -114,15 +114,15 @@ namespace GarteTo.Rendering
 
             // Se redondea en el espacio de la cámara girada, no en el del mundo, para que el paso
             // coincida con la rejilla de píxeles del target. El resto se compensa desplazando la imagen.
-            Vector3 idealMundo = Quaternion.Inverse(rotation) * idealPosition;
-            Vector3 mundo = new Vector3(
-                Mathf.Round(idealMundo.x / texel) * texel,
-                Mathf.Round(idealMundo.y / texel) * texel,
-                idealMundo.z);
-            worldCamera.transform.position = rotation * mundo;
+            Vector3 idealLocal = Quaternion.Inverse(rotation) * idealPosition;
+            Vector3 snappedLocal = new Vector3(
+                Mathf.Round(idealLocal.x / texel) * texel,
+                Mathf.Round(idealLocal.y / texel) * texel,
+                idealLocal.z);
+            worldCamera.transform.position = rotation * snappedLocal;
 
-            Vector2 desvio = new Vector2(idealMundo.x - mundo.x, idealMundo.y - mundo.y) / texel;
-            presentation.rectTransform.anchoredPosition = -desvio * Scale;
+            Vector2 remainder = new Vector2(idealLocal.x - snappedLocal.x, idealLocal.y - snappedLocal.y) / texel;
+            presentation.rectTransform.anchoredPosition = -remainder * Scale;
         }
 
         public bool WorldToGui(Vector3 world, out Vector2 gui)

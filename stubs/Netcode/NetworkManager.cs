@@ -108,7 +108,7 @@ namespace Unity.Netcode
         {
             var transport = NetworkConfig.NetworkTransport;
             if (!IsListening || transport == null || Time.frameCount <= m_StartFrame) return;
-            for (NetworkEvent e; (e = transport.PollEvent(out var id, out _, out _)) != NetworkEvent.Nothing;)
+            for (NetworkEvent e; (e = transport.PollEvent(out _, out _, out _)) != NetworkEvent.Nothing;)
             {
                 if (IsServer || (e != NetworkEvent.Disconnect && e != NetworkEvent.TransportFailure)) continue;
                 string reason = (transport as Transports.UTP.UnityTransport)?.m_Refusal;

@@ -92,8 +92,7 @@ namespace UnityEngine.EventSystems
             if (mouse == null || current != this) return;
             m_Pointer ??= new PointerEventData(this) { button = PointerEventData.InputButton.Left };
             var p = m_Pointer;
-            Vector2 position = mouse.position.ReadValue();
-            p.position = position;
+            p.position = mouse.position.ReadValue();
             var hits = new List<RaycastResult>();
             RaycastAll(p, hits);
             var over = hits.Count > 0 ? hits[0].gameObject : null;
