@@ -298,8 +298,8 @@ namespace GarteTo.Gameplay
             if (direction.sqrMagnitude <= 0.04f && !reverse) brake = 0.6f;
             else
             {
-                Vector3 wanted = IsoMath.ScreenToWorldDir(direction);
-                float heading = Vector3.SignedAngle(transform.forward, wanted, Vector3.up);
+                Vector3 worldDirection = IsoMath.ScreenToWorldDir(direction);
+                float heading = Vector3.SignedAngle(transform.forward, worldDirection, Vector3.up);
                 steer = Mathf.Clamp(heading / 38f, -1f, 1f);
                 throttle = reverse ? 0.7f
                     : Mathf.Lerp(0.45f, 1f, Mathf.Clamp01(Mathf.Cos(heading * Mathf.Deg2Rad)));

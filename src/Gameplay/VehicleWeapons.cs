@@ -170,7 +170,7 @@ namespace GarteTo.Gameplay
             ServerFireCannon(origin, CannonTarget(bot.AimPoint.Value), BotShooter);
         }
 
-        /// <summary>Пока котёл остыл, пушка перезаряжается вдвое дольше.</summary>
+        /// <summary>Когда котёл остыл, пушка перезаряжается вдвое дольше.</summary>
         private float CurrentReload()
         {
             return cannonReload * UpgradeCatalog.CannonReloadMultiplier(GameCycle.LevelOf(UpgradeId.Cannon))
