@@ -433,6 +433,8 @@ namespace GarteTo.Net
                     float.TryParse(args[i + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out var day))
                     DaySecondsOverride = Mathf.Max(20f, day);
             }
+            foreach (var arg in args)
+                if (arg == "-garteto-legacy-hud" || arg == "-garteto-legacy-upgrades") LegacyUpgrades = true;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "-garteto-host") Host();

@@ -1,8 +1,9 @@
 // Stand-in for Unity's immediate-mode GUI, written for this project: nothing is drawn. Each frame
-// the OnGUI pass (EngineLoop.GUIPass) runs once with the frame's input as its event (mouse down,
-// drag or up from the Mouse stand-in, a key down from the Keyboard stand-in, else Repaint);
+// OnGUI (EngineLoop.GUIPass) runs with the frame's input event where there is one (mouse down, drag
+// or up from the Mouse stand-in, else a key down from the Keyboard stand-in), then with Repaint;
 // GUILayout places controls one under the other (or side by side in a horizontal group) from the
-// top-left of the screen or an area, and a control reports a click when the event lands in its rect.
+// top-left of the screen or an area, and a control reports a click when the event lands in its rect;
+// a repeat button is true in every pass while the mouse is held inside its rect.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
@@ -88,7 +89,7 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get; } = new GUISkin();
 
-        /// <summary>Runs one OnGUI pass of a behaviour with this frame's input event.</summary>
+        /// <summary>Runs a behaviour's OnGUI with this frame's input event, if any, then with Repaint.</summary>
         internal static void Pass(Behaviour behaviour)
         {
             var mouse = Mouse.current;
@@ -106,6 +107,12 @@ namespace UnityEngine
                 e.type = EventType.KeyDown;
                 e.keyCode = key;
             }
+            if (e.type != EventType.Repaint) Send(behaviour, e);
+            Send(behaviour, new Event { m_ScreenMouse = e.m_ScreenMouse });
+        }
+
+        static void Send(Behaviour behaviour, Event e)
+        {
             Event.current = e;
             color = Color.white;
             enabled = true;
@@ -134,11 +141,7 @@ namespace UnityEngine
             return true;
         }
         /// <summary>True while the mouse is held down inside the rect.</summary>
-        public static bool RepeatButton(Rect position, string text)
-        {
-            var type = Event.current.type;
-            return Hit(position, text) && (type == EventType.MouseDown || type == EventType.MouseDrag);
-        }
+        public static bool RepeatButton(Rect position, string text) => Hit(position, text) && Mouse.current != null && Mouse.current.leftButton.isPressed;
         public static bool Toggle(Rect position, bool value, string text) => Button(position, text) ? !value : value;
     }
 

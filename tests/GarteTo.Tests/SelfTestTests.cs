@@ -38,6 +38,18 @@ namespace GarteTo.Tests
         }
 
         [Fact]
+        public void EitherLegacyFlagStartsTheShopModeWithItsPrepPhase()
+        {
+            // The delayed screenshot ends the run just after the day does.
+            string path = Path.Combine(Path.GetTempPath(), "garteto-shop-test.png");
+            string Log(string flag) => Player("-garteto-host", "-garteto-day-seconds", "20",
+                                              "-garteto-screenshot", path, "-garteto-screenshot-delay", "22", flag).log;
+            Assert.Contains("Подготовка к ночи 1: 15 с", Log("-garteto-legacy-upgrades"));
+            Assert.Contains("Подготовка к ночи 1: 15 с", Log("-garteto-legacy-hud"));
+            Assert.DoesNotContain("Подготовка к ночи", Log(""));
+        }
+
+        [Fact]
         public void ScreenshotWritesAPngOfTheScreenAndExits()
         {
             string path = Path.Combine(Path.GetTempPath(), "garteto-shot-test.png");

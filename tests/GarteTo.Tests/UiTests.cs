@@ -25,17 +25,17 @@ namespace GarteTo.Tests
 
         static void Click(string name) { Hold(name, true); Hold(name, false); }
 
-        /// <summary>Clicks a control of the legacy IMGUI HUD where its last pass placed it.</summary>
-        internal static void ClickLegacy(string text)
+        /// <summary>As Hold, on a control of the legacy IMGUI HUD where its last pass placed it.</summary>
+        internal static void HoldLegacy(string text, bool down)
         {
             var rect = GUI.s_Controls[text];
             Mouse.current.position.SetValue(new Vector2(rect.center.x, Screen.height - rect.center.y));
             Match.Run(0.05f);
-            Mouse.current.leftButton.SetPressed(true);
-            Match.Run(0.05f);
-            Mouse.current.leftButton.SetPressed(false);
+            Mouse.current.leftButton.SetPressed(down);
             Match.Run(0.05f);
         }
+
+        internal static void ClickLegacy(string text) { HoldLegacy(text, true); HoldLegacy(text, false); }
 
         static void Press(Key key) { Match.Key(key, true); Match.Run(0.05f); Match.Key(key, false); Match.Run(0.05f); }
 
@@ -175,7 +175,7 @@ namespace GarteTo.Tests
         }
 
         [Fact]
-        public void LegacyHudConnectsAndGivesTheCodeMessage()
+        public void LegacyHudConnectsAndItsGasPedalDrives()
         {
             var boot = Match.Scene();
             var hud = HudRoot.Instance;
@@ -193,6 +193,18 @@ namespace GarteTo.Tests
             UiTests.ClickLegacy("Создать игру (хост)");
             Assert.True(boot.IsRunning);
             Assert.False(boot.IsSolo);
+
+            var vehicle = VehicleController.Active;
+            Match.Key(Key.C, true); Match.Run(0.3f);
+            Assert.True(vehicle.TrySelectGear(1));
+            Match.Key(Key.C, false);
+            UiTests.HoldLegacy("W\nГАЗ", true);
+            Assert.Equal((1f, 0f, 0f), (vehicle.UiThrottle, vehicle.UiBrake, vehicle.UiClutch));
+            Vector3 start = vehicle.transform.position;
+            Match.Run(3f);
+            UiTests.HoldLegacy("W\nГАЗ", false);
+            Assert.Equal(0f, vehicle.UiThrottle);
+            Assert.True(Vector3.Distance(start, vehicle.transform.position) > 2f);
         }
     }
 
