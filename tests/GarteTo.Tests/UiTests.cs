@@ -15,9 +15,11 @@ namespace GarteTo.Tests
             => Object.FindObjectsByType<RectTransform>().First(r => r.name == name && r.gameObject.activeInHierarchy);
 
         /// <summary>Moves the mouse over a control and presses or releases the left button there.</summary>
-        internal static void Hold(string name, bool down)
+        internal static void Hold(string name, bool down) => HoldAt(Find(name).ScreenRect.center, down);
+
+        static void HoldAt(Vector2 position, bool down)
         {
-            Mouse.current.position.SetValue(Find(name).ScreenRect.center);
+            Mouse.current.position.SetValue(position);
             Match.Run(0.05f);
             Mouse.current.leftButton.SetPressed(down);
             Match.Run(0.05f);
@@ -29,10 +31,7 @@ namespace GarteTo.Tests
         internal static void HoldLegacy(string text, bool down)
         {
             var rect = GUI.s_Controls[text];
-            Mouse.current.position.SetValue(new Vector2(rect.center.x, Screen.height - rect.center.y));
-            Match.Run(0.05f);
-            Mouse.current.leftButton.SetPressed(down);
-            Match.Run(0.05f);
+            HoldAt(new Vector2(rect.center.x, Screen.height - rect.center.y), down);
         }
 
         internal static void ClickLegacy(string text) { HoldLegacy(text, true); HoldLegacy(text, false); }
@@ -165,11 +164,16 @@ namespace GarteTo.Tests
             UiTests.Hold("Gear 1", true); UiTests.Hold("Gear 1", false);
             Assert.Equal(1, vehicle.Gear.Value);
             Match.Key(Key.C, false);
-            UiTests.Hold("Gas pedal", true);
-            Assert.Equal(1f, vehicle.UiThrottle);
+            AssertGasPedalDrives(vehicle, down => UiTests.Hold("Gas pedal", down));
+        }
+
+        static void AssertGasPedalDrives(VehicleController vehicle, System.Action<bool> holdPedal)
+        {
+            holdPedal(true);
+            Assert.Equal((1f, 0f, 0f), (vehicle.UiThrottle, vehicle.UiBrake, vehicle.UiClutch));
             Vector3 start = vehicle.transform.position;
             Match.Run(3f);
-            UiTests.Hold("Gas pedal", false);
+            holdPedal(false);
             Assert.Equal(0f, vehicle.UiThrottle);
             Assert.True(Vector3.Distance(start, vehicle.transform.position) > 2f);
         }
@@ -198,13 +202,7 @@ namespace GarteTo.Tests
             Match.Key(Key.C, true); Match.Run(0.3f);
             Assert.True(vehicle.TrySelectGear(1));
             Match.Key(Key.C, false);
-            UiTests.HoldLegacy("W\nГАЗ", true);
-            Assert.Equal((1f, 0f, 0f), (vehicle.UiThrottle, vehicle.UiBrake, vehicle.UiClutch));
-            Vector3 start = vehicle.transform.position;
-            Match.Run(3f);
-            UiTests.HoldLegacy("W\nГАЗ", false);
-            Assert.Equal(0f, vehicle.UiThrottle);
-            Assert.True(Vector3.Distance(start, vehicle.transform.position) > 2f);
+            AssertGasPedalDrives(vehicle, down => UiTests.HoldLegacy("W\nГАЗ", down));
         }
     }
 
